@@ -2,8 +2,6 @@ namespace CuePlayer.Core;
 
 /// <summary>A Gallery voice as the server reports it: a technical `Id` the requests carry, the catalog `Name`, and the shipped sample each voice is previewed with in its own language.</summary>
 public sealed record TtsVoice(string Id, string Name, string Preview);
-/// <summary>`Style` rides along on the request as `{ "style": "mc" | "announce" }`.</summary>
-public enum TtsStyle { Announce, Mc }
 /// <summary>
 /// An unrecognized or null raw value parses as Announce.
 /// </summary>
@@ -57,7 +55,7 @@ public sealed class ScheduledAnnouncement {
     public ScheduleState State { get; set; }
     public string Error { get; set; }
     /// <summary>
-    /// Any state other than these three counts as not pending.
+    /// Still to go on the air: being prepared, or ready. Any other state counts as not pending.
     /// </summary>
-    public bool IsPending => State is ScheduleState.Queued or ScheduleState.Synthesizing or ScheduleState.Uploading;
+    public bool IsPending => State is ScheduleState.Preparing or ScheduleState.Ready;
 }

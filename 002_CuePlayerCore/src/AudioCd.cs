@@ -201,11 +201,10 @@ public static class AudioCd
             // medium matches the DiscID.
             var parsed = ParseRelease(Encoding.UTF8.GetString(json), discId, toc.Last - toc.First + 1);
             if (parsed is null) return null;
-            // The parsed record is copied before Artwork is set, so the result of ParseRelease is
+            // The parsed record is copied with its Artwork set, so the result of ParseRelease is
             // left unchanged.
-            var withCover = parsed with { };
             var cover = await ArtworkAsync(parsed.Id, version).ConfigureAwait(false);
-            withCover.Artwork = cover;
+            var withCover = parsed with { Artwork = cover };
             return withCover;
         }
         catch { return null; }

@@ -95,7 +95,7 @@ public static class CueSheet
         double total = tracks.Where(t => !t.Missing).Sum(t => player.PlayLength(t, lib.Duration(t.Path)) ?? 0);
         string mode = "재생 방식: " + PlayModeNames.Raw(player.Mode);
         // The overlap is only named for modes that play through; other modes ignore it.
-        if (player.Crossfade > 0 && (player.Mode == PlayMode.AllOnce || player.Mode == PlayMode.RepeatAll))
+        if (player.Crossfade > 0 && (player.Mode == PlayMode.Continuous || player.Mode == PlayMode.RepeatAll))
             mode += $" · 곡 사이 {player.Crossfade:0.#}초 겹침";
         return $"큐시트 · {date:yyyy년 M월 d일 (ddd)} · {tracks.Count}곡 · 총 {LongTime(total)} · {mode}";
     }

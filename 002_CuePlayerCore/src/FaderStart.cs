@@ -163,7 +163,7 @@ public sealed class FaderStart : Observable
         // StaleAfter (3 s) after entering Ready with nothing received.
         if (p != FaderPhase.Ready) ResetBaseline(); else if (phase != FaderPhase.Ready) readyAt = Now;
         Phase = p;
-        var opts = link.FaderChannels().Select(c => new Option(c.Prefix, c.Label, c.Name)).ToList();
+        var opts = link.FaderChannels().Select(c => new Option(c.Path, c.Label, c.Name)).ToList();
         // Record equality compares by value, so a list with the same channels raises no change
         // notice.
         if (!opts.SequenceEqual(options)) Options = opts; // 바뀐 때만 알린다

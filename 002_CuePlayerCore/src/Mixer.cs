@@ -247,4 +247,4 @@ public sealed record MixerStrip(string Label, string NameAddress, int Stream, in
 }
 
 /// <summary>제목이 붙은 스트립 묶음.</summary>
-public sealed record MixerGroup(string Title, MixerStrip[] Strips);
+public sealed record MixerGroup(string Title, params MixerStrip[] Strips);

@@ -782,8 +782,8 @@ public sealed partial class Player : Observable
     /// <summary>Closes the current track and leaves the player empty.</summary>
     public void EjectCurrent()
     {
-        // A track still open paused ends as a punch-out. Otherwise it ends as an eject.
-        PlayLog?.Ended(PlayLog.OpenPaused ? PlayLogEnd.Punch : PlayLogEnd.Eject);
+        // A track still open paused keeps its pause. Otherwise it ends as a stop.
+        PlayLog?.Ended(PlayLog.OpenPaused ? PlayLogEnd.Pause : PlayLogEnd.Stop);
         DiscardPrepared();
         foreach (var d in decks.ToList()) Drop(d);
         IsFadingOut = false;

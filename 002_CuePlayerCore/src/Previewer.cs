@@ -188,7 +188,7 @@ public sealed class Previewer : Observable
         if (fo > 0 && double.IsFinite(endEff) && !loops && p >= endEff - fo)
             want = Math.Min(want, Math.Max(0, (endEff - p) / fo));
         ShapeGain = want;
-        mixer.RampTo(inputs[0], (float)want);
+        mixer.RampTo(inputs[0], (float)want, 0.05);
     }
 
     private void Play(IReadOnlyList<string> files, object id, string label, double from)

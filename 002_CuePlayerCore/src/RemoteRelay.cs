@@ -450,7 +450,7 @@ public sealed class RemoteRelay : Observable, IDisposable
     private async Task RunCommand(string method, string path, JsonObject? body, string requestId, string phone)
     {
         (int Code, byte[] Body) result;
-        try { result = await remote.HandleRelayAsync(method, path, body, requestId, phone, allowSave: true); }
+        try { result = await remote.HandleRelayAsync(method, path, body, requestId, phone, waitForList: true); }
         catch (Exception e)
         {
             Log.Write($"휴대폰 명령 오류: {e}");

@@ -1,0 +1,82 @@
+using CuePlayer.Core;
+
+namespace CuePlayer.Core.Tests;
+
+public class PlayerTests
+{
+    [Fact]
+    public void A_folder_imported_as_a_playlist_plays_through_and_stops()
+    {
+        using var show = new Show();
+        var folder = Path.Combine(show.Root, "1부");
+        show.Wav("01 입장.wav", 1.2, folder: folder);
+        show.Wav("02 축사.wav", 1.2, folder: folder);
+        var id = show.Engine.Library.ImportAsPlaylists([folder])!;
+        var list = show.Engine.Library.Playlist(id)!;
+        show.Player.Crossfade = 0;
+
+        show.Player.Play(list.Tracks, 0, id);
+        Assert.Equal("01 입장", show.Player.Current.Title);
+        Assert.True(show.Until(() => show.Player.Current?.Title == "02 축사"));
+        Assert.True(show.Player.Clock.Position < 0.3);
+        Assert.True(show.Until(() => show.Player.Current == null));
+        Assert.False(show.Player.IsPlaying);
+
+        var log = show.Engine.PlayLog.Entries(id, PlayLog.Today);
+        Assert.Equal(["01 입장", "02 축사"], log.Select(e => e.Title));
+        Assert.All(log, e => Assert.Equal("natural", e.End));
+    }
+
+    [Fact]
+    public void The_transport_moves_what_plays()
+    {
+        using var show = new Show();
+        var tracks = new[] { "a", "b", "c" }.Select(n => Track.FromPath(show.Wav(n + ".wav", 10), "list")).ToList();
+        show.Player.FadeOutTime = 0.5;
+        show.Player.Play(tracks, 0);
+        show.Run(0.5);
+
+        show.Player.TogglePlayPause();
+        Assert.False(show.Player.IsPlaying);
+        double held = show.Player.Clock.Position;
+        show.Run(0.4);
+        Assert.Equal(held, show.Player.Clock.Position, 2);
+        show.Player.TogglePlayPause();
+        Assert.True(show.Until(() => show.Player.Clock.Position > held + 0.2));
+
+        show.Player.Seek(4);
+        show.Run(0.2);
+        Assert.InRange(show.Player.Clock.Position, 4, 4.6);
+
+        show.Player.Next();
+        Assert.Equal("b", show.Player.Current.Title);
+        show.Player.Previous();
+        Assert.Equal("a", show.Player.Current.Title);
+
+        show.Player.FadeOut();
+        Assert.True(show.Player.IsFadingOut);
+        Assert.True(show.Until(() => !show.Player.IsPlaying, 3));
+        Assert.Equal("a", show.Player.Cued?.Title);
+        Assert.Equal(0, show.Player.Clock.Position, 2);
+    }
+
+    [Fact]
+    public void A_tracks_out_mark_and_gain_are_kept_and_played()
+    {
+        using var show = new Show();
+        var song = Track.FromPath(show.Wav("song.wav", 6, level: 0.5), "list");
+        show.Player.SetMarks(song, 0, 2.0);
+        show.Player.SetGain(song.Path, -6);
+        // A player made afresh from the same settings has them.
+        var again = new Player(show.Engine.Audio, show.Settings);
+        Assert.Equal(2.0, again.OutPoint(song));
+        Assert.Equal(-6, again.GainDb(song.Path));
+
+        show.Player.Play([song], 0);
+        show.Run(0.5);
+        Assert.InRange(show.OutputPeak(), 0.22f, 0.28f);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Assert.True(show.Until(() => show.Player.Current == null, 5));
+        Assert.InRange(watch.Elapsed.TotalSeconds, 1.0, 2.2);
+    }
+}
