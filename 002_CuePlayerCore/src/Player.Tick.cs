@@ -16,12 +16,17 @@ public sealed partial class Player
     /// </summary>
     public void Tick()
     {
+        TickMain();
         // A retiring deck that has faded all the way out is let go.
         foreach (var d in decks.Where(d => d.Retiring).ToList())
             if (d.Input is not { } ri || d.Mixer is not { } rm || ri.Ended || !rm.Ramping(ri) && rm.GainOf(ri) <= 0)
                 Drop(d);
         // The song still fading out under the next one keeps its title on screen.
         EndingTrack = decks.LastOrDefault(d => d.Retiring)?.Track;
+    }
+
+    void TickMain()
+    {
         if (Main is not { } m) return;
         CheckLoop(m);
         if (!IsPlaying) return;

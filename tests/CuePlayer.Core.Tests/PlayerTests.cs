@@ -79,4 +79,22 @@ public class PlayerTests
         Assert.True(show.Until(() => show.Player.Current == null, 5));
         Assert.InRange(watch.Elapsed.TotalSeconds, 1.0, 2.2);
     }
+
+    [Fact]
+    public void A_crossfade_starts_the_next_song_before_the_end_and_a_stop_mark_cues_it_instead()
+    {
+        using var show = new Show();
+        var tracks = new[] { "a", "b", "c" }.Select(n => Track.FromPath(show.Wav(n + ".wav", 3), "list")).ToList();
+        show.Player.Crossfade = 1;
+        show.Player.Play(tracks, 0);
+        Assert.True(show.Until(() => show.Player.Current?.Title == "b"));
+        // The outgoing song is still named while it fades under the next.
+        Assert.Equal("a", show.Player.EndingTrack?.Title);
+        Assert.True(show.Player.Clock.Position < 0.5);
+        Assert.True(show.Until(() => show.Player.EndingTrack == null, 2));
+
+        show.Player.ToggleStopAfter([tracks[1].Path]);
+        Assert.True(show.Until(() => !show.Player.IsPlaying, 4));
+        Assert.Equal("c", show.Player.Cued?.Title);
+    }
 }
