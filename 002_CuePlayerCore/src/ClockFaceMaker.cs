@@ -12,6 +12,15 @@ public static class ClockFaceMaker
     public static string FirstLine(string s) =>
         s.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "";
 
+    /// <summary>사회자 시계의 얼굴 — 플레이어 상태에, 보여 준 곡과 다음 곡의 사회자 멘트를 붙여요.</summary>
+    public static ClockFace Make(Player player, Library lib, Announcer? announcer, DateTime? nowOverride = null)
+    {
+        var (face, shown, next) = Base(player, lib, announcer, nowOverride);
+        string Script(Track? t) => t is null ? "" : lib.HostScript(t.Path, player.QueueListID) ?? "";
+        // A new song shown starts the prompter again from its first line.
+        return face with { Script = Script(shown), NextScript = Script(next), FlowKey = shown?.Path ?? "" };
+    }
+
     /// <summary>플레이어 상태로 시계 내용을 만듭니다. 보여 준 곡과 다음으로 적은 곡도 같이 돌려줘요.</summary>
     private static (ClockFace Face, Track? Shown, Track? Next) Base(Player player, Library lib, Announcer? announcer, DateTime? nowOverride)
     {
