@@ -191,7 +191,9 @@ app.MapPost("/stand-in/grant", async (HttpContext c) =>
 });
 app.MapPost("/stand-in/link/approve", async (HttpContext c) =>
 {
-    var code = (string?)(await JsonNode.ParseAsync(c.Request.Body))?["code"] ?? "";
+    // The user signing in at the browser: the code given, or the one waiting.
+    var code = (string?)(await JsonNode.ParseAsync(c.Request.Body))?["code"]
+        ?? links.Where(l => l.Value is null).Select(l => l.Key).FirstOrDefault() ?? "";
     if (!links.ContainsKey(code)) return Results.NotFound();
     var token = "tok-" + Guid.NewGuid().ToString("N");
     accounts[token] = new Account(token);

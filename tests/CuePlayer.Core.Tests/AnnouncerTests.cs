@@ -1,6 +1,7 @@
 using System.Text.Json;
 using CuePlayer.Core;
 using CuePlayer.Core.Audio;
+using CuePlayer.Core.Cloud;
 
 namespace CuePlayer.Core.Tests;
 
@@ -10,8 +11,15 @@ public class AnnouncerTests : IDisposable
 
     public void Dispose()
     {
-        Announcer.CloudToken = null;
+        TokenStore.Delete();
         cloud.Dispose();
+    }
+
+    /// <summary>An account with this voice balance, kept as the program keeps it, then the engine.</summary>
+    Show Linked(int balance)
+    {
+        TokenStore.Save(cloud.Grant(balance));
+        return new Show();
     }
 
     static bool Idle(Show show) => show.Engine.Announcer.Status == AnnounceStatus.Idle;
@@ -19,8 +27,7 @@ public class AnnouncerTests : IDisposable
     [Fact]
     public void An_announcement_is_spoken_over_the_lowered_music_with_its_chimes_and_logged()
     {
-        using var show = new Show();
-        Announcer.CloudToken = cloud.Grant(1000);
+        using var show = Linked(1000);
         var announcer = show.Engine.Announcer;
         announcer.MusicMode = MusicDuck.Lower;
         show.Player.Play([Track.FromPath(show.Wav("song.wav", 30), "list")], 0, "list");
@@ -45,15 +52,16 @@ public class AnnouncerTests : IDisposable
         Assert.Equal(2, Directory.GetFiles(AppPaths.Cache("tts"), "seg-*.wav").Length);
         Assert.Equal(text, Assert.Single(announcer.BroadcastLogs).Text);
         Assert.Contains(show.Engine.PlayLog.Entries("list", PlayLog.Today), e => e.K == "announce");
-        // Charged by the characters spoken.
-        Assert.True((int)cloud.Post("/stand-in/grant", new { token = Announcer.CloudToken })!["balance"]! < 1000);
+        // Charged by the characters spoken; the account shows what the voice service said is left.
+        var left = (int)cloud.Post("/stand-in/grant", new { token = Announcer.CloudToken })!["balance"]!;
+        Assert.True(left < 1000);
+        Assert.Equal(left, show.Engine.Account.Balance);
     }
 
     [Fact]
     public void A_template_composes_its_sentence_and_is_spoken()
     {
-        using var show = new Show();
-        Announcer.CloudToken = cloud.Grant(1000);
+        using var show = Linked(1000);
         var child = AnnounceTemplate.All.Single(t => t.Id == "child");
         var text = child.Build(new Dictionary<string, string> { ["age"] = "5", ["clothes"] = "노란 티셔츠", ["place"] = "본부석" })!;
         Assert.Equal("노란 티셔츠를 입은 다섯 살 어린이를 본부석에서 보호하고 있습니다. 보호자께서는 본부석으로 와 주시기 바랍니다.", text);
@@ -65,8 +73,7 @@ public class AnnouncerTests : IDisposable
     [Fact]
     public void A_schedule_goes_on_the_air_at_its_time_and_one_long_past_is_missed()
     {
-        using var show = new Show();
-        Announcer.CloudToken = cloud.Grant(1000);
+        using var show = Linked(1000);
         var soon = new ScheduledAnnouncement { Date = DateTime.Now.AddSeconds(6), Text = "곧 시작합니다.", VoiceID = Announcer.Voices[0].Id, Tempo = 1 };
         var past = new ScheduledAnnouncement { Date = DateTime.Now.AddMinutes(-5), Text = "지난 안내입니다.", VoiceID = Announcer.Voices[0].Id, Tempo = 1 };
         File.WriteAllText(Path.Combine(AppPaths.Roaming, "schedules.json"), JsonSerializer.Serialize(new[] { soon, past }, SettingsStore.Json));
@@ -93,14 +100,13 @@ public class AnnouncerTests : IDisposable
     [Fact]
     public void With_the_balance_spent_the_announcement_fails_and_nothing_plays()
     {
-        using var show = new Show();
-        Announcer.CloudToken = cloud.Grant(0);
+        using var show = Linked(0);
         show.Engine.Announcer.Broadcast("안녕하세요.");
         Assert.True(show.Until(() => show.Engine.Announcer.Status == AnnounceStatus.Failed, 10));
         Assert.Equal("방송 음성 충전 잔액이 부족해요", show.Engine.Announcer.Failure);
         Assert.False(show.Engine.Audio.Mixer.HasSound());
 
-        Announcer.CloudToken = null;
+        show.Engine.Account.Unlink();
         show.Engine.Announcer.Broadcast("안녕하세요.");
         Assert.Equal(Announcer.MembersOnlyMessage, show.Engine.Announcer.Failure);
     }

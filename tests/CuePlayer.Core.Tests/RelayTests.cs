@@ -81,7 +81,7 @@ public class RelayTests : IDisposable
         show.Engine.Library.CreatePlaylist("목록", [show.Wav("a.wav", 10), show.Wav("b.wav", 10), show.Wav("c.wav", 10)]);
         show.Player.Play(show.Engine.Library.Playlists[0].Tracks, 0);
         remote.PhoneAllowed = true;
-        Assert.True(Until(() => relay.Link == RemoteRelay.LinkState.Online));
+        Assert.True(Until(() => Received().Any(m => (string?)m["type"] == "hello")));
         // The stand-in tells the time with every message; a deadline already gone is refused.
         cloud.Post("/stand-in/relay/watchers", new { deviceId = Device, count = 0 });
         show.Run(0.2);
@@ -118,6 +118,7 @@ public class RelayTests : IDisposable
         using var again = new CloudStandIn(port);
         again.Post("/stand-in/grant", new { token = relay.Token() });
         Assert.True(Until(() => relay.Link == RemoteRelay.LinkState.Online, 20));
+        Assert.True(Until(() => again.Get($"/stand-in/relay/messages?deviceId={Device}")!.AsArray().Count > 0));
         // The first message from the service starts the back-off over.
         again.Post("/stand-in/relay/watchers", new { deviceId = Device, count = 1 });
         Assert.True(Until(() => relay.Attempt == 0, 3));
