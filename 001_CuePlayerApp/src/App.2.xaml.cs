@@ -3,16 +3,6 @@ using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using CuePlayer.App.Announce;
-using CuePlayer.App.Audio;
-using CuePlayer.App.CueSheets;
-using CuePlayer.App.Files;
-using CuePlayer.App.HostScreen;
-using CuePlayer.App.Library;
-using CuePlayer.App.PlayLogPrint;
-using CuePlayer.App.PlayingScreen;
-using CuePlayer.App.Settings;
-using CuePlayer.App.UI;
 using CuePlayer.Core;
 
 namespace CuePlayer.App
@@ -20,7 +10,6 @@ namespace CuePlayer.App
     public partial class App : System.Windows.Application
     {
         private static AnnounceWindow? announce;
-        private static SettingsWindow? settings;
 
         /// <summary>마감한 폴리시 화면을 outDir 에 그린다. 인쇄 경로는 건드리지 않는다.</summary>
         private static void RenderPolishViews(string outDir, List<string> saved)

@@ -1,7 +1,5 @@
 using CuePlayer.App.Controls;
-using CuePlayer.App.Tabs.ChimeTab;
 using CuePlayer.Core;
-using CuePlayer.Core.Net;
 using System.Data;
 using System.Diagnostics;
 using System.IO;

@@ -5,7 +5,35 @@ namespace CuePlayer.App;
 
 public partial class MainWindow
 {
-    EffectPads Pads { get; }
+    private static readonly System.Globalization.CultureInfo Korean = new("ko-KR");
+
+    System.Windows.Rect BoundsInWindow(System.Windows.FrameworkElement el)
+    {
+        // A hidden element returns Rect.Empty, so callers get an empty area instead of stale
+        // bounds.
+        if (!el.IsVisible)
+        {
+            return System.Windows.Rect.Empty;
+        }
+        return el.TransformToAncestor(this).TransformBounds(new System.Windows.Rect(el.RenderSize));
+    }
+
+    internal static System.Windows.Controls.Button PadIconButton(string glyph, string tip, System.Action click)
+    {
+        System.Windows.Controls.Button b = new System.Windows.Controls.Button();
+        b.Style = Ui.Style("Plain");
+        b.Width = 16;
+        b.Height = 30;
+        b.ToolTip = tip;
+        // The button does not take focus, so clicking it leaves keyboard focus where it was.
+        b.Focusable = false;
+        b.Content = Ui.Glyph(glyph, 9, "SecondaryBrush");
+        b.Click += (object _, System.Windows.RoutedEventArgs _) =>
+          {
+              click();
+          };
+        return b;
+    }
 
     internal PadButton MakePad(int position, bool keypad = false)
     {

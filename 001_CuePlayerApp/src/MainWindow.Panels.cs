@@ -17,7 +17,6 @@ namespace CuePlayer.App
 {
     public partial class MainWindow
     {
-        private static readonly System.Globalization.CultureInfo Korean = new("ko-KR");
 
         private string qu(System.Windows.Point screen)
         {
@@ -387,17 +386,6 @@ namespace CuePlayer.App
             return animation;
         }
 
-        private System.Windows.Rect rz(System.Windows.FrameworkElement el)
-        {
-            // A hidden element returns Rect.Empty, so callers get an empty area instead of stale
-            // bounds.
-            if (!el.IsVisible)
-            {
-                return System.Windows.Rect.Empty;
-            }
-            return el.TransformToAncestor(this).TransformBounds(new System.Windows.Rect(el.RenderSize));
-        }
-
         private void sd()
         {
             this.Pads.MovePage(-1);
@@ -419,23 +407,6 @@ namespace CuePlayer.App
             {
                 this.Pads.RemovePage();
             }
-        }
-
-        internal static System.Windows.Controls.Button sg(string glyph, string tip, System.Action click)
-        {
-            System.Windows.Controls.Button b = new System.Windows.Controls.Button();
-            b.Style = Ui.Style("Plain");
-            b.Width = 16;
-            b.Height = 30;
-            b.ToolTip = tip;
-            // The button does not take focus, so clicking it leaves keyboard focus where it was.
-            b.Focusable = false;
-            b.Content = Ui.Glyph(glyph, 9, "SecondaryBrush");
-            b.Click += (object _, System.Windows.RoutedEventArgs _) =>
-              {
-                  click();
-              };
-            return b;
         }
 
         private bool sh(CuePlayer.Core.Track t)

@@ -37,8 +37,6 @@ public partial class MainWindow
 	byte[] videoPixels = Array.Empty<byte>();
 	readonly DispatcherTimer videoTimer = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
 	Track? artworkFor;
-	Panel? toolsLeftHome, toolsRightHome;
-	Grid? badgeHome;
 	bool padNowPulsing;
 	bool sideFolded;
 	Panel? searchHome;

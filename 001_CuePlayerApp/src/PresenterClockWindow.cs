@@ -534,7 +534,7 @@ public sealed class PresenterClockWindow : Window
     /// <summary>Draw a given face without the live engine: a fixed theme, an optional
     /// <paramref name="note"/> for the band, a script <paramref name="size"/> and,
     /// optionally, a flow position in seconds.</summary>
-    internal void Preview(ClockFace f, bool light, double w, double h, HostMessage? note = null, HostScriptSize size = HostScriptSize.Medium, double? flowSeconds = null)
+    internal void Preview(ClockFace f, bool light, double w, double h, HostMessage? note = null, HostScriptSize size = HostScriptSize.Normal, double? flowSeconds = null)
     {
         scriptSize = size;
         // A fixed flow clock, set once the layout is done.

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CuePlayer.App.Controls;
-using CuePlayer.App.Icons;
 using CuePlayer.Core;
 using CuePlayer.Core.Cloud;
 

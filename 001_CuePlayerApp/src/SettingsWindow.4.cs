@@ -1,5 +1,4 @@
 using CuePlayer.App.Controls;
-using CuePlayer.App.Core;
 using CuePlayer.Core;
 using CuePlayer.Core.Audio;
 using System.ComponentModel;
