@@ -53,7 +53,7 @@ public partial class MainWindow
 	bool goHeld;
 	readonly DispatcherTimer airBlink = new() { Interval = TimeSpan.FromMilliseconds(550) };
 	internal const string AudioFilter = "음악 파일|*.mp3;*.m4a;*.aac;*.wav;*.aif;*.aiff;*.flac;*.mp4|모든 파일|*.*";
-	readonly DragHoverGuard dropGuard = new(null);
+	readonly DragHoverGuard dropGuard = new();
 	readonly DispatcherTimer dropTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
 	string? dropShownFor;
 
@@ -63,49 +63,48 @@ public partial class MainWindow
 		SetupDropGuard();
 		TextSize.Track(this, ApplyTextSize);
 		// Maps a point to the tab under it, or null when no tab is hit.
-		List.TabAt = p => { var w = this.Hit(p); return w is null ? null : ui.Find(w).FirstOrDefault()?.Id; };
-		List.TabHover = id => DropTabPull(id, false);
-		List.FileDropped = () => JustDropped = Game.Now;
+		List.TabAt = p => DropTargetAt(PointFromScreen(p), ui.ShownPlaylistID());
+		List.TabHover = id => { foreach (Border b in PlaylistTargets()) b.BorderBrush = id != null && Equals(b.Tag, id) ? Palette.Brush("AccentBrush") : Brushes.Transparent; if (id == UiState.NewListKey) ShowTrackNewListHint(ui.Selection.Count); else if (DropBox.Visibility == Visibility.Visible) HideDrop(); };
+		List.FileDropped = () => { dropGuard.Clear(); HideDrop(); };
 		SetupSideGrip();
 		// Must register before the window is ever shown — SourceInitialized
 		// doesn't fire for a window already shown
-		SourceInitialized += (_, _) => { hwnd = new WindowInteropHelper(this).Handle; UpdatePreview(); ApplyRemote(); WinKeys.Attach(this, KeyCaptured); Pad.Watch(hwnd); Gamepad.Attach(this); App.Mobile.FadeWindows.Add(this); App.TabHidden.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(RebuildTabs); };
+		SourceInitialized += (_, _) => { Palette.DarkTitleBar(this, Palette.Current == AppTheme.Dark); UpdatePreview(); };
 		Topmost = ui.FloatOnTop;
 		for (int i = 1; i <= 10; i++) PadPanel.Children.Add(MakePad(i, false));
 		padTimer.Tick += (_, _) => PadPanel.InvalidateVisual();
-		Player.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(Player.Current) or nameof(Player.EndingTrack) or nameof(Player.State) or nameof(Player.IsFadingOut) or nameof(Player.MixdownStatus) or nameof(Player.StatusText)) UpdateHeader(); if (e.PropertyName is nameof(Player.Current) or nameof(Player.EndingTrack) or nameof(Player.State) or nameof(Player.ResumeOffered) or nameof(Player.Upcoming) or nameof(Player.Cued) or nameof(Player.VoiceoverActive) or nameof(Player.Mode) or nameof(Player.TimeMode)) UpdateConsole(); if (e.PropertyName is nameof(Player.State) or nameof(Player.IsFadingOut)) UpdateTransport(); };
-		// Times refresh on whichever clock the elapsed display follows; captions only follow the
-		// audio position.
-		Player.Clock.PropertyChanged += (_, e) => { if (ui.ElapsedIsWall && e.PropertyName == nameof(AudioClock.WallPosition)) UpdateTimes(); else if (!ui.ElapsedIsWall && e.PropertyName == nameof(AudioClock.Position)) { UpdateTimes(); if (ui.VideoClock) UpdateCaption(); } };
-		// Redraws every visible surface bound to the feed, including the fullscreen window only
-		// when it shows this same feed.
-		videoTimer.Tick += (_, _) => { if (video is not null) { VideoImage.InvalidateVisual(); ConsoleVideoImage.InvalidateVisual(); if (Fullscreen.Single is FullScreenWindow s && ReferenceEquals(s.VideoHost.DataContext, video)) s.VideoImage.InvalidateVisual(); } };
+		Player.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(Player.Current) or "") { LoadArtwork(); LoadVideo(); FollowSelection(); } video?.SetClock(Player.Clock.Position, Player.IsPlaying); UpdateHeader(); UpdateTransport(); UpdateFooter(); if (e.PropertyName is nameof(Player.Current) or nameof(Player.IsPlaying) or "") RebuildTabs(); };
+		// Times follow the playback clock, and so does the video's picture.
+		Player.Clock.PropertyChanged += (_, _) => { UpdateTimes(); video?.SetClock(Player.Clock.Position, Player.IsPlaying); };
+		// Each tick takes the feed's newest frame into the picture, which the full-screen window
+		// shares when it shows this same feed.
+		videoTimer.Tick += (_, _) => { if (Hidden() || video is not { } v || videoBitmap is not { } target || target.PixelWidth != v.Width) return; if (videoPixels.Length != v.Stride * v.Height) videoPixels = new byte[v.Stride * v.Height]; if (!v.CopyLatest(ref videoSeen, videoPixels)) return; using (HangWatch.Mark("영상 장면 그리기")) target.WritePixels(new Int32Rect(0, 0, v.Width, v.Height), videoPixels, v.Stride, 0); if (Fullscreen.Single is FullScreenWindow s && ReferenceEquals(s.VideoHost.DataContext, video)) s.VideoImage.InvalidateVisual(); };
 		BuildPadPageBar();
-		Pads.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(EffectPads.Pages)) BuildPadPageBar(); if (e.PropertyName == nameof(EffectPads.AnyPlaying)) PadScroll.InvalidateVisual(); };
-		engine.Output.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(OutputService.Holding)) UpdateHolding(); if (e.PropertyName == nameof(OutputService.Alert)) UpdateHeader(); };
+		Pads.PropertyChanged += (_, e) => { UpdateHeader(); if (e.PropertyName == nameof(EffectPads.Visible)) UpdatePadPlacement(); if (e.PropertyName is nameof(EffectPads.Pages) or nameof(EffectPads.PageIndex) or "") BuildPadPageBar(); if (e.PropertyName == nameof(EffectPads.Arranging)) PadDone.Visibility = Pads.Arranging ? Visibility.Visible : Visibility.Collapsed; if (Pads.Playing.Count > 0 && !padTimer.IsEnabled) padTimer.Start(); UpdatePadNow(); foreach (Controls.PadButton pad in PadPanel.Children) pad.InvalidateVisual(); };
+		engine.Output.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(OutputRouting.Holding)) UpdateHolding(); if (e.PropertyName == nameof(OutputRouting.Alert)) UpdateHeader(); };
 		UpdateHolding();
 		Lib.Changed += RebuildTabs;
-		ui.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UiState.ElapsedIsWall)) UpdateTimes(); if (e.PropertyName == nameof(UiState.DimManuallyOff)) UpdateDim(); if (e.PropertyName == nameof(UiState.VideoSubtitles)) UpdateCaption(); };
+		ui.PropertyChanged += (_, e) => { switch (e.PropertyName) { case nameof(UiState.SelectedList) or nameof(UiState.RenamingKey) or nameof(UiState.Locked): if (ui.Locked) Pads.Arranging = false; RebuildTabs(); UpdateMissing(); break; case nameof(UiState.ShowArtwork): UpdateHeader(); break; case nameof(UiState.FloatOnTop): Topmost = ui.FloatOnTop; break; case nameof(UiState.Selection): UpdateFooter(); break; case nameof(UiState.Unified) or nameof(UiState.Console): ApplyDesign(); break; case nameof(UiState.PlaylistPlacement): sideFolded = false; ApplyPlacement(); break; case nameof(UiState.SideListWidth): FitSide(); break; case nameof(UiState.PadWindow): UpdatePadPlacement(); break; case nameof(UiState.PlainBar): Wave.InvalidateVisual(); break; case nameof(UiState.Theme): StyleSide(); RebuildTabs(); UpdateHeader(); UpdateTimes(); UpdateMegaphone(); UpdatePreview(); List.InvalidateVisual(); Wave.InvalidateVisual(); foreach (Controls.PadButton pad in PadPanel.Children) pad.InvalidateVisual(); BuildPadPageBar(); if (ui.Console) ApplyDesign(); break; } };
 		List.TracksChanged += () => { RebuildTabs(); UpdateEmpty(); };
 		engine.Library.DurationsChanged += UpdateFooter;
-		engine.Library.DurationsChanged += () => { UpdateTimes(); UpdateMissing(); UpdateFullscreen(); };
+		engine.Library.DurationsChanged += () => { UpdateTimes(); UpdateMissing(); };
 		UpdatePadPlacement();
-		consoleClock.Tick += (_, _) => UpdateConsoleClock();
-		engine.Previewer.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Previewer.Active)) UpdateTransport(); };
-		engine.Announcer.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Announcer.Active)) UpdateMegaphone(); };
+		consoleClock.Tick += (_, _) => ConsoleClock.Text = DateTime.Now.ToString("HH:mm:ss");
+		engine.Previewer.PropertyChanged += (_, _) => UpdatePreview();
+		engine.Announcer.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(Announcer.Status) or nameof(Announcer.NextSchedule) or nameof(Announcer.Schedules)) UpdateMegaphone(); };
 		airBlink.Tick += (_, _) => { OnAirDot.Opacity = OnAirDot.Opacity > 0.5 ? 0.15 : 1; UpdateMegaphone(); };
 
 		GearButton.MouseRightButtonUp += Gear_RightClick;
 		ApplyDesign();
 		UpdatePreview();
 		UpdateMegaphone();
-		if (App.Updates is { } u) u.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UpdateService.State)) UpdateBanner(); };
-		Player.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Player.State) && nudge is not null && App.Remote.Wants(Remote.Scope.Playback)) App.Sender?.NudgeState(); };
+		if (App.Updates is { } u) u.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UpdateService.State)) UpdateUpdateBanner(); };
+		Player.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Player.IsPlaying)) UpdateUpdateBanner(); };
 		// If the remembered list no longer exists, falls back to the first list, or null when the
 		// library is empty.
 		if (ui.SelectedList is null || Lib.Playlist(ui.SelectedList) is null) ui.SelectedList = Lib.Playlists.FirstOrDefault()?.Id;
 		followed = Player.Current;
-		NowCard.SizeChanged += (_, _) => UpdateEqSize();
+		NowCard.SizeChanged += (_, _) => FitTitle();
 		Eq.IsVisibleChanged += (_, _) => Eq.Live = Eq.IsVisible && NowCard.ActualHeight > 300;
 		RebuildTabs();
 		UpdateHeader();
@@ -113,12 +112,11 @@ public partial class MainWindow
 		UpdateTimes();
 		UpdateMissing();
 		UpdateEmpty();
-		IsVisibleChanged += (_, _) => FlashingLamp.Render(FlashCanvas).Tick = IsVisible;
-		// When a reconnect was requested, the flag is cleared and the automatic reconnect is
-		// skipped for this start.
-		Loaded += (_, _) => { FlashingLamp.Render(FlashCanvas); SetupFader(); FillPolicies(); if (ui.ReconnectRemote) ui.ReconnectRemote = false; else AutoReconnect(); if (App.Remote.Wants(Remote.Scope.ControlBar)) ShowControlBar(); if (App.MobileWanted()) App.Mobile.Open(ui.PhonePort, App.Fader, this); };
-		// Each activation retries the relay only while it is not linked.
-		Activated += (_, _) => { if (!App.Relay.Linked) { App.Relay.Reconnect(); App.Pair.Touch(); } };
+		IsVisibleChanged += (_, _) => { if (IsVisible && IsLoaded) UpdatePadPlacement(); };
+		// The keys go to the list, and the separate pad window opens when that layout is on.
+		Loaded += (_, _) => { List.Focus(); if (ui.PadWindow && Pads.Visible) App.ShowPads(); };
+		// Coming back to the window re-checks the files and the account, so changes made meanwhile show.
+		Activated += (_, _) => { Lib.RecheckFiles(); engine.Account.Refresh(); engine.Account.LoadOwned(); };
 	}
 
 	#region Header
@@ -153,7 +151,7 @@ public partial class MainWindow
 		else if (Player.VoiceoverActive) { text = $"{(Pads.AnyPlaying ? "효과음 " : "")}보이스오버 {Player.BackgroundDb:0} dB · D 다시 누르면 원래대로"; color = Palette.Brush("OrangeBrush"); }
 		else if (Player.IsPlaying && Player.IsLooping) { text = "구간 반복 중 · \\ 누르면 반복 없애기"; color = Palette.Brush("PurpleBrush"); }
 		else if (Player.Cued is { } c) { text = c.Equals(track) ? "대기 · Space 누르면 시작" : "대기: " + c.Title + " · Space"; color = Palette.Brush("OrangeBrush"); }
-		else if (Player.Mode != PlayMode.Track && Player.Upcoming is { } up && track is not null) { text = (Player.EndsHere(track) ? "끝나면 멈춤 · 다음  " : "다음  ") + up.Title; big = false; color = Player.EndsHere(track) ? Palette.Brush("OrangeBrush") : color; }
+		else if (Player.Mode != PlayMode.RepeatOne && Player.Upcoming is { } up && track is not null) { text = (Player.EndsHere(track) ? "끝나면 멈춤 · 다음  " : "다음  ") + up.Title; big = false; color = Player.EndsHere(track) ? Palette.Brush("OrangeBrush") : color; }
 		else { big = false; text = track?.Group ?? (Lib.Playlists.Count == 0 ? "곡이나 폴더를 창에 끌어다 놓으세요" : "곡을 두 번 누르거나 Space"); }
 
 		// Only prominent states are sent to the console; the quiet "next" and hint lines pass
@@ -275,7 +273,7 @@ public partial class MainWindow
 	/// </summary>
 	static bool RemoteTrouble =>
 		(App.Remote.Enabled && App.Remote.Problem is not null)
-		|| (App.Remote.PhoneAllowed && App.Relay?.Link == RemoteRelay.LinkState.Failed);
+		|| (App.Remote.PhoneAllowed && App.Relay?.Link == RemoteRelay.LinkState.Retrying);
 
 	void UpdateRemoteBadge()
 	{
@@ -327,8 +325,8 @@ public partial class MainWindow
 	/// </summary>
 	static string FaderBrush => App.Fader.Phase switch
 	{
-		FaderStart.FaderPhase.Idle => "SecondaryBrush",
-		FaderStart.FaderPhase.Live => "GreenBrush",
+		FaderStart.FaderPhase.Off => "SecondaryBrush",
+		FaderStart.FaderPhase.Ready => "GreenBrush",
 		_ => "OrangeBrush",
 	};
 
