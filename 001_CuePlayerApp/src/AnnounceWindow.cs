@@ -301,10 +301,10 @@ public sealed class AnnounceWindow : Window
 
         UIElement state = s.State switch
         {
-            ScheduleState.Pending => Ui.Text("준비 중…", 12, "SecondaryBrush"),
+            ScheduleState.Preparing => Ui.Text("준비 중…", 12, "SecondaryBrush"),
             ScheduleState.Ready => Ui.Glyph("\uE73E", 13, "GreenBrush"),
             ScheduleState.Failed => Ui.Glyph("\uE7BA", 13, "OrangeBrush"),
-            ScheduleState.Broadcast => Ui.Text("방송함", 12, "SecondaryBrush"),
+            ScheduleState.Done => Ui.Text("방송함", 12, "SecondaryBrush"),
             _ => Ui.Text("놓침", 12, "OrangeBrush"),
         };
         if (state is FrameworkElement fe)
@@ -535,7 +535,7 @@ public sealed class AnnounceWindow : Window
         broadcastButton = new Button { Style = Ui.Style("Outline"), Height = 44, Background = Palette.Brush("RedBrush"), Content = broadcastLabel };
         broadcastButton.Click += (_, _) => {
             if (A.Tab == AnnounceTab.Scheduled) A.ScheduleFromDraft();
-            else if (A.Status == AnnounceStatus.Broadcasting) A.Stop();
+            else if (A.Status == AnnounceStatus.OnAir) A.Stop();
             else A.Broadcast();
         };
         grid.Children.Add(broadcastButton);
@@ -576,7 +576,7 @@ public sealed class AnnounceWindow : Window
                 broadcastLabel.Text = "목소리 만드는 중…";
                 broadcastButton.IsEnabled = false;
                 blink.Start(); break;
-            case AnnounceStatus.Broadcasting:
+            case AnnounceStatus.OnAir:
                 broadcastLabel.Text = "방송 중 · 누르면 멈춤";
                 broadcastButton.IsEnabled = true;
                 blink.Start(); break;

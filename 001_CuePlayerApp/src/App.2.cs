@@ -43,10 +43,10 @@ public partial class App : System.Windows.Application
         int shown = w.List.Tracks.Count;
 
         // 설정 창 쪽 글 + 버튼 한 줄이면 됨
-        var label = Ui.Text("설정 글", 13, "TextBrush");
+        var label = CuePlayer.App.Ui.Text("설정 글", 13, "TextBrush");
         // The button's text is read later as a TextBlock, so the check depends on Ui.Button
         // putting a TextBlock in Content.
-        var button = Ui.Button("버튼", () => { });
+        var button = CuePlayer.App.Ui.Button("버튼", () => { });
         // The window is never shown; it only parents the label and button so they act like
         // settings-window content while the scale changes.
         var dialog = new System.Windows.Window { Content = new System.Windows.Controls.StackPanel
@@ -326,7 +326,7 @@ public partial class App : System.Windows.Application
         }
         string filled = Engine.Library.CreatePlaylist("행사 본식", files);
         // files[3] starts a section, so drop position 4 lands on that section's header row.
-        Engine.Library.SetSection(new ListSection("2부 축하 무대"), files[3], filled);
+        Engine.Library.SetSection(new Core.ListSection("2부 축하 무대", false), files[3], filled);
         Ui.SelectedList = filled;
         // The selection is cleared so no selection highlight appears in the drop-position images.
         Ui.Select(Array.Empty<string>());
@@ -390,9 +390,9 @@ public partial class App : System.Windows.Application
         }
         // 1부 · 부 제목 세 개
         string first = Engine.Library.CreatePlaylist("송년의 밤 1부", files);
-        Engine.Library.SetSection(new ListSection("식전"), files[0], first);
-        Engine.Library.SetSection(new ListSection("1부 · 개회식", true), files[2], first);
-        Engine.Library.SetSection(new ListSection("2부 · 만찬", true), files[5], first);
+        Engine.Library.SetSection(new Core.ListSection("식전", false), files[0], first);
+        Engine.Library.SetSection(new Core.ListSection("1부 · 개회식", true), files[2], first);
+        Engine.Library.SetSection(new Core.ListSection("2부 · 만찬", true), files[5], first);
 
         // 2부 + 목록 여러 개
         var extras = new[] { "송년의 밤 2부", "시상식 · 수상자 등단", "식사 · 만찬 BGM", "레크리에이션",

@@ -15,7 +15,7 @@ namespace CuePlayer.App
         private static void RenderPolishViews(string outDir, List<string> saved)
         {
             // 글꼴 진단 — 굵기별로 실제 잡힌 글꼴 파일. 한국어 글리프가 싣지 않는 굵기가 있으면 거기서 글꼴 대체가 일어난다
-            var family = Ui.Font;
+            var family = CuePlayer.App.Ui.Font;
             Console.WriteLine($"[글꼴] UiFont = {family.Source}");
             foreach (var tf in family.GetTypefaces())
                 Console.WriteLine($"  {tf.FontFamily.Source} · {tf.Weight} · " + (tf.TryGetGlyphTypeface(out var gt) ? $"{gt.FontUri} ({gt.Weight})" : "글리프 없음"));
@@ -124,7 +124,7 @@ namespace CuePlayer.App
             foreach (var theme in new[] { AppTheme.Dark, AppTheme.Light })
             {
                 Palette.Apply(theme);
-                var preview = CueSheetPreview.Build(name, tracks, key, today);
+                var preview = CueSheetPreview.Build(name, tracks, key, today, null);
                 saved.Add(Save(preview, 860, 900, Path.Combine(outDir, $"{prefix}-preview-{(theme == AppTheme.Dark ? "dark" : "light")}.png"), 1));
             }
         }
@@ -136,23 +136,23 @@ namespace CuePlayer.App
             // hour zone. For example, offset 24 gives 18:22.
             var base0 = new DateTimeOffset(2026, 10, 17, 17, 58, 0, TimeSpan.FromHours(9));
             PlayLogEntry S(double min, string title, double dur, PlayLogEnd end, double fade = 0, string? point = null)
-                => new PlayLogEntry { Id = title, K = "song", TrackKey = $"k-{title}", T = base0.AddMinutes(min), Title = title, DurationSeconds = dur, End = end, FadeSeconds = fade, PointLabel = point };
+                => new PlayLogEntry { Id = title, K = "song", T = PlayLog.Stamp(base0.AddMinutes(min)), Title = title, Played = dur, End = (fade > 0 ? PlayLogEnd.Fade : end).Raw(), Note = point };
             PlayLogEntry P(double min, string id, string title, string kind)
-                => new PlayLogEntry { Id = id, K = "announce", T = base0.AddMinutes(min), Title = title, Kind = kind };
+                => new PlayLogEntry { Id = id, K = "announce", T = PlayLog.Stamp(base0.AddMinutes(min)), Title = title, Kind = kind };
             PlayLogEntry Pd(double min, string id, string title)
-                => new PlayLogEntry { Id = id, K = "pad", T = base0.AddMinutes(min), Title = title };
+                => new PlayLogEntry { Id = id, K = "pad", T = PlayLog.Stamp(base0.AddMinutes(min)), Title = title };
             var sample = new List<PlayLogEntry>
             {
-                S(0, "하객 입장 BGM - 봄날의 왈츠", 412, PlayLogEnd.Stopped),
+                S(0, "하객 입장 BGM - 봄날의 왈츠", 412, PlayLogEnd.Stop),
                 P(7, "a1", "잠시 후 예식이 시작됩니다. 하객 여러…", "즉시"),
-                S(8, "신랑 입장 - Canon in D", 58, PlayLogEnd.Skipped, point: "사회자 '신랑 입장' 멘트 뒤"),
-                S(9, "신부 입장 - 결혼 행진곡", 96, PlayLogEnd.Finished),
+                S(8, "신랑 입장 - Canon in D", 58, PlayLogEnd.Next, point: "사회자 '신랑 입장' 멘트 뒤"),
+                S(9, "신부 입장 - 결혼 행진곡", 96, PlayLogEnd.Natural),
                 Pd(11, "p1", "박수"),
-                S(24, "축가 - 너의 모든 순간", 203, PlayLogEnd.Finished, 4.5),
-                S(28, "행진 - Viva la Vida", 131, PlayLogEnd.Stopped),
+                S(24, "축가 - 너의 모든 순간", 203, PlayLogEnd.Natural, 4.5),
+                S(28, "행진 - Viva la Vida", 131, PlayLogEnd.Stop),
                 Pd(31, "p2", "팡파레"),
-                S(40, "케이크 커팅 BGM", 65, PlayLogEnd.PlaybackLimited),
-                S(43, "피로연 BGM 1", 1802, PlayLogEnd.Error),
+                S(40, "케이크 커팅 BGM", 65, PlayLogEnd.Pause),
+                S(43, "피로연 BGM 1", 1802, PlayLogEnd.Quit),
             };
             var src = PlayLogPreview.Source("김민준 · 이서연 결혼식", "2026-10-17", sample);
             // 793.7 by 1122.5 units is an A4 page (210 × 297 mm) at 96 units per inch.
@@ -169,7 +169,7 @@ namespace CuePlayer.App
             foreach (var theme in new[] { AppTheme.Dark, AppTheme.Light })
             {
                 Palette.Apply(theme);
-                saved.Add(Save(SheetPreview.Build(src), 860, 900,
+                saved.Add(Save(SheetPreview.Build(src, null), 860, 900,
                     Path.Combine(outDir, $"win-playlog-preview-{(theme == AppTheme.Dark ? "dark" : "light")}.png"), 1));
             }
             // 시계창 — 색상 상태별로 그림으로 남긴다
@@ -179,14 +179,14 @@ namespace CuePlayer.App
                 ("bright", new ClockFace("", "신랑 신부 행진 - 결혼 행진곡 (피아노)", "2:47", ClockTone.Normal, "다음: 축가"), true),
                 ("warn", new ClockFace("", "축가 - 너의 모든 순간", "0:12", ClockTone.Warn, "끝나면 정지 · 다음: 본식"), false),
                 ("alert", new ClockFace("", "축가 - 너의 모든 순간", "0:03", ClockTone.Alert, "끝나면 정지 · 다음: 본식"), false),
-                ("wait", new ClockFace("", "대기 · 다음: 본식", "3:41", ClockTone.Idle, "첫 곡: 신부 입장"), false),
-                ("paused", new ClockFace("일시정지", "케이크 커팅 BGM", "1:05", ClockTone.Idle, "다음: 예약 방송 18:30"), false),
+                ("wait", new ClockFace("", "대기 · 다음: 본식", "3:41", ClockTone.Dim, "첫 곡: 신부 입장"), false),
+                ("paused", new ClockFace("일시정지", "케이크 커팅 BGM", "1:05", ClockTone.Dim, "다음: 예약 방송 18:30"), false),
             };
             // Each tone is rendered in its own new clock window, so no state carries over from the
             // previous capture.
             foreach (var (key, face, bright) in tones)
             {
-                var clock = new PresenterClockWindow(window: true);
+                var clock = new PresenterClockWindow(preview: true);
                 clock.Preview(face, bright, 1280, 720);
                 var el = clock.TakeContent();
                 saved.Add(Save(el, 1280, 720, Path.Combine(outDir, $"win-clock-{key}.png"), 1));
@@ -201,7 +201,7 @@ namespace CuePlayer.App
                 ("message-bright", tones[2].Item2, true)
             })
             {
-                var clock = new PresenterClockWindow(window: true);
+                var clock = new PresenterClockWindow(preview: true);
                 clock.Preview(baseFace, sbright, 1280, 720, hostMessage);
                 saved.Add(Save(clock.TakeContent(), 1280, 720, Path.Combine(outDir, $"win-clock-{mkey}.png"), 1));
             }
@@ -211,12 +211,12 @@ namespace CuePlayer.App
             var next = "축가는 신랑의 오랜 친구 김민준 님이 불러 주시겠습니다.";
             foreach (var (tkey, face, sbright, size, showMessage) in new[]
             {
-                ("prompter", tones[0].Item2 with { Script = script, NextScript = next }, false, HostScriptSize.Standard, false),
+                ("prompter", tones[0].Item2 with { Script = script, NextScript = next }, false, HostScriptSize.Normal, false),
                 ("prompter-large", tones[2].Item2 with { Script = script, NextScript = next }, false, HostScriptSize.Large, true),
                 ("prompter-small-bright", tones[4].Item2 with { Script = script, NextScript = "" }, true, HostScriptSize.Small, false)
             })
             {
-                var clock = new PresenterClockWindow(window: true);
+                var clock = new PresenterClockWindow(preview: true);
                 // When the message is not wanted, a fresh HostMessage with nothing sent is passed
                 // in place of the shared one.
                 clock.Preview(face, sbright, 1280, 720, showMessage ? hostMessage : new HostMessage(null!), size);
@@ -229,13 +229,13 @@ namespace CuePlayer.App
             // they give file names ending in 0s, 10s and 20s.
             foreach (var secs in new double[] { 0, 10, 20 })
             {
-                var clock = new PresenterClockWindow(window: true);
+                var clock = new PresenterClockWindow(preview: true);
                 clock.Preview(tones[0].Item2 with
                 {
                     Script = longScript,
                     NextScript = next,
                     Flowing = true
-                }, false, 1280, 720, new HostMessage(null!), flow: secs);
+                }, false, 1280, 720, new HostMessage(null!), flowSeconds: secs);
                 saved.Add(Save(clock.TakeContent(), 1280, 720, Path.Combine(outDir, $"win-clock-flow-{secs:0}s.png"), 1));
             }
 

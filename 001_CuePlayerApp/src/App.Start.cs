@@ -89,6 +89,8 @@ public partial class App : System.Windows.Application
         // The last show comes back paused where it stopped.
         if (Engine.TryResume(out var list) && list != null) Ui.SelectedList = list;
         var main = new MainWindow();
+        main.AttachRemote(Remote);
+        main.AttachFader(Fader);
         MainWindow = main;
         main.Show();
         DevCommands.Start(main);
@@ -136,7 +138,7 @@ public partial class App : System.Windows.Application
     {
         if (settings is { IsLoaded: true })
         {
-            if (topic != null) settings.Show(topic);
+            if (topic != null) settings.Select(topic);
             settings.Activate();
             return;
         }

@@ -49,7 +49,7 @@ public partial class App : System.Windows.Application
             File.WriteAllText(Path.Combine(Core.AppPaths.Roaming, "drariria-account.json"),
                 System.Text.Json.JsonSerializer.Serialize(new { packs = list, checkedAt = DateTime.Now }, Core.SettingsStore.Json));
         }
-        Engine = new Core.CueEngine(headless: true);
+        Engine = new Core.CueEngine(nullOutput: true);
         // The master gain is zero, so the preview plays in silence.
         Engine.Audio.Mixer.MasterGain = 0;
         Ui = new UiState(Engine);
@@ -71,7 +71,7 @@ public partial class App : System.Windows.Application
             Locked = () => Ui.Locked,
             Theme = () => Ui.Theme == AppTheme.Dark ? "dark" : "light",
             AppVersion = () => "preview",
-        }, false) { BindOverride = new[] { System.Net.IPAddress.Loopback } };
+        }, SynchronizationContext.Current, Engine.Settings) { BindOverride = new[] { System.Net.IPAddress.Loopback } };
         Remote = remote;
         // 휴대폰 릴레이: 띄우지 않고 만들어만 둔다(아래에서 상태를 심어 렌더).
         Relay = new Core.RemoteRelay(Remote) { Token = () => null, DeviceId = () => "preview" };
@@ -111,14 +111,14 @@ public partial class App : System.Windows.Application
             Engine.Player.SetTone(eqT.Path, eqTone);
 
             // 곡 56초(또는 1/3 지점)에서 EQ 모듈까지 통과시킨 스펙트럼.
-            using (var reader = new NAudio.Wave.AudioFileReader(rq))
+            using (var reader = Core.Audio.Decoders.Open(rq))
             {
                 // Start at 56 seconds, or at one third of the file when the file is shorter than
                 // 168 seconds, so the read always starts inside the file.
                 reader.CurrentTime = TimeSpan.FromSeconds(Math.Min(56, reader.TotalTime.TotalSeconds / 3));
                 var eqBox = new Core.Audio.TrimBox { Tone = eqTone };
                 eqBox.Telemetry.Enabled = true; // DSP 통과분의 좌·우 표본 계측
-                var eqTrim = new Core.Audio.TrimProvider(reader, eqBox);
+                var eqTrim = new Core.Audio.TrimProvider(NAudio.Wave.WaveExtensionMethods.ToSampleProvider(reader), eqBox);
                 var eqBuf = new float[8192 * reader.WaveFormat.Channels];
                 // A single read of 8192 frames goes through the DSP. The telemetry collects only
                 // the samples from this read.
@@ -130,7 +130,7 @@ public partial class App : System.Windows.Application
                 var eqL = eqTel.Select(s => s.L).ToArray();
                 var eqR = eqTel.Select(s => s.R).ToArray();
                 var spectrum = new Core.Audio.MonitorDsp(false, true)
-                    .Process(eqL, eqR, eqL.Length, reader.WaveFormat.SampleRate);
+                    .Process(eqL, eqR, eqL.Length, reader.WaveFormat.SampleRate, (double)eqL.Length / reader.WaveFormat.SampleRate, null);
                 foreach (var theme in new[] { AppTheme.Dark, AppTheme.Light })
                 {
                     Palette.Apply(theme);
@@ -219,7 +219,7 @@ public partial class App : System.Windows.Application
             var status = $"{link.Status} {link.Mixer?.Label} 칸 {meterWin.Surface.StripCount} 켜짐 {meterWin.Surface.LitCount}";
             // Releasing the link stops the meters while the window stays open, so the next window
             // measures the paused cost on its own.
-            link.Release();
+            link.Release(Core.MixerLink.Client.Window);
             Run(2);
             proc.Refresh(); var cpu1 = proc.TotalProcessorTime;
             Run(10);
@@ -304,7 +304,7 @@ public partial class App : System.Windows.Application
                 }
             }
             // Reset the sort so later screens in this run do not inherit the last one.
-            Ui.PackSort = Core.Cloud.PackSort.None;
+            Ui.PackSort = Core.Cloud.PackSort.Recommended;
             return saved;
         }
         if (only == "feedback")
@@ -527,7 +527,7 @@ public partial class App : System.Windows.Application
             Fader.Channel = "/auxin/03";
             // Tick for at most 100 × 50 ms, about 5 seconds, until the fader link is active with a
             // level and named options. The screens are then captured whatever state it reached.
-            for (var i = 0; i < 100 && (Fader.Phase != Core.FaderStart.FaderPhase.Active || Fader.Level is null || !Fader.Options.Any(o => o.Name.Length > 0)); i++)
+            for (var i = 0; i < 100 && (Fader.Phase != Core.FaderStart.FaderPhase.Ready || Fader.Level is null || !Fader.Options.Any(o => o.Name.Length > 0)); i++)
             { Fader.Tick(); Pump(); Thread.Sleep(50); }
             foreach (var theme in new[] { AppTheme.Dark, AppTheme.Light })
             {
@@ -573,11 +573,11 @@ public partial class App : System.Windows.Application
             Palette.Apply(theme);
             // 원격 그림: 정상 상태와 포트를 못 잡은 상태를 나란히 찍는다.
             var td = theme == AppTheme.Dark ? "dark" : "light";
-            Remote.Port = 53100; Remote.ReceiveFrom = Core.RemoteControl.Scope.JustHere;
+            Remote.Port = 53100; Remote.ReceiveFrom = Core.RemoteControl.Scope.Local;
             Remote.Enabled = true; Remote.PhoneAllowed = true;
             // Relay state is set directly with a pairing code that expires in 252 seconds, so no
             // relay connection is needed.
-            Relay.Preview(Core.RemoteRelay.LinkState.Follower, "휴대폰 · 김 대리 아이폰", ("K7QM-3XPA", DateTime.Now.AddSeconds(252)));
+            Relay.Preview(Core.RemoteRelay.LinkState.Online, "휴대폰 · 김 대리 아이폰", ("K7QM-3XPA", DateTime.Now.AddSeconds(252)));
             // 휴대폰이 건 것으로 보이는 제어
             Remote.HandleRelay("POST", "/api/v1/transport/pause", null, "preview-1", "휴대폰 · 김 대리 아이폰");
             Remote.HandleRelay("POST", "/api/v1/pads/3/trigger", null, "preview-2", "휴대폰 · 김 대리 아이폰");
@@ -612,7 +612,7 @@ public partial class App : System.Windows.Application
             Remote.Port = 53100;
         }
         Palette.Apply(AppTheme.Dark);
-        Remote.Port = 53100; Remote.ReceiveFrom = Core.RemoteControl.Scope.JustHere;
+        Remote.Port = 53100; Remote.ReceiveFrom = Core.RemoteControl.Scope.Local;
         Remote.Enabled = true; Remote.PhoneAllowed = true;
         foreach (var seg in new[] { "playback", "output", "pads", "announce", "sets", "account", "display", "remote" })
         {
@@ -665,7 +665,7 @@ public partial class App : System.Windows.Application
             saved.Add(Save(child, 900, null, Path.Combine(outDir, $"main-header-{name}.png")));
         }
         header("plain", () => { });
-        header("memo", () => { Ui.MainMemo = true; });
+        header("memo", () => { Engine.Player.SetNote(songPath, "신부 입장 뒤 박수 유도"); });
         header("remote", () => {
             Core.SettingsStore.Shared.Set("remoteEnabled", true);
             Core.SettingsStore.Shared.Set("remoteReceiveFrom", 1);
@@ -673,14 +673,21 @@ public partial class App : System.Windows.Application
         });
         header("remote-problem", () => {
             Remote.Port = 80;
-            Relay.Preview(Core.RemoteRelay.LinkState.Unreachable, null, null);
+            Relay.Preview(Core.RemoteRelay.LinkState.Retrying, null, null);
         });
         header("long-subtitle", () => {
             Ui.Locked = false;
-            // Add playlists until the first one has 24 tracks, with a cap of 600 tries so the loop
-            // always ends.
-            for (int n = 0; n < 600 && Ui.Playlists[0].Tracks.Count < 24; n++) Ui.AddPlaylist();
-            Ui.SelectedList = Ui.Playlists[0].Id;
+            // Add copies of the song to the first playlist until it has 24 tracks, with a cap of
+            // 600 tries so the loop always ends.
+            var first = Engine.Library.Playlists[0];
+            for (int n = 0; n < 600 && first.Tracks.Count < 24; n++)
+            {
+                var copy = Path.Combine(music, $"행진 {n:00}.wav");
+                File.Copy(songPath, copy, true);
+                Engine.Library.AddFiles([copy], first.Id);
+                first = Engine.Library.Playlist(first.Id)!;
+            }
+            Ui.SelectedList = first.Id;
         });
         header("crossfade", () => {
             Ui.SelectedList = mainKey;
@@ -689,7 +696,7 @@ public partial class App : System.Windows.Application
             Engine.Player.Crossfade = 2;
             Engine.Player.Play(Engine.Library.Playlist(mainKey).Tracks, 0, mainKey);
             // Seek to 0.5 s before the end point so the crossfade starts within a few ticks.
-            Engine.Player.Seek(Engine.Player.EndPoint(Engine.Player.Tracks[0]) - 0.5); // 끝나기 0.5초 전
+            Engine.Player.Seek(Engine.Player.PlayEnd - 0.5); // 끝나기 0.5초 전
             var cfSw = Stopwatch.StartNew();
             System.DateTime? cfSeen = null;
             // Keep ticking for up to 8 seconds. Stop 0.4 s after the ending track first appears,

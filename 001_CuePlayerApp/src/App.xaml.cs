@@ -23,7 +23,7 @@ public partial class App : System.Windows.Application
             Ui.WindowStyle = "계기판";
             saved.Add(Save(Detach(new MainWindow()), 760, 680, Path.Combine(outDir, $"text{d}-console.png")));
             Ui.WindowStyle = "한 판";
-            saved.Add(Save(Detach(new SettingsWindow(startTab: "display")), 760, 900, Path.Combine(outDir, $"text{d}-settings.png")));
+            saved.Add(Save(Detach(new SettingsWindow(topic: "display")), 760, 900, Path.Combine(outDir, $"text{d}-settings.png")));
             saved.Add(Save(Detach(new AnnounceWindow()), 540, null, Path.Combine(outDir, $"text{d}-announce.png")));
         }
         // 창을 연 채로 글자 크기를 바꿨을 때도 화면이 따라가는지 본다.
@@ -74,7 +74,7 @@ public partial class App : System.Windows.Application
         using (var writer = new NAudio.Wave.WaveFileWriter(reservedPath, new NAudio.Wave.WaveFormat(8000, 16, 1))) writer.Write(new byte[16000 * 90], 0, 16000 * 90);
         var plist = Engine.Library.CreatePlaylist("송년의 밤", paths);
         Engine.Library.CreatePlaylist("웨딩", new[] { reservedPath });
-        Engine.Library.SetSection(new ListSection("식전"), paths[0], plist);
+        Engine.Library.SetSection(new ListSection("식전", false), paths[0], plist);
         Engine.Library.SetSection(new ListSection("1부 · 개회식", true), paths[2], plist);
         Engine.Library.SetSection(new ListSection("2부 · 만찬과 공연", true), paths[5], plist);
         // 모든 곡의 길이가 잡힐 때까지 기다린다(최대 10초).
@@ -242,7 +242,7 @@ public partial class App : System.Windows.Application
         bank.Sfx.ReloadCache();
         bank.ApplyPages(new[] { new PadPage { Id = "P1", Name = "기본", Defaults = true },
             new PadPage { Id = "P2", Name = "2부 레크리에이션", Custom = { ["1"] = "sfx:quiz-ding", ["2"] = "lib:pads/06_오답.m4a", ["3"] = "lib:pads/03_드럼롤.m4a", ["4"] = "lib:pads/07_시간 종료.m4a", ["5"] = "lib:pads/08_깜짝 공개.m4a" }, Names = { ["3"] = "두구두구" }, Edits = { ["3"] = new PadEdit { Start = 2, End = 9.5, FadeIn = 0.4, GainDB = -2, Loop = true } } },
-            new PadPage { Id = "P3", Name = "경품 추첨" } }, activeIndex: 1);
+            new PadPage { Id = "P3", Name = "경품 추첨" } }, index: 1);
         // P2의 3번을 구간·페이드·게인·반복이 조정된 상태로 보여 주려고 웨이브폼을 먼저 얹는다.
         var tuned = bank.Slots.FirstOrDefault(s => s.Id == 3)?.Path;
         // Wait blocks on the load so the waveform is already present when the edit popup is
@@ -274,7 +274,7 @@ public partial class App : System.Windows.Application
             saved.Add(Save(mView, 760, 680, Path.Combine(outDir, $"pads-strip-{suf}.png")));
             Ui.WindowStyle = "계기판";
             // 클립별 구간·페이드·게인 조정. 웨이브폼을 지도로 보고 구간·페이드를 드래그 하나로 고친다(콘솔식).
-            PadEditPopup.Show(new System.Windows.Controls.Border(), 3, allowEmpty: true);
+            PadEditPopup.Show(new System.Windows.Controls.Border(), 3, renderOnly: true);
             Pump();
             saved.Add(Save(PadEditPopup.RenderedContent, 760, null, Path.Combine(outDir, $"pad-edit-{suf}.png")));
             ((CuePlayer.App.Controls.PadEditView)PadEditPopup.RenderedContent).Detach();

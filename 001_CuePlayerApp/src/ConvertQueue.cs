@@ -344,7 +344,7 @@ public sealed class ConvertQueue
             // Each album gets its own subfolder under Folder; rows without an album go straight
             // into Folder.
             var folder = item.Album is { } album ? Path.Combine(Folder, ConvertEngine.SafeName(album)) : Folder;
-            ConvertJob job = new(item.Source, item.Name, folder, item.Tags, DiscToc: item.DiscToc);
+            ConvertJob job = new(item.Source, item.Name, folder, item.Tags, ExpectedDisc: item.DiscToc);
             // 설정이 켜졌으면 재생기에 저장된 음색·구간을 작업에 더한다(CD 트랙은 건너뛴다).
             if (item.Disc == null && player != null)
             {
@@ -352,7 +352,7 @@ public sealed class ConvertQueue
                     job = job with { GainDb = player.GainDb(item.Source), Tone = player.Tone(item.Source) };
                 if (settings.PlayRange)
                 {
-                    var track = Track.FromPath(item.Source);
+                    var track = Track.FromPath(item.Source, "");
                     job = job with { Start = player.StartPoint(track), End = player.OutPoint(track),
                                      FadeIn = player.FadeIn(track), FadeOut = player.FadeOut(track) };
                 }

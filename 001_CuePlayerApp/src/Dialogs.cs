@@ -164,7 +164,7 @@ public sealed class TrackItem : Border
         MouseLeftButtonUp += (_, _) =>
         {
             if (track.PreviewUrl is not { } url) return;
-            if (Toggle.Text == Glyphs.Stop || Toggle.Text == Glyphs.Sync) Stopped?.Invoke();
+            if (Toggle.Text == Glyphs.Stop) Stopped?.Invoke();
             else Activated?.Invoke(url);
         };
     }

@@ -17,9 +17,7 @@ public static class Glyphs
 {
     public const string Play = "\uE768";
     public const string Stop = "\uE71A";
-    public const string Sync = "\uE895";
     public const string Warning = "\uE7BA";
-    public const string CheckMark = "\uE73E";
 }
 
 public static class TextUtil
@@ -58,8 +56,8 @@ public static class RunOnce
         Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, action);
 }
 
-/// <summary>Starts renaming an item in a list the user just added to: the item's name turns
-/// into a text box, focused and selected.</summary>
+/// <summary>Starts renaming an item in a list the user just added to: the index-th name box
+/// (a text box tagged "name") under the host is focused and its text selected.</summary>
 public static class LocalNames
 {
     public static void Begin(UIElement host, int index)
@@ -67,7 +65,7 @@ public static class LocalNames
         var boxes = new List<TextBox>();
         void Walk(DependencyObject d)
         {
-            if (d is TextBox t) boxes.Add(t);
+            if (d is TextBox { Tag: "name" } t) boxes.Add(t);
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++) Walk(VisualTreeHelper.GetChild(d, i));
         }
         Walk(host);
@@ -144,4 +142,53 @@ public sealed record ListChip(Playlist? Node)
     /// <summary>The playlist behind a chip, by the id kept in its Tag.</summary>
     public static ListChip Of(Border chip) =>
         new(chip.Tag is string id ? App.Engine.Library.Playlist(id) : null);
+}
+
+/// <summary>Where a file or song drag lands among the playlist pills and the new-list plus.</summary>
+public static class PlaylistDrop
+{
+    public static bool AcceptsFiles(bool hasFiles, bool locked) => hasFiles && !locked;
+
+    /// <summary>The plus button's area, cut to the part the strip's viewport shows.</summary>
+    public static Rect PlusArea(Rect plus, Rect? viewport = null)
+    {
+        if (plus.IsEmpty || viewport is not { } v) return plus;
+        return Rect.Intersect(plus, v);
+    }
+
+    /// <summary>The playlist under the point, <see cref="UiState.NewListKey"/> over a plus, or
+    /// null; the list being shown is never a target of its own drag.</summary>
+    public static string? Target(Point at, List<(string Id, Rect Bounds)> hits, Rect viewport, Rect[] plus,
+        string? current, double slop, double plusSlop)
+    {
+        foreach (var p in plus)
+            if (!p.IsEmpty && Grown(p, plusSlop).Contains(at)) return UiState.NewListKey;
+        if (!viewport.IsEmpty && !Grown(viewport, slop).Contains(at)) return null;
+        foreach (var (id, bounds) in hits)
+            if (!bounds.IsEmpty && Grown(bounds, slop).Contains(at)) return id == current ? null : id;
+        return null;
+    }
+
+    static Rect Grown(Rect r, double by) { r.Inflate(by, by); return r; }
+}
+
+/// <summary>The cover picture a song file carries in its tags.</summary>
+public static class Artwork
+{
+    public static async Task<(ImageSource? Image, bool Found)> LoadAsync(CuePlayer.Core.Track track)
+    {
+        var data = await Task.Run(() => ConvertEngine.ReadTags(track.Path).Artwork);
+        if (data is not { Length: > 0 }) return (null, false);
+        try
+        {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.StreamSource = new MemoryStream(data);
+            image.EndInit();
+            image.Freeze();
+            return (image, true);
+        }
+        catch (NotSupportedException) { return (null, false); }
+    }
 }

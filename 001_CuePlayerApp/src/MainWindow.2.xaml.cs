@@ -113,7 +113,7 @@ public partial class MainWindow
         // time because it can change after the card is built.
         card.MouseEnter += (_, _) => { if (!IsShown(p)) card.Background = Palette.Brush("HoverBrush"); };
         card.MouseLeave += (_, _) => { if (!IsShown(p)) card.Background = Brushes.Transparent; };
-        WirePlaylistItem(card, p, side: true);
+        WirePlaylistItem(card, p, vertical: true);
         return card;
     }
 

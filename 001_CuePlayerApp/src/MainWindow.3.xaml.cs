@@ -44,7 +44,7 @@ public partial class MainWindow
             // this slot even if the pad is later rebound.
             if (pad.Slot is not { } slot) return;
             var id = slot.Id;
-            var menu = new ContextMenu { PlacementTarget = pad, Placement = PlacementMode.MousePoint };
+            var menu = new ContextMenu { PlacementTarget = pad, Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };
             menu.Items.Add(Item("칸 편집…", () => PadEditPopup.Show(this, id), !slot.IsEmpty));
             menu.Items.Add(Item("서랍에서 고르기…",
                 () => { Pads.DrawerTarget = id; PadDrawerWindow.Open(); }, !ui.Locked));
@@ -224,7 +224,7 @@ public partial class MainWindow
         {
             var menu = BuildPageMenu();
             menu.PlacementTarget = pick;
-            menu.Placement = PlacementMode.Bottom;
+            menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
             menu.IsOpen = true;
         };
         PadPageBar.Children.Add(pick);
@@ -262,7 +262,7 @@ public partial class MainWindow
             Player.IsPlaying ? "PauseIcon" : "PlayIcon");
         PlayGlyph.Margin = new Thickness(Player.IsPlaying ? 0 : 3, 0, 0, 0);
         var mode = Player.Shuffle ? "셔플"
-            : Player.Mode != PlayMode.Normal ? PlayModeNames.Short(Player.Mode) : "";
+            : Player.Mode != PlayMode.Continuous ? PlayModeNames.Short(Player.Mode) : "";
         ModeText.Text = mode;
         UpdateTimes();
     }
@@ -300,7 +300,7 @@ public partial class MainWindow
         // Skips the jump when the new track is filtered out of view, since selecting it there
         // could not be seen.
         if (!ui.VisibleTracks().Any(t => t.Equals(now))) return;
-        ui.Select(now.Path);
+        ui.Select([now.Path]);
         ui.SelectionAnchor = ui.SelectionCursor = now.Path;
     }
 
@@ -359,7 +359,7 @@ public partial class MainWindow
         // During a crossfade the outgoing track's own remaining time wins; otherwise it is PlayEnd
         // minus position, floored at zero so a clock running past the end never shows a negative
         // count.
-        var left = outgoing?.Left ?? Math.Max(0, Player.PlayEnd - position);
+        var left = outgoing?.Seconds ?? Math.Max(0, Player.PlayEnd - position);
         Elapsed.Text = Formats.Time(position);
         Remaining.Text = outgoing != null || Player.Duration > 0 ? "-" + Formats.Time(left) : "--:--";
         ConsoleElapsed.Text = Elapsed.Text;
@@ -462,9 +462,9 @@ public partial class MainWindow
     {
         var announcer = engine.Announcer;
         var busy = announcer.IsBusy;
-        OnAirDot.Visibility = announcer.Status == AnnounceStatus.Busy
+        OnAirDot.Visibility = announcer.Status == AnnounceStatus.OnAir
             ? Visibility.Visible : Visibility.Collapsed;
-        MegaphoneGlyph.Foreground = announcer.Status == AnnounceStatus.Busy
+        MegaphoneGlyph.Foreground = announcer.Status == AnnounceStatus.OnAir
             ? System.Windows.Media.Brushes.White : Palette.Brush("TextBrush");
         // Blinking follows IsBusy while the dot follows Status Busy; stopping the blink restores
         // full opacity so the button is not left dimmed.

@@ -399,14 +399,14 @@ public partial class MainWindow : Window
             case Key.P:
                 // Preview takes the first visible selected track in list order. With no such track
                 // it falls back to the current track, and with neither it does nothing.
-                var track = ui.VisibleTracks().FirstOrDefault(t => ui.Selection.Contains(t)) ?? Player.Current;
+                var track = ui.VisibleTracks().FirstOrDefault(t => ui.Selection.Contains(t.Path)) ?? Player.Current;
                 if (track != null) engine.Previewer.Toggle(track, Player.StartPoint(track));
                 break;
             case Key.I: if (!ui.Locked) Player.SetInPoint(); break;
             case Key.O: if (!ui.Locked) Player.SetOutPoint(); break;
             case Key.S:
                 if (ui.Locked) break;
-                var paths = ui.VisibleTracks().Where(t => ui.Selection.Contains(t)).Select(t => t.Path).ToList();
+                var paths = ui.VisibleTracks().Where(t => ui.Selection.Contains(t.Path)).Select(t => t.Path).ToList();
                 // With nothing visible selected, the stop-after mark toggles on the current track.
                 // With neither a selection nor a current track, an empty list is passed.
                 if (paths.Count == 0 && Player.Current is { } cur) paths.Add(cur.Path);

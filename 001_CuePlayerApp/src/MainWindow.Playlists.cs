@@ -353,14 +353,14 @@ public partial class MainWindow
         border.MouseRightButtonUp += (_, e) =>
         {
             var menu = new ContextMenu { PlacementTarget = border, Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint };
-            menu.Items.Add(Item("이름 바꾸기", () => ui.RenamingKey = p.Id, ok: !ui.Locked));
-            if (p.MissingCount > 0) menu.Items.Add(Item("못 찾는 곡 위치 다시 찾기…", () => Relocate(p.Id), ok: !ui.Locked));
+            menu.Items.Add(Item("이름 바꾸기", () => ui.RenamingKey = p.Id, enabled: !ui.Locked));
+            if (p.MissingCount > 0) menu.Items.Add(Item("못 찾는 곡 위치 다시 찾기…", () => Relocate(p.Id), enabled: !ui.Locked));
             // Explorer opens at the first track that still exists; a list with none leaves that
             // item disabled.
             var target = p.Tracks.FirstOrDefault(t => !t.Missing);
-            menu.Items.Add(Item("탐색기에서 보기", () => { if (target != null) TrackListView.ShowInExplorer(target.Path); }, ok: target != null));
+            menu.Items.Add(Item("탐색기에서 보기", () => { if (target != null) TrackListView.ShowInExplorer(target.Path); }, enabled: target != null));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Item("플레이리스트 삭제", () => DeletePlaylist(p), ok: !ui.Locked));
+            menu.Items.Add(Item("플레이리스트 삭제", () => DeletePlaylist(p), enabled: !ui.Locked));
             menu.IsOpen = true;
             e.Handled = true;
         };
@@ -372,7 +372,7 @@ public partial class MainWindow
                 // A tab drag reorders; otherwise dropped files are added to this list. A locked
                 // layout accepts neither, but the drop is still handled.
                 if (e.Data.GetData(TabDragFormat) is string srcId) Lib.MovePlaylist(srcId, p.Id);
-                else if (DroppedPaths(e) is { Count: > 0 } paths) ui.AddAndPlay(paths, targetPlaylistId: p.Id);
+                else if (DroppedPaths(e) is { Count: > 0 } paths) ui.AddAndPlay(paths, p.Id);
             }
             e.Handled = true;
             // The drop guard is reset as well, so a later drag starts with a clean hint state.
@@ -429,7 +429,7 @@ public partial class MainWindow
     private void SidePlus_Drop(object sender, DragEventArgs e)
     {
         if (!ui.Locked && DroppedPaths(e) is { Count: > 0 } paths)
-            ui.AddAndPlay(paths, targetNewPlaylist: true);   // "새 플레이리스트로" means it: works for files dropped ON the button too
+            ui.DropFiles(paths, UiState.NewListKey);   // "새 플레이리스트로" means it: works for files dropped ON the button too
         e.Handled = true;
         dropGuard.Clear(); HideDrop();
     }

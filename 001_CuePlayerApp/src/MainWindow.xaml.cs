@@ -28,14 +28,14 @@ public partial class MainWindow
         title.Children.Add(titleText);
         sp.Children.Add(title);
         // Popup lines are orange in every phase except Monitor.
-        foreach (var line in f.PopupLines) sp.Children.Add(Row(line, f.Phase == CuePlayer.Core.FaderStart.FaderPhase.Monitor ? "TextBrush" : "OrangeBrush"));
+        foreach (var line in f.PopupLines) sp.Children.Add(Row(line, f.Phase == CuePlayer.Core.FaderStart.FaderPhase.Ready ? "TextBrush" : "OrangeBrush"));
         sp.Children.Add(Row(f.StopOnDown ? "올리면 재생 · 바닥까지 내리면 정지" : "올리면 재생", "SecondaryBrush"));
         if (f.Last is { } last)
             sp.Children.Add(Row($"마지막: {last.Text} · {last.At:HH:mm:ss}", "SecondaryBrush"));
 
         sp.Children.Add(new Border { Height = 1, Background = Palette.Brush("StrokeBrush"), Margin = new(0, 6, 0, 10) });
         var actions = new DockPanel { LastChildFill = false };
-        var open = Ui.Button("설정 열기", () => { FaderPopup.IsOpen = false; App.ShowSettings("remote"); }, secondary: true, style: "Outline");
+        var open = Ui.Button("설정 열기", () => { FaderPopup.IsOpen = false; App.ShowSettings("remote"); }, style: "Outline");
         open.Focusable = false;
         var off = new Button { Style = Ui.Style("Outline"), Focusable = false, IsDefault = false,
             Content = TextSize.Fs(new TextBlock { Text = "끄기", Foreground = Palette.Brush("RedBrush"), FontWeight = FontWeights.SemiBold }, 13) };
@@ -73,24 +73,24 @@ public partial class MainWindow
             // 한 줄로 함축 — 어떤 핸드폰인지·어떻게 연결됐는지·얼마나 멀리서 닿는지가 같이 보인다
             var relay = rl.Link switch
             {
-                RemoteRelay.LinkState.Connected => rl.LastPhone is { } lp ? $"연결됨 · {lp.Replace("휴대폰 · ", "")}" : "연결됨",
-                RemoteRelay.LinkState.Linking => "연결 중…",
-                RemoteRelay.LinkState.Reconnecting => "인터넷 다시 연결 중…",
-                RemoteRelay.LinkState.NeedsAccount => "valritia 계정 연결 필요",
+                RemoteRelay.LinkState.Online => rl.LastPhone is { } lp ? $"연결됨 · {lp.Replace("휴대폰 · ", "")}" : "연결됨",
+                RemoteRelay.LinkState.Connecting => "연결 중…",
+                RemoteRelay.LinkState.Retrying => "인터넷 다시 연결 중…",
+                RemoteRelay.LinkState.NoAccount => "valritia 계정 연결 필요",
                 _ => "꺼짐"
             };
-            sp.Children.Add(Ru($"휴대폰 리모컨: {relay}", rl.Link == RemoteRelay.LinkState.Reconnecting ? "OrangeBrush" : "TextBrush"));
+            sp.Children.Add(Ru($"휴대폰 리모컨: {relay}", rl.Link == RemoteRelay.LinkState.Retrying ? "OrangeBrush" : "TextBrush"));
         }
         if (r.Log.FirstOrDefault() is { } line)
         {
-            var lastCommand = Ui.Text($"마지막 명령: {line.Text} · {line.Peer}", 13, "SecondaryBrush", paints: false);
+            var lastCommand = Ui.Text($"마지막 명령: {line.Text} · {line.Peer}", 13, "SecondaryBrush");
             lastCommand.Margin = new(0, 0, 0, 5);
             sp.Children.Add(lastCommand);
         }
 
         sp.Children.Add(new Border { Height = 1, Background = Palette.Brush("StrokeBrush"), Margin = new(0, 6, 0, 10) });
         var actions = new DockPanel { LastChildFill = false };
-        var open = Ui.Button("설정 열기", () => { RemotePopup.IsOpen = false; App.ShowSettings("remote"); }, secondary: true, style: "Outline");
+        var open = Ui.Button("설정 열기", () => { RemotePopup.IsOpen = false; App.ShowSettings("remote"); }, style: "Outline");
         open.Focusable = false;
         var off = new Button { Style = Ui.Style("Outline"), Focusable = false, IsDefault = false,
             Content = TextSize.Fs(new TextBlock { Text = "원격 끄기", Foreground = Palette.Brush("RedBrush"), FontWeight = FontWeights.SemiBold }, 13) };
@@ -109,7 +109,7 @@ public partial class MainWindow
 
     static UIElement Row(string text, string brush)
     {
-        var row = Ui.Text(text, 13, brush, paints: false);
+        var row = Ui.Text(text, 13, brush);
         row.Margin = new(0, 0, 0, 5);
         return row;
     }
@@ -333,7 +333,7 @@ public partial class MainWindow
         ConsoleHint.Visibility = hint ? Visibility.Visible : Visibility.Collapsed;
         ConsoleWave.Visibility = hint ? Visibility.Collapsed : Visibility.Visible;
         // 지금 곡과 같은 곡은 다음 자리에 대기 곡으로 보이지 않는다(F23)
-        var upNext = Player.Mode != PlayMode.AutoLoop ? Player.Cued is { } c && !c.Equals(cur) ? c : Player.Upcoming : null;
+        var upNext = Player.Mode != PlayMode.RepeatOne ? Player.Cued is { } c && !c.Equals(cur) ? c : Player.Upcoming : null;
         var ending = cur != null && Player.EndsHere(cur);
         NextLabel.Text = ending ? "다음 · 끝나면 멈춤" : "다음";
         NextLabel.Foreground = Palette.Brush(ending ? "OrangeBrush" : "SecondaryBrush");

@@ -431,7 +431,7 @@ public sealed class MixerMeterSurface : FrameworkElement
         float dt = (float)Math.Clamp(now - lastStep, 1.0 / 240, 0.25);   // back from a sleep / GC stall: one step, not a jump
         lastStep = now;
         var levels = Core.MixerLink.Shared.Levels(levelBuf);
-        levelBuf = levels.Db;                                                    // sizes to the mixer's strip count
+        levelBuf = levels.Levels;                                                    // sizes to the mixer's strip count
         int litCount = segCount; int lit = 0;
         int n = Math.Min(plots.Count, cur.Length);
         if (ons.Length != n) { ons = new int[n]; holdsAt = new int[n]; clipsOn = new bool[n]; drawnOns = Array.Empty<int>(); }
@@ -440,9 +440,9 @@ public sealed class MixerMeterSurface : FrameworkElement
         {
             // A strip beyond the delivered level array, or a value at or below -999, has no data;
             // it is zeroed at once, peak and clip included, rather than decaying.
-            bool none = s >= levels.Db.Length || levels.Db[s] <= -999f;          // no data for this strip
+            bool none = s >= levels.Levels.Length || levels.Levels[s] <= -999f;          // no data for this strip
             if (none) { cur[s] = -120f; peak[s] = -120f; clipUntil[s] = 0; }
-            float t = none ? -120f : levels.Db[s];
+            float t = none ? -120f : levels.Levels[s];
             // Release falls 24 dB per second of elapsed time: at 30 fps (dt about 0.033 s) that is
             // 0.8 dB per frame, and a louder sample jumps straight up.
             cur[s] = t >= cur[s] ? t : Math.Max(t, cur[s] - 24f * dt);          // attack instant, release smooth
@@ -498,7 +498,7 @@ public sealed class MixerMeterSurface : FrameworkElement
     }
 
     // The detail pane shows only for the detail-capable family while connected or reconnecting.
-    static bool ShowsSide(Core.MixerLink link) => link.Profile.Family == MixerFamily.X32Core
+    static bool ShowsSide(Core.MixerLink link) => link.Profile.Family == MixerFamily.X32
         && link.Status is Core.MixerLink.LinkStatus.Connected or Core.MixerLink.LinkStatus.Lost;
     // Group title plus strip label for a strip index, in profile order.
     static string StripTitle(int i, Core.MixerLink link)
@@ -645,7 +645,7 @@ public sealed class MixerMeterSurface : FrameworkElement
         DrawText(dc, t10, graph.Left + 3, Ys(10) - 12, TextAlignment.Left);
         var tm10 = Text("−10", 8.5, c.Label);
         DrawText(dc, tm10, graph.Left + 3, Ys(-10) - 12, TextAlignment.Left);
-        if (!link.RtaOnThis && link.Profile.Family == MixerFamily.X32Core)     // say why the RTA bars are absent
+        if (!link.RtaOnThis && link.Profile.Family == MixerFamily.X32)     // say why the RTA bars are absent
         {
             var tr = Text("RTA: 믹서 RTA 소스가 다른 곳", 8.5, tg(c.Label, 0.7));
             DrawText(dc, tr, graph.Right - 4, graph.Top + 4, TextAlignment.Right);
@@ -802,7 +802,7 @@ void StepReduction()
         var inDb = link.DetailInput();
         // The curve is keyed by object identity, so a new geometry from a rebuild always redraws;
         // RTA values are truncated to whole dB to limit redraws.
-        var key = $"{eqCurve?.GetHashCode()}|{(rta is null ? "" : string.Join(",", rta.Select(v => (int)v)))}|{red?.Gate:0.0}|{red?.Comp:0.0}|{inDb:0.0}";
+        var key = $"{eqCurve?.GetHashCode()}|{(rta is null ? "" : string.Join(",", rta.Select(v => (int)v)))}|{red?.Mono:0.0}|{red?.Stereo:0.0}|{inDb:0.0}";
         if (key == drawnDetail) return;                                    // same curve/rta/reduction/input as last draw
         drawnDetail = key;
         using var dc = grVisual.RenderOpen();
@@ -847,7 +847,7 @@ void StepReduction()
             dc.DrawEllipse(Brushes.White, sp1, AxisPoint(sp, chr.CompOut(sp), compGraph, -60), 4.5, 4.5);
         }
         var red2 = Frozen(DynOrange);
-        foreach (var (tr, gr) in new[] { (gateTrack, red?.Gate ?? 0), (compTrack, red?.Comp ?? 0) })
+        foreach (var (tr, gr) in new[] { (gateTrack, red?.Mono ?? 0), (compTrack, red?.Stereo ?? 0) })
         {
             if (tr.IsEmpty) continue;
             // GR fills downward; 24 dB fills the track.

@@ -264,11 +264,11 @@ public sealed class MonitorSurface : FrameworkElement
         if (p.Current is { } cc && !p.IsPlaying && p.Cued is { } ck && ck.Equals(cc)
             && p.Outgoing is null)
         { kind = "대기 중"; title = cc.Title; path2 = cc.Path; if (lib.SectionBefore(cc.Path, key) is { } dh) sub = "구분선 · " + dh.Name; }
-        else if (p.Mode == PlayMode.Repeat && p.Current is not null) title = "한 곡 반복";
+        else if (p.Mode == PlayMode.RepeatOne && p.Current is not null) title = "한 곡 반복";
         else if (p.Upcoming is { } nx)
         { title = nx.Title; path2 = nx.Path;
           if (lib.SectionBefore(nx.Path, key) is { } secNx) sub = "구분선 · " + secNx.Name;
-          if (p.Current is { } pc && (p.EndsHere(pc) || p.Mode == PlayMode.Stop)) badge = "끝나면 정지"; }
+          if (p.Current is { } pc && (p.EndsHere(pc) || p.Mode == PlayMode.StopAfterEach)) badge = "끝나면 정지"; }
         else if (p.Current is not null) title = "마지막 곡";
         if (path2 is not null && lib.Duration(path2) is { } du)
         { var ts = TimeSpan.FromSeconds(du);
@@ -424,13 +424,13 @@ public sealed class MonitorSurface : FrameworkElement
         var p = engine.Player;
         var vo = voiceover;
         (string Text, bool Show, Color Color)[] items =
-        [("ON AIR", engine.Announcer.Status == AnnounceStatus.Playing, LampOnAir),
+        [("ON AIR", engine.Announcer.Status == AnnounceStatus.OnAir, LampOnAir),
             (vo is { } vv ? $"보이스오버 {vv:0} dB".Replace("-", "−") : "보이스오버",
                 vo is not null, LampVoice),
             ("효과음", engine.Pads.AnyPlaying, MonitorColors.PurpleLight),
             ("미리듣기", engine.Previewer.IsPlaying, LampPreview), ("구간 반복",
                 p.IsLooping, LampLoop),
-            ("끝나면 정지", p.Current is not null && (p.EndsHere(p.Current) || p.Mode == PlayMode.Stop), LampStop),
+            ("끝나면 정지", p.Current is not null && (p.EndsHere(p.Current) || p.Mode == PlayMode.StopAfterEach), LampStop),
             ("잠금", App.Ui?.Locked ?? false, c.Text)];
         string hm = HostMessage.Shared.Text;
         var g = lampRect;
@@ -541,7 +541,7 @@ public sealed class MonitorSurface : FrameworkElement
               if (b.Section is { } snm) { var sn = Text(snm + "  ", 11, dark || b.Current ? NoteYellow : MonitorColors.Rgb(0xB8860B), FontWeights.Bold);
                   sn.MaxTextWidth = Math.Max(maxW, 10); sn.MaxLineCount = 1; sn.Trimming = TextTrimming.CharacterEllipsis;
                   DrawText(dc, sn, lx, br.Top + br.Height / 2, TextAlignment.Left); lx += sn.WidthIncludingTrailingWhitespace; maxW -= sn.WidthIncludingTrailingWhitespace; }
-              if (maxW > 12) { string note = b.Endless ? (b.Current && p.Mode == PlayMode.Repeat ? " · 한 곡 반복" : " · 구간 반복") : "";
+              if (maxW > 12) { string note = b.Endless ? (b.Current && p.Mode == PlayMode.RepeatOne ? " · 한 곡 반복" : " · 구간 반복") : "";
                   var st = Text(b.Title + note, 11, tc, b.Current ? FontWeights.SemiBold : FontWeights.Normal);
                   st.MaxTextWidth = maxW; st.MaxLineCount = 1; st.Trimming = TextTrimming.CharacterEllipsis;
                   DrawText(dc, st, lx, br.Top + br.Height / 2, TextAlignment.Left); }

@@ -633,7 +633,7 @@ public sealed class PresenterClockWindow : Window
         pPill.Background = pill.Background;
         pNextScript.Foreground = new SolidColorBrush(Alpha(ink, 0.55));
         pNext.Foreground = new SolidColorBrush(Alpha(ink, 0.45));
-        time.Foreground = pTime.Foreground = (face?.Tone ?? ClockTone.Quiet) switch { ClockTone.Warning => new SolidColorBrush(Orange), ClockTone.Alert => new SolidColorBrush(Red), ClockTone.Quiet => new SolidColorBrush(Alpha(ink, 0.45)), _ => new SolidColorBrush(ink) };
+        time.Foreground = pTime.Foreground = (face?.Tone ?? ClockTone.Dim) switch { ClockTone.Warn => new SolidColorBrush(Orange), ClockTone.Alert => new SolidColorBrush(Red), ClockTone.Dim => new SolidColorBrush(Alpha(ink, 0.45)), _ => new SolidColorBrush(ink) };
     }
 
     // The clock window's context menu.

@@ -66,25 +66,30 @@ public sealed partial class SettingsWindow : Window
         // The click action is attached separately so the button can run the same save as Enter.
         // The button stays disabled until the name has text.
         var save = Ui.Button("저장", () => { }, false, "Outline");
-        save.Click += (_, _) => AddSet(sets.Save(name.Text));
-        void submit() => AddSet(sets.Save(name.Text));
+        save.Click += (_, _) => submit();
+        void submit() => AddSet(SaveNamed());
+        EventSet? SaveNamed()
+        {
+            sets.Save(name.Text, engine.Library, engine.Pads);
+            return sets.Items.FirstOrDefault(s => s.Name == name.Text.Trim());
+        }
         name.TextChanged += (_, _) => save.IsEnabled = name.Text.Trim().Length > 0;
-        // Enter saves even when the name is blank. Any refusal comes back as null and shows
-        // sets.Message.
+        // Enter saves even when the name is blank. A blank name is refused and comes back as
+        // null.
         name.KeyDown += (_, e) => { if (e.Key == Key.Enter) submit(); };
 
         void AddSet(EventSet? added)
         {
             if (added is null)
             {
-                MessageBox.Show(this, sets.Message, "저장하지 못했어요");
+                MessageBox.Show(this, "행사 이름을 적어 주세요", "저장하지 못했어요");
                 return;
             }
             name.Text = "";
             Show(current);
             // Show rebuilds the whole panel, so the rename edit is started after layout on the
-            // freshly built child. The new set is assumed to be the last item.
-            RunOnce.Defer(() => LocalNames.Begin(((Panel)Content).Children[2], sets.Items.Count - 1));
+            // freshly built page. Sets are listed newest first, so the new set is the first item.
+            RunOnce.Defer(() => LocalNames.Begin((Panel)content.Content, 0));
         }
 
         p.Children.Add(Ui.Header("지금 상태 저장"));

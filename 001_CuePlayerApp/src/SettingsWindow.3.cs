@@ -34,7 +34,8 @@ public sealed partial class SettingsWindow : Window
         preview.Click += async (_, _) =>
         {
             preview.IsEnabled = false;
-            await engine.Previewer.PreviewAsync(a.VoiceID);
+            if (Announcer.Voices.FirstOrDefault(v => v.Id == a.VoiceID) is { } sample)
+                await engine.Previewer.ToggleUrl(sample.Preview, sample.Name);
             preview.IsEnabled = engine.Output.PreviewDevice != null && !engine.Output.PreviewConflict;
         };
         // The toggle index is the enum's integer value, so the order of the labels must follow the
@@ -55,7 +56,7 @@ public sealed partial class SettingsWindow : Window
         var music = new SlideToggle(System.Enum.GetValues<MusicDuck>().Select(ModeNames.Label), (int)a.MusicMode, 230);
         music.Changed += i => a.MusicMode = (MusicDuck)i;
         var chimes = Ui.Picker(ChimeSet.All.Select(c => (c.Id, c.Name)).ToList(),
-                               a.ChimeSetID, s => { a.ChimeSetID = s; Preview.Play(null); }, 220, a.Chime);
+                               a.ChimeSetID, s => { a.ChimeSetID = s; a.PreviewChime(a.CurrentChimeSet); }, 220, a.Chime);
         p.Children.Add(Ui.Card(
             Ui.Row("음악", null, music),
             Ui.Row("알림음 (시작음 · 종료음)", null, Ui.Switch(a.Chime, v => { a.Chime = v; chimes.IsEnabled = v; })),
@@ -204,6 +205,18 @@ public sealed partial class SettingsWindow : Window
         controls.Children.Add(choices);
         PackList();
 
+        // The catalog in the chosen scene and order, packLimit rows at a time.
+        void PackList()
+        {
+            packs.Children.Clear();
+            var shown = PackSorting.Sorted(account.Catalog.Where(k => packScene is null || k.Scene == packScene), ui.PackSort);
+            foreach (var pack in shown.Take(packLimit)) packs.Children.Add(PackRow(pack));
+            if (shown.Count == 0)
+                packs.Children.Add(Ui.Text(account.Error ?? "찾는 팩이 없어요", 12.5, "SecondaryBrush", wrap: true));
+            if (shown.Count > packLimit)
+                packs.Children.Add(Ui.Button($"더 보기  ({packLimit} / {shown.Count})", () => { packLimit += 30; PackList(); }, true, "Outline"));
+        }
+
         p.Children.Add(Ui.Card(search, controls, packs,
             new Border { Height = 8 }));
 
@@ -311,30 +324,24 @@ public sealed partial class SettingsWindow : Window
         p.Children.Add(err);
 
         var rows = new List<(string slug, TextBlock toggle, TextBlock note)>();
+        // The previewer names a sample it plays as "url:" and its address; the row whose address
+        // that is counts as the live one.
+        string? Live() => pv.Kind is string k && k.StartsWith("url:") ? k[4..] : null;
         PropertyChangedEventHandler watch = (_, e) =>
         {
-            // The handler re-derives every row's glyph, colour and note on each property change; a
-            // row counts as the live one only when its key equals pv.Slug, and error, finished and
-            // result states show only while the previewer is on this pack.
-            var toggles = pv.Slug == pack.Slug;
+            // The handler re-derives every row's glyph, colour and note on each property change;
+            // the error shows only while the previewer is on this pack.
+            var toggles = rows.Any(r => r.slug == Live());
             foreach (var (slug, toggle, note) in rows)
             {
-                var showing = slug == pv.Slug;
-                toggle.Text = showing && pv.Busy ? Glyphs.Sync
-                            : showing && pv.Playing is not null ? Glyphs.Stop
+                var showing = slug == Live();
+                toggle.Text = showing && pv.IsPlaying ? Glyphs.Stop
                             : showing && toggles && pv.Error is not null ? Glyphs.Warning
-                            : showing && toggles && pv.ResultSlug == slug && pv.Ended == Previewer.End.Finished ? Glyphs.CheckMark
                             : Glyphs.Play;
-                toggle.Foreground = Palette.Brush(showing && toggles && pv.Error is not null ? "OrangeBrush"
-                                               : showing && toggles && pv.ResultSlug == slug && pv.Ended == Previewer.End.Finished ? "GreenBrush" : "AccentBrush");
-                if (showing && toggles && pv.ResultSlug == slug && !string.IsNullOrEmpty(pv.Result))
-                    note.Text = "· " + pv.Result;
-                else if (showing && toggles && pv.ResultSlug == slug && pv.Over)
-                    note.Text = "미리듣기로 나가지 못했어요 — 다른 앱이 쓰는 중이거나 연결되지 않음";
-                else if (showing && toggles && pv.Playing is { } live)
-                    note.Text = $"{TextUtil.Clock(live.Position)} / {TextUtil.Clock(live.Length)}";
-                else note.Text = "";
+                toggle.Foreground = Palette.Brush(showing && toggles && pv.Error is not null ? "OrangeBrush" : "AccentBrush");
+                note.Text = showing && pv.IsPlaying ? $"{TextUtil.Clock(pv.Position)} / {TextUtil.Clock(pv.Duration)}" : "";
             }
+            err.Text = pv.Error ?? "";
         };
         pv.PropertyChanged += watch;
         // The handler is kept in detach so it can be removed when the view is torn down; without
@@ -360,30 +367,7 @@ public sealed partial class SettingsWindow : Window
         // refresh once the tracks are in.
         Refresh();
 
-        void Refresh()
-        {
-            // "준비 중…" is shown only while the previewer is busy with this same pack.
-            var busy = pv.Busy && pv.Slug == pack.Slug;
-            foreach (var (slug, toggle, note) in rows)
-            {
-                var playing = slug == pv.Slug;
-                var glyph = (playing && pv.Busy) ? Glyphs.Sync
-                          : playing && pv.Slug == pack.Slug && pv.Error is not null ? Glyphs.Warning
-                          : playing && pv.Slug == pack.Slug && pv.ResultSlug == slug && pv.Ended == Previewer.End.Finished ? Glyphs.CheckMark
-                          : playing ? Glyphs.Stop : Glyphs.Play;
-                toggle.Text = glyph;
-                toggle.Foreground = Palette.Brush(playing && pv.Slug == pack.Slug && pv.Error is not null ? "OrangeBrush"
-                                                : playing && pv.ResultSlug == slug && pv.Ended == Previewer.End.Finished ? "GreenBrush" : "AccentBrush");
-                if (playing && pv.Slug == pack.Slug && pv.ResultSlug == slug && !string.IsNullOrEmpty(pv.Result))
-                    note.Text = "· " + pv.Result;
-                else if (playing && pv.Slug == pack.Slug && pv.ResultSlug == slug && pv.Over)
-                    note.Text = "미리듣기로 나가지 못했어요 — 다른 앱이 쓰는 중이거나 연결되지 않음";
-                else note.Text = playing
-                    ? (busy ? "준비 중…"
-                       : pv.Playing is { } live ? $"{TextUtil.Clock(live.Position)} / {TextUtil.Clock(live.Length)}" : "")
-                    : "";
-            }
-        }
+        void Refresh() => watch(pv, new PropertyChangedEventArgs(null));
 
         void Fill(List<PackTrack>? tracks)
         {
@@ -410,13 +394,12 @@ public sealed partial class SettingsWindow : Window
                 // The second argument is true for every track except the last, so the last row is
                 // built without whatever follows an item.
                 var item = new TrackItem(tracks[i], i + 1 < tracks.Count);
-                item.Activated += ph => pv.Start(ph, pack.Slug);
+                item.Activated += url => _ = pv.ToggleUrl(url, pack.Title);
                 item.Stopped += () => pv.Stop();
                 list.Children.Add(item);
-                // A row's key is the preview token when there is one, otherwise the track slug,
-                // and it must match what the previewer reports as pv.Slug for that row to light
-                // up.
-                rows.Add((tracks[i].PreviewToken ?? tracks[i].Slug, item.Toggle, item.Note));
+                // A row's key is its preview address, which is what the previewer reports while it
+                // plays that row.
+                rows.Add((tracks[i].PreviewUrl ?? "", item.Toggle, item.Note));
             }
             // Refresh runs after the rows are built so a preview that is already going shows its
             // state at once instead of waiting for the next property change.

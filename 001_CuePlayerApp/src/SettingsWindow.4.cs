@@ -139,31 +139,38 @@ public sealed partial class SettingsWindow : Window
 
         DispatcherTimer? timer = null;
 
+        // A code is asked for at most every ten seconds, so a failing server is not asked on
+        // every tick.
+        var nextAsk = DateTime.MinValue;
         void refresh()
         {
-            linkText.Text = r.RelayOnline ? "휴대폰 연결을 기다리는 중" : "준비 중";
+            var online = relay.Link == RemoteRelay.LinkState.Online;
+            linkText.Text = online ? relay.LastPhone is { } phone ? "연결됨 · 최근 " + phone : "휴대폰 연결을 기다리는 중" : "준비 중";
             // Without permission, a linked account or a relay connection there is nothing to pair
             // with, so the QR is dropped and qrFor reset to force a redraw next time.
-            if (!r.PhoneAllowed || !linked || !r.RelayOnline)
+            if (!r.PhoneAllowed || !linked || !online)
             {
                 qrFor = null;
                 pairBox.Children.Clear();
                 return;
             }
-            var pairing = App.Pairing;
-            // An expired pairing is renewed right here on the tick, so the code on screen never
-            // counts below zero.
-            if (pairing.Remaining <= TimeSpan.Zero) pairing.New();
-            // The QR is rebuilt only when the pairing path changes, not every second; drawing it
-            // each tick would be wasted work.
-            if (qrFor != pairing.Path)
+            // A missing or expired pairing code is renewed right here on the tick, so the code on
+            // screen never counts below zero.
+            if (relay.PairCode is not { } pairing || pairing.At <= DateTime.Now)
             {
-                qrFor = pairing.Path;
-                qr.Child = MakeQr(Remote.PairAddress);
+                if (DateTime.Now >= nextAsk) { nextAsk = DateTime.Now.AddSeconds(10); relay.MakePairCode(); }
+                return;
             }
-            codeText.Text = "휴대폰에서 입력: " + r.Pairing;
+            // The QR is rebuilt only when the code changes, not every second; drawing it each
+            // tick would be wasted work.
+            if (qrFor != pairing.Code)
+            {
+                qrFor = pairing.Code;
+                qr.Child = MakeQr(RemoteRelay.PairLink(pairing.Code));
+            }
+            codeText.Text = "휴대폰에서 입력: " + pairing.Code;
             // m\:ss escapes the colon for TimeSpan formatting; 95 seconds shows as 1:35.
-            countdown.Text = r.PhoneOn ? "휴대폰 연결 완료" : "남은 시간 " + pairing.Remaining.ToString(@"m\:ss");
+            countdown.Text = relay.LastPhone is not null ? "휴대폰 연결 완료" : "남은 시간 " + (pairing.At - DateTime.Now).ToString(@"m\:ss");
             // pairRow can have only one parent, so it is added once and later ticks leave it in
             // place.
             if (pairRow.Parent == null) pairBox.Children.Add(pairRow);
@@ -227,7 +234,7 @@ public sealed partial class SettingsWindow : Window
                 logo,
                 Ui.Text("CuePlayer", 18, bold: true).Fx(a => a.HorizontalAlignment = HorizontalAlignment.Center),
                 Ui.Text("버전 " + typeof(App).Assembly.GetName().Version?.ToString(3) + " · valritia",
-                    12.5, color: "SecondaryBrush").Fx(a => a.HorizontalAlignment = HorizontalAlignment.Center),
+                    12.5, "SecondaryBrush").Fx(a => a.HorizontalAlignment = HorizontalAlignment.Center),
             },
         });
 
@@ -257,7 +264,7 @@ public sealed partial class SettingsWindow : Window
             // variable brings up the update card.
             if (u.IsInstalled)
             {
-                var device = Ui.Text("기기 번호 " + DevicePing.Code, 11, color: "SecondaryBrush");
+                var device = Ui.Text("기기 번호 " + DevicePing.Code, 11, brush: "SecondaryBrush");
                 device.Margin = new Thickness(6, 4, 0, 0);
                 p.Children.Add(device);
             }
@@ -297,7 +304,7 @@ public sealed partial class SettingsWindow : Window
             ("Ctrl+Shift+P", "사회자 멘트 흐름 멈춤 · 다시"),
         ];
         // Each row puts the action as the title and the key on the right.
-        p.Children.Add(Ui.Card(keys.Select((k, _) => Ui.Row(k.What, null, Ui.Text(k.Key, 13, color: "SecondaryBrush"), false)).ToArray()));
+        p.Children.Add(Ui.Card(keys.Select((k, _) => Ui.Row(k.What, null, Ui.Text(k.Key, 13, brush: "SecondaryBrush"), false)).ToArray()));
     }
 
     static SlideToggle PadPlaceToggle()

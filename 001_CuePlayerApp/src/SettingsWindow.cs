@@ -102,7 +102,7 @@ public sealed partial class SettingsWindow : Window
         }
         Watch(engine.Player, "playback", new[] { nameof(Player.Mode), nameof(Player.Shuffle), nameof(Player.Crossfade) });
         Watch(App.Ui, "display", new[] { nameof(UiState.FloatOnTop), nameof(UiState.Locked) });
-        Watch(engine.Announcer, "announce", new[] { nameof(CueAnnouncer.VoiceID), nameof(CueAnnouncer.Style), nameof(CueAnnouncer.Chime) });
+        Watch(engine.Announcer, "announce", new[] { nameof(Announcer.VoiceID), nameof(Announcer.Style), nameof(Announcer.Chime) });
         Action clock = () => { if (current is "display" or "remote") Redo(); };
         PresenterClockWindow.BrightChanged += clock;
         PresenterClockWindow.ScriptSizeChanged += clock;
@@ -127,7 +127,7 @@ public sealed partial class SettingsWindow : Window
 
     void OnOutputChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (current == "output" && e.PropertyName is nameof(AudioOutput.Devices) or nameof(AudioOutput.PreviewId) or nameof(AudioOutput.MainId) or nameof(AudioOutput.ExclusiveFailed)) Show(current);
+        if (current == "output" && e.PropertyName is nameof(OutputRouting.Devices) or nameof(OutputRouting.PreviewId) or nameof(OutputRouting.MainId) or nameof(OutputRouting.ExclusiveFailed)) Show(current);
     }
     /// <summary>
     /// The search box is excluded so the account page can still refresh while the user types a

@@ -16,6 +16,9 @@ public static class Ui
   public static FontFamily Font => font ??= (FontFamily)Application.Current.FindResource("UiFont");
   internal static void ResetFont() => font = null;
 
+  /// <summary>Sets properties on an element inside an expression and hands it back.</summary>
+  public static T Fx<T>(this T e, Action<T> set) { set(e); return e; }
+
   /// <summary>
   /// Without wrap, overflow is cut with an ellipsis; with wrap, it is never trimmed.
   /// </summary>
@@ -137,7 +140,7 @@ public static class Ui
       {
         Text = text, TextWrapping = TextWrapping.Wrap, Width = 260,
         Foreground = Palette.Brush("TextBrush"),
-      }, minSize: 13),
+      }, size: 13),
       Background = Palette.Brush("SurfaceBrush"),
       BorderBrush = Palette.Brush("StrokeBrush"),
       Padding = new(12, 10, 12, 10),

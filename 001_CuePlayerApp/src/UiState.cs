@@ -410,9 +410,8 @@ public sealed class UiState : Observable
         // rows that are gone.
         Selection = new(StringComparer.OrdinalIgnoreCase);
         Lib.RemoveFromLists(paths, ShownPlaylistID());
-        // keepCurrent: true keeps the current track in the queue even when it is among the removed
-        // paths.
-        Player.RemoveFromQueue(paths, keepCurrent: true);
+        // The current track keeps playing even when it is among the removed paths.
+        Player.RemoveFromQueue(paths);
     }
 
     /// <summary>Drags tracks between the list's rows and its pills.</summary>
@@ -426,9 +425,9 @@ public sealed class UiState : Observable
         // alone.
         if (CopyOnTabDrop) return;
         Lib.RemoveFromLists(paths, from);
-        // The queue is trimmed only when it was built from the source list. keepCurrent: false
-        // lets a moved playing track leave the queue too.
-        if (Player.QueueListID == from) Player.RemoveFromQueue(paths, keepCurrent: false);
+        // The queue is trimmed only when it was built from the source list; a moved playing track
+        // leaves the queue too and plays on.
+        if (Player.QueueListID == from) Player.RemoveFromQueue(paths);
         Selection = new(StringComparer.OrdinalIgnoreCase);
     }
 
@@ -443,7 +442,7 @@ public sealed class UiState : Observable
     public string? NewPlaylistFrom(IReadOnlyList<string> paths)
     {
         if (Locked || paths.Count == 0) return null;
-        var key = Lib.CreatePlaylist(paths: paths);
+        var key = Lib.CreatePlaylist(adding: paths);
         // If the new playlist took no tracks, it is deleted again and null is returned, so no
         // empty pill is left behind.
         if ((Lib.Playlist(key)?.Tracks.Count ?? 0) == 0) { Lib.DeletePlaylist(key); return null; }

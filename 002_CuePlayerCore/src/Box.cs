@@ -143,7 +143,7 @@ public static class TrackDropSlot
 }
 
 /// <summary>曲の編集の数値(区切り・フェード・ループ)。GUI から切り離して試験できる。</summary>
-public readonly record struct EditValues(double Start, double End, double FadeIn, double FadeOut, (double A, double B)? Loop)
+public record struct EditValues(double Start, double End, double FadeIn, double FadeOut, (double In, double Out)? Loop)
 {
     /// <summary>区切り・フェード・ループを有効な範囲へ収める。
     /// ループがあれば区切りをループが収まるよう広げ、0.5 秒を超える長さのときだけ残す。</summary>
@@ -155,10 +155,10 @@ public readonly record struct EditValues(double Start, double End, double FadeIn
         // second before End.
         var end = Math.Min(Math.Max(End, 1.0), d);
         var start = Math.Min(Math.Max(Start, 0), Math.Max(end - 1, 0));
-        (double A, double B)? loop = null;
+        (double In, double Out)? loop = null;
         // A loop widens the range so it fits. The loop is then kept only when it is longer than
         // 0.5 seconds, otherwise it is dropped.
-        if (Loop is { } l) { start = Math.Min(start, l.A); end = Math.Max(end, l.B); var a = Math.Max(l.A, start); var b = Math.Min(l.B, end); loop = b > a + 0.5 ? (a, b) : null; }
+        if (Loop is { } l) { start = Math.Min(start, l.In); end = Math.Max(end, l.Out); var a = Math.Max(l.In, start); var b = Math.Min(l.Out, end); loop = b > a + 0.5 ? (a, b) : null; }
         else loop = Loop;
         // Each fade is first limited to 0–20 seconds and then made to fit the range length.
         var (fi, fo) = FitFades(Math.Clamp(FadeIn, 0, 20), Math.Clamp(FadeOut, 0, 20), end - start);

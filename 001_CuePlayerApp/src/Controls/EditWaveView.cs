@@ -309,7 +309,7 @@ public sealed class EditWaveView : Grid
                 {
                     var hf = new FormattedText(hint,
                         System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                        new Typeface(Ui.Font), 12, Frozen(colors.Label), VisualTreeHelper.GetDpi(this).PixelsPerDip);
+                        new Typeface(Ui.Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), 12, Frozen(colors.Label), VisualTreeHelper.GetDpi(this).PixelsPerDip);
                     dc.DrawText(hf, new Point((w - hf.Width) / 2, mid - hf.Height - 6));
                 }
             }
@@ -367,7 +367,7 @@ public sealed class EditWaveView : Grid
                 {
                     var ft = new FormattedText(EditValues.Clock(s, false),
                         System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                        new Typeface(Ui.Font), 9.5, Frozen(colors.Label), dpi);
+                        new Typeface(Ui.Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), 9.5, Frozen(colors.Label), dpi);
                     dc.DrawText(ft, new Point(x + 3, bottom + (Ruler - ft.Height) / 2 + 1));
                 }
             }

@@ -78,9 +78,9 @@ public sealed class PadEditView : Border, IEditHost {
         endNum = new TimeNumber(() => Shown.End, (v, f) => { var x = Shown; x.End = v; Change(x, f); },
                                 () => (Shown.Start + 0.1, Math.Max(duration, Shown.Start + 0.1)));
         fadeInNum = new TimeNumber(() => Shown.FadeIn, (v, f) => { var x = Shown; x.FadeIn = v; Change(x, f); },
-                                   () => (0, Shown.MaxFadeIn), fade: true);
+                                   () => (0, Shown.MaxFadeIn), seconds: true);
         fadeOutNum = new TimeNumber(() => Shown.FadeOut, (v, f) => { var x = Shown; x.FadeOut = v; Change(x, f); },
-                                    () => (0, Shown.MaxFadeOut), fade: true);
+                                    () => (0, Shown.MaxFadeOut), seconds: true);
         gainNum = new TimeNumber(() => gainDraft ?? Slot?.Edit.GainDB ?? 0, (v, f) => {
             if (!f) gainDraft = v;
             else {

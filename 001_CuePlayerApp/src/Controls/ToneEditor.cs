@@ -20,7 +20,7 @@ public sealed class ToneEditor : StackPanel
 	private readonly Func<ToneTelemetry?> source;
 	private readonly List<Action<TrackTone>> sync = [];
 	private readonly List<ToneGraph> graphs = [];
-	private readonly MonitorDsp dsp = new(log: false, preview: true);
+	private readonly MonitorDsp dsp = new(false, true);
 	private readonly Stopwatch clock = Stopwatch.StartNew();
 	private double last, lastSample, lastRate;
 	private ToneTelemetry? feed;
@@ -93,11 +93,11 @@ public sealed class ToneEditor : StackPanel
 		for (var band = 0; band < 4; band++)
 		{
 			var section = new StackPanel();
-			var title2 = Ui.Text("●  " + ToneGraph.Names[band], 10, "TextBrush", weight: true);
+			var title2 = Ui.Text("●  " + ToneGraph.Names[band], 10, "TextBrush", bold: true);
 			title2.Foreground = new SolidColorBrush(ToneGraph.BandColors[band]); title2.Height = 20;
 			section.Children.Add(title2);
 			Number(section, "", "Hz", t => t.Frequency(band), (t, v) => t.Band(band, frequency: v), 1, 20, 20000);
-			Number(section, "", "dB", t => t.Db(band), (t, v) => t.Band(band, gain: v), 0.1, -12, 12, true);
+			Number(section, "", "dB", t => t.Db(band), (t, v) => t.Band(band, db: v), 0.1, -12, 12, true);
 			// Only the two middle bands (1 and 2) are peaking filters with a Q; bands 0 and 3 are
 			// shelves and show a label instead.
 			if (band is 1 or 2) Number(section, "", "Q", t => t.Q(band), (t, v) => t.Band(band, q: v), 0.1, 0.3, 6);
@@ -106,7 +106,7 @@ public sealed class ToneEditor : StackPanel
 		}
 		eq.Children.Add(bands);
 		var footer = new DockPanel { Margin = new(0, 8, 0, 0) };
-		var hint = Ui.Text("끌기 Hz · dB   Alt / 휠 Q   두 번 클릭 0 dB", 9, "SecondaryBrush", weight: false);
+		var hint = Ui.Text("끌기 Hz · dB   Alt / 휠 Q   두 번 클릭 0 dB", 9, "SecondaryBrush");
 		DockPanel.SetDock(hint, Dock.Bottom); footer.Children.Add(hint);
 		var mono = new StackPanel { Width = 120 };
 		Header(mono, "Mono Sum", t => t.Mono, (t, v) => t with { Mono = v });
@@ -146,7 +146,7 @@ public sealed class ToneEditor : StackPanel
 
 	private static void SelectTab(Button button, bool selected)
 	{
-		button.Background = selected ? Palette.Current == ThemeMode.Dark ? new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)) : Brushes.White : Brushes.Transparent;
+		button.Background = selected ? Palette.Current == AppTheme.Dark ? new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)) : Brushes.White : Brushes.Transparent;
 		var text = (TextBlock)button.Content; text.Foreground = Palette.Brush(selected ? "TextBrush" : "SecondaryBrush"); text.FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal;
 	}
 
@@ -228,7 +228,7 @@ public sealed class ToneEditor : StackPanel
 		}
 		// The switch reads the current tone again on toggle rather than capturing it, so edits
 		// made elsewhere are not overwritten.
-		var toggle = Ui.Switch(read(get()), v => { if (!syncing) Change(write(get(), v)); }, label: true);
+		var toggle = Ui.Switch(read(get()), v => { if (!syncing) Change(write(get(), v)); });
 		toggle.LayoutTransform = new ScaleTransform(0.75, 0.75); toggle.Margin = new(grMode > 0 || compact ? 8 : 0, 0, 0, 0);
 		Grid.SetColumn(toggle, grMode > 0 || compact ? 1 : 2);
 		grid.Children.Add(toggle);
@@ -288,7 +288,7 @@ public sealed class ToneEditor : StackPanel
 			// arrays.
 			var l = new float[samples.Length]; var r = new float[samples.Length];
 			for (var i = 0; i < samples.Length; i++) { l[i] = samples[i].L; r[i] = samples[i].R; }
-			var frame = dsp.Process(l, r, l.Length, rate, delta);
+			var frame = dsp.Process(l, r, l.Length, rate, delta, null);
 			foreach (var graph in graphs) { graph.Bands = frame.Bands; graph.BandPeaks = frame.BandPeaks; graph.Latest = samples[^1]; graph.Rate = rate; }
 		}
 		else if (feed == null || now - lastSample > .2)

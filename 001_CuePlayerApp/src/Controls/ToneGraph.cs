@@ -296,7 +296,7 @@ public sealed class ToneGraph : FrameworkElement
         if (selected is not int band) return;
         CaptureMouse();
         // A double-click resets the gain of bands 0–3. The HP point has no gain to reset.
-        if (e.ClickCount == 2 && band < 4) { Tone = Tone.Band(band, gain: 0); Changed?.Invoke(Tone); }
+        if (e.ClickCount == 2 && band < 4) { Tone = Tone.Band(band, db: 0); Changed?.Invoke(Tone); }
         Redraw(); e.Handled = true;
     }
     protected override void OnMouseMove(MouseEventArgs e)
@@ -311,7 +311,7 @@ public sealed class ToneGraph : FrameworkElement
             double db = Math.Round((dragStartDb + (dragStartY - p.Y) / Plot.Height * 24) * 10, MidpointRounding.AwayFromZero) / 10;
             // Without Alt, X sets frequency using the inverse of X(). With Alt, only Q changes, by
             // 0.03 per pixel of upward movement since the last move.
-            Tone = (!Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) ? Tone.Band(b, frequency: Math.Round(20 * Math.Pow(1_000, (p.X - Plot.Left) / Plot.Width), MidpointRounding.AwayFromZero), gain: Math.Abs(db) <= .3 ? 0 : db) : Tone.Band(b, q: Tone.Q(b) + (lastY - p.Y) * .03)).Sanitized();
+            Tone = (!Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) ? Tone.Band(b, frequency: Math.Round(20 * Math.Pow(1_000, (p.X - Plot.Left) / Plot.Width), MidpointRounding.AwayFromZero), db: Math.Abs(db) <= .3 ? 0 : db) : Tone.Band(b, q: Tone.Q(b) + (lastY - p.Y) * .03)).Sanitized();
             lastY = p.Y; Changed?.Invoke(Tone);
         }
         Redraw();

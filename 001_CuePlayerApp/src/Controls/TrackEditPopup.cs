@@ -74,9 +74,9 @@ public sealed class TrackEditView : Border, IEditHost
         endNum = new TimeNumber(() => Shown.End, (v, final) => { var s = Shown; s.End = v; Change(s, final); },
             () => (Shown.Start + 1, Math.Max(duration, Shown.Start + 1)));
         fadeInNum = new TimeNumber(() => Shown.FadeIn, (v, final) => { var s = Shown; s.FadeIn = v; Change(s, final); },
-            () => (0, Shown.MaxFadeIn), allowOff: true);
+            () => (0, Shown.MaxFadeIn), seconds: true);
         fadeOutNum = new TimeNumber(() => Shown.FadeOut, (v, final) => { var s = Shown; s.FadeOut = v; Change(s, final); },
-            () => (0, Shown.MaxFadeOut), allowOff: true);
+            () => (0, Shown.MaxFadeOut), seconds: true);
         loopStartNum = new TimeNumber(() => Shown.Loop?.Item1 ?? 0, (v, final) => { if (Shown.Loop is var r && r.HasValue) { var s = Shown; s.Loop = (v, r.Value.Item2); Change(s, final); } },
             () => Shown.Loop is var r && r.HasValue ? (Shown.Start, Math.Max(r.Value.Item2 - 0.5, Shown.Start)) : (0, 0));
         loopEndNum = new TimeNumber(() => Shown.Loop?.Item2 ?? 0, (v, final) => { if (Shown.Loop is var r && r.HasValue) { var s = Shown; s.Loop = (r.Value.Item1, v); Change(s, final); } },

@@ -59,6 +59,8 @@ public sealed partial class TrackListView : Wpf.FrameworkElement, System.Windows
     private int clickCount;
     public System.Action? FileDropped;
     private bool fileDrop;
+    /// <summary>A file drag is over the list and its insert line is drawn.</summary>
+    public bool FileDropShown => fileDrop && insertIndex is not null;
     private string[]? fileDropPaths;
     private bool fileDropLoose;
     private bool releasing;
