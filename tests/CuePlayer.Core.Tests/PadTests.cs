@@ -25,6 +25,8 @@ public class PadTests
         pads.Trigger(a);
         Assert.Contains(a, pads.Playing);
         Assert.True(show.Until(() => show.Player.PadHolding, 2));
+        // The hold ramps the music down first; the clock stands once the ramp is over.
+        show.Run(0.1);
         double held = show.Player.Clock.Position;
         show.Run(0.3);
         Assert.Equal(held, show.Player.Clock.Position, 2);
