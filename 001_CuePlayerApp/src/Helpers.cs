@@ -179,16 +179,20 @@ public static class Artwork
     {
         var data = await Task.Run(() => ConvertEngine.ReadTags(track.Path).Artwork);
         if (data is not { Length: > 0 }) return (null, false);
-        try
-        {
-            var image = new System.Windows.Media.Imaging.BitmapImage();
-            image.BeginInit();
-            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(data);
-            image.EndInit();
-            image.Freeze();
-            return (image, true);
-        }
+        try { return (Decode(data), true); }
         catch (NotSupportedException) { return (null, false); }
+    }
+
+    /// <summary>A picture file's bytes as a frozen image; NotSupportedException when they are
+    /// not a picture.</summary>
+    public static System.Windows.Media.Imaging.BitmapImage Decode(byte[] data)
+    {
+        var image = new System.Windows.Media.Imaging.BitmapImage();
+        image.BeginInit();
+        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        image.StreamSource = new MemoryStream(data);
+        image.EndInit();
+        image.Freeze();
+        return image;
     }
 }

@@ -168,8 +168,7 @@ public sealed class ConvertWindow : ToolWindow
         start = Ui.Button("변환 시작", Q.Start);
         stop = Ui.Button("멈추기", Q.Stop);
         clear = Ui.Button("끝난 것 지우기", Q.ClearFinished);
-        var folder = Ui.Button("저장 폴더 열기", () => { Directory.CreateDirectory(Q.Folder); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Q.Folder) { UseShellExecute = true }); });
-        var bottom = Ui.Horizontal(8, add, clear, folder, stop, start);
+        var bottom = Ui.Horizontal(8, add, clear, stop, start);
         bottom.Margin = new Thickness(16, 8, 16, 14);
         notice.Margin = new Thickness(16, 6, 16, 0);
 

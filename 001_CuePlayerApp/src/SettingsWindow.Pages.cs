@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using CuePlayer.Core;
 using CuePlayer.Core.Cloud;
 
@@ -141,16 +140,7 @@ public sealed partial class SettingsWindow : Window
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return;
         if (await DrariRiaHttp.GetBytes(uri) is not { Length: > 0 } data) return;
-        try
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(data);
-            image.EndInit();
-            image.Freeze();
-            box.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
-        }
+        try { box.Background = new ImageBrush(Artwork.Decode(data)) { Stretch = Stretch.UniformToFill }; }
         catch (NotSupportedException) { }   // not a picture: the box keeps its plain colour
     }
 
@@ -192,13 +182,7 @@ public sealed partial class SettingsWindow : Window
     /// <summary>A QR picture of the text, for a phone's camera.</summary>
     static FrameworkElement MakeQr(string text)
     {
-        var bitmap = new BitmapImage();
-        bitmap.BeginInit();
-        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-        bitmap.StreamSource = new MemoryStream(RemoteRelay.QrPng(text, 8));
-        bitmap.EndInit();
-        bitmap.Freeze();
-        var image = new Image { Source = bitmap, Width = 132, Height = 132 };
+        var image = new Image { Source = Artwork.Decode(RemoteRelay.QrPng(text, 8)), Width = 132, Height = 132 };
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.NearestNeighbor);
         return image;
     }

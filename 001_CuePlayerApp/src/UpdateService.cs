@@ -9,7 +9,7 @@ namespace CuePlayer.App;
 /// <summary>
 /// Updates for installed builds: asks this device's update feed (<see cref="DevicePing.Feed"/>)
 /// for the newest version, downloads its installer and starts it. The feed's latest.json reads
-/// <c>{ "version": "1.4.0", "notes": ["…"], "url": "…/CuePlayer-Setup-1.4.0.exe" }</c>.
+/// <c>{ "version": "1.4.0", "url": "…/CuePlayer-Setup-1.4.0.exe" }</c>.
 /// </summary>
 public sealed class UpdateService : Observable
 {
@@ -22,8 +22,7 @@ public sealed class UpdateService : Observable
     public UpdateService(string version)
     {
         CurrentVersion = version;
-        autoCheck = App.Engine.Settings.Get("updateAutoCheck", true);
-        timer.Tick += (_, _) => { if (AutoCheck) Check(); };
+        timer.Tick += (_, _) => Check();
     }
 
     public string CurrentVersion { get; }
@@ -40,13 +39,6 @@ public sealed class UpdateService : Observable
         }
     }
 
-    bool autoCheck;
-    public bool AutoCheck
-    {
-        get => autoCheck;
-        set { if (Set(ref autoCheck, value)) App.Engine.Settings.Set("updateAutoCheck", value); }
-    }
-
     bool checking;
     public bool Checking { get => checking; private set { if (Set(ref checking, value)) Changed(); } }
     DateTime? checkedAt;
@@ -54,8 +46,6 @@ public sealed class UpdateService : Observable
     string? available;
     /// <summary>The newer version the feed offers, or null.</summary>
     public string? Available { get => available; private set { if (Set(ref available, value)) Changed(); } }
-    string[] notes = [];
-    public string[] Notes { get => notes; private set => Set(ref notes, value); }
     string? error;
     public string? Error { get => error; private set { if (Set(ref error, value)) Changed(); } }
     double progress = -1;
@@ -79,11 +69,11 @@ public sealed class UpdateService : Observable
 
     void Changed() { Raise(nameof(State)); Raise(nameof(StatusText)); }
 
-    /// <summary>Checks once now and then every six hours, for installed builds that allow it.</summary>
+    /// <summary>Checks once now and then every six hours, for installed builds.</summary>
     public void Start()
     {
         if (!IsInstalled) return;
-        if (AutoCheck) Check();
+        Check();
         timer.Start();
     }
 
@@ -97,7 +87,6 @@ public sealed class UpdateService : Observable
             var json = JsonNode.Parse(await http.GetStringAsync(DevicePing.Feed + "latest.json"));
             var version = (string?)json?["version"];
             url = (string?)json?["url"];
-            Notes = json?["notes"]?.AsArray().Select(n => (string?)n ?? "").ToArray() ?? [];
             bool newer = version != null && url != null && Version.TryParse(version, out var v)
                 && Version.TryParse(CurrentVersion, out var mine) && v > mine;
             if (newer && version != Available) Dismissed = false;
