@@ -42,9 +42,15 @@ public partial class App
         {
             Palette.Apply(theme);
             var w = new MonitorWindow(Engine);
+            Core.Audio.MonitorFrame Frame() => Engine.Monitor.Compute(1.0 / 30, Engine.Audio.Mixer.Rate, Engine.Output.IsBroadcastSplit, Engine.Announcer.LobbyRouter);
+            Frame();   // the window's first tick: from here on the frames read what the output played
             for (int i = 0; i < 5; i++) { Engine.Tick(); Pump(); }
-            var view = (FrameworkElement)w.Content;
+            var view = (MonitorSurface)w.Content;
             w.Content = null;
+            // One frame applied as the window's timer applies it, on the surface laid out at its size.
+            view.Measure(new Size(960, 600));
+            view.Arrange(new Rect(0, 0, 960, 600));
+            view.Apply(Frame(), Engine.Player.Clock.Position, Engine.Player.VoiceoverDb);
             saved.Add(Save(view, 960, 600, Path.Combine(outDir, $"monitor-{(theme == AppTheme.Dark ? "dark" : "light")}.png")));
             w.Close();
         }

@@ -83,13 +83,12 @@ public sealed class SectionDialog : SmallDialog
         Loaded += (_, _) => { name.Focus(); name.SelectAll(); };
     }
 
-    /// <summary>The divider as edited: null removes it. Cancelling gives the current one back.</summary>
+    /// <summary>The divider as edited: a blank name removes it. Cancelling gives null.</summary>
     public static ListSection? Ask(Window owner, ListSection? current, bool allowStop)
     {
         var d = new SectionDialog(owner, current, allowStop);
-        if (d.ShowDialog() != true) return current;
-        var text = d.name.Text.Trim();
-        return text.Length == 0 ? null : new ListSection(text, allowStop && d.stop.IsChecked == true);
+        if (d.ShowDialog() != true) return null;
+        return new ListSection(d.name.Text.Trim(), allowStop && d.stop.IsChecked == true);
     }
 }
 

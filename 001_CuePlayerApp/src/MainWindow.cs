@@ -235,6 +235,12 @@ public partial class MainWindow
 		UpdateHeader();
 	}
 
+	// A double click on the picture shows the playing feed full screen, or closes it.
+	void Video_Down(object sender, MouseButtonEventArgs e)
+	{
+		if (e.ClickCount == 2) FullScreenWindow.Toggle(video, videoBitmap, VideoImage.LayoutTransform);
+	}
+
 	async void LoadArtwork()
 	{
 		var track = Player.Current;

@@ -162,8 +162,8 @@ public sealed partial class SettingsWindow : Window
         var search = Ui.Field(packQuery, "팩 검색 (예: 통기타, 시상, 웨딩)");
         var own = new CheckBox { Content = Ui.Text("구매한 팩만", 13, "TextBrush"), IsChecked = onlyOwned, IsEnabled = account.IsLinked, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 4, 0), Foreground = Palette.Brush("TextBrush") };
         // The async void wrapper lets the text and checkbox handlers start a load without awaiting
-        // it; an exception from LoadCatalog is not caught here.
-        async void Refresh() => await account.LoadCatalog(packQuery, onlyOwned);
+        // it; an exception from LoadCatalog is not caught here. The rows are redrawn when the load is done.
+        async void Refresh() { await account.LoadCatalog(packQuery, onlyOwned); PackList(); }
         Task One(CancellationToken _)
         {
             packQuery = search.Text;

@@ -174,5 +174,9 @@ public class ShowScreenTests
         Assert.True(CueSheet.Stops(rows[1].Track, key, lib, show.Player));
         Assert.False(CueSheet.Stops(rows[0].Track, key, lib, show.Player));
         Assert.Contains("곡 사이 2초 겹침", CueSheet.Summary(lib.Playlist(key)!.Tracks, lib, show.Player, DateTime.Today));
+
+        // The divider dialog hands back an emptied name as a blank-named section: that clears it.
+        lib.SetSection(new ListSection("", Stop: true), paths[2], key);
+        Assert.Null(lib.SectionBefore(paths[2], key));
     }
 }
