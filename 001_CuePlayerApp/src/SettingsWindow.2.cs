@@ -263,12 +263,12 @@ public sealed partial class SettingsWindow : Window
                 if (o.BroadcastDevice is { } bd)
                 {
                     var n = o.ChannelCount(bd);
-                    // Broadcast uses a stereo pair starting at BroadcastChannel, so the pair needs
-                    // index+1 < n; e.g. channel 2 on a 2-output device falls back to 0.
-                    if (o.BroadcastChannel + 1 >= n) o.BroadcastChannel = 0;
+                    // BroadcastChannel counts stereo pairs, so pair c needs outputs 2c and 2c+1 < n;
+                    // e.g. pair 1 on a 2-output device falls back to 0.
+                    if (o.BroadcastChannel * 2 + 1 >= n) o.BroadcastChannel = 0;
                     // Sharing the main device's first pair would duplicate the main output, so on
-                    // a device with 4 or more outputs the broadcast moves to the next pair (2–3).
-                    if (bd.Id == o.MainDeviceId && o.BroadcastChannel == 0 && n >= 4) o.BroadcastChannel = 2;
+                    // a device with 4 or more outputs the broadcast moves to the next pair (Out 3 · 4).
+                    if (bd.Id == o.MainDeviceId && o.BroadcastChannel == 0 && n >= 4) o.BroadcastChannel = 1;
                 }
                 Show(current);
             }, 240);
@@ -278,9 +278,8 @@ public sealed partial class SettingsWindow : Window
             if (o.BroadcastDevice is { } bDev && o.ChannelCount(bDev) >= 4)
             {
                 int n = o.ChannelCount(bDev);
-                // Only even start indices are offered, one per stereo pair: a 6-output device
-                // gives 0, 2 and 4.
-                var ch = Ui.Picker(Enumerable.Range(0, n / 2).Select(i => (i * 2, o.BroadcastChannelLabel(i * 2))).ToList(),
+                // One choice per stereo pair: a 6-output device gives pairs 0, 1 and 2.
+                var ch = Ui.Picker(Enumerable.Range(0, n / 2).Select(i => (i, o.BroadcastChannelLabel(i))).ToList(),
                     o.BroadcastChannel, c => { o.BroadcastChannel = c; Show(current); }, 160);
                 var chNote = o.BroadcastBlockedByExclusive ? "⚠️ 원음 출력(독점)이 켜져 있으면 같은 장치로는 못 보내요" : o.BroadcastChannelNote;
                 plan.Add(Ui.Row("출력 단자", chNote, ch));

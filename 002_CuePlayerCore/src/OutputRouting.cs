@@ -62,7 +62,8 @@ public sealed class OutputRouting : Observable
 
         Refresh(Reason.Startup);
 
-        // Device-change events are not posted to the UI thread, unlike the engine events below.
+        // Device-change events already come on the starting thread (AudioDevices posts them);
+        // the engine events below are posted here.
         devices.Changed += () => Refresh(Reason.SystemChanged);
         audio.StateChanged += () => Post(() => Raise(nameof(Holding)));
         audio.Failed += reason => Post(() => OutputFailed(reason));
