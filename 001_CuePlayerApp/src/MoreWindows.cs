@@ -33,12 +33,44 @@ public sealed class MixerMeterWindow : ToolWindow
     {
         Background = new SolidColorBrush(MonitorColors.For(AppTheme.Dark).Bg);
         Surface = new MixerMeterSurface();
-        Content = Surface;
         var link = MixerLink.Shared;
-        ticker.Tick += (_, _) => link.Tick();
+        // Top right, beside the headline: the desk to follow.
+        Button select = null!;
+        select = Ui.Button("Select Mixer", () => SelectMenu(select, link).IsOpen = true);
+        select.HorizontalAlignment = HorizontalAlignment.Right;
+        select.VerticalAlignment = VerticalAlignment.Top;
+        select.Margin = new Thickness(0, 12, 16, 0);
+        Content = new Grid { Children = { Surface, select } };
+        // The fixed layer follows the link (names, mutes, the desk's layout); an unchanged state skips it.
+        ticker.Tick += (_, _) => { link.Tick(); Surface.Rebuild(force: false); };
         Loaded += (_, _) => { link.Retain(MixerLink.Client.Window); ticker.Start(); };
         Closed += (_, _) => { ticker.Stop(); link.Release(MixerLink.Client.Window); Current = null; };
         PreviewKeyDown += (_, e) => { if (e.Key == Key.X && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; Close(); } };
+    }
+
+    /// <summary>The desks found on the network, an address typed in, or a new search.</summary>
+    ContextMenu SelectMenu(Button anchor, MixerLink link)
+    {
+        var menu = new ContextMenu { PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
+        foreach (var m in link.Found)
+        {
+            var item = new MenuItem { Header = m.Label, IsChecked = m == link.Mixer };
+            item.Click += (_, _) => link.Choose(m);
+            menu.Items.Add(item);
+        }
+        if (link.Found.Count > 0) menu.Items.Add(new Separator());
+        var typed = new MenuItem { Header = "Enter IP Address…" };
+        typed.Click += (_, _) =>
+        {
+            var text = Prompt.Ask(this, "믹서 주소", "믹서의 IP 주소 (예: 192.168.0.64 또는 192.168.0.64:10023)", link.PreferredHost);
+            if (text != null && !link.Connect(text))
+                MessageBox.Show(this, $"‘{text}’ 는 IP 주소로 읽을 수 없어요", "믹서 미터", MessageBoxButton.OK, MessageBoxImage.Warning);
+        };
+        menu.Items.Add(typed);
+        var again = new MenuItem { Header = "다시 찾기" };
+        again.Click += (_, _) => link.Rescan();
+        menu.Items.Add(again);
+        return menu;
     }
 
     public static void Open()

@@ -66,6 +66,9 @@ public class MixerTests
             Assert.Contains("Stand-in", link.Mixer.Name);
             Assert.True(Until(link, () => link.Names[0] == "사회자" && link.Names[1] == "축가" && link.Muted[2] == true));
             Assert.Equal(false, link.Muted[0]);
+            // Changed on the desk while the window is open: the window's next tick redraws from these.
+            desk.Say($"mute {channel5} 1");
+            Assert.True(Until(link, () => link.Muted[4] == true));
 
             desk.Say($"level {channel5} -12");
             Assert.True(Until(link, () => Math.Abs(link.Levels().Levels[4] + 12) < 0.5f));
@@ -86,11 +89,15 @@ public class MixerTests
         show.Player.StopAndEnd();
         Assert.Equal("a", show.Player.Cued?.Title);
 
-        var link = LinkTo(desk);
+        var link = new MixerLink { SweepEnabled = false };
         show.Settings.Set("faderStart", true);
         show.Settings.Set("faderStartChannel", "/ch/03");
         show.Settings.Set("faderStartStop", true);
         var fader = new FaderStart(show.Settings, show.Player, link: link);
+        // The address typed in the meter window: refused when it is none, else followed and kept.
+        Assert.False(link.Connect("믹서"));
+        Assert.True(link.Connect($"127.0.0.1:{desk.Port}"));
+        Assert.Equal($"127.0.0.1:{desk.Port}", show.Settings.Get<string>("mixerHost"));
         bool Until(Func<bool> done, double seconds = 5) => show.Until(() => { fader.Tick(); return done(); }, seconds);
         try
         {
