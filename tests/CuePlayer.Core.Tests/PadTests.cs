@@ -129,6 +129,9 @@ public class PadTests
     {
         using var show = new Show();
         var pads = show.Engine.Pads;
+        // On an empty data folder the first bank holds the sounds shipped beside the program.
+        Assert.Equal(["팡파레", "환호", "드럼롤", "수상자 발표", "정답", "오답", "시간 종료", "깜짝 공개", "박수", "긴장 배경"],
+            pads.Slots.Select(s => s.DefaultName));
         pads.RenamePage("1부");
         pads.AddPage();
         pads.RenamePage("2부");
