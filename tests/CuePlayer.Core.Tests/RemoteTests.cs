@@ -118,6 +118,7 @@ public class RemoteTests
         Assert.Equal((400, "bad_request"), Error(Call(remote, "POST", "/api/v1/transport/seek", "[1]")));
         Assert.Equal((400, "bad_request"), Error(Call(remote, "POST", "/api/v1/transport/seek", "{\"position\":-1}")));
         Assert.Equal((409, "no_track"), Error(Call(remote, "POST", "/api/v1/transport/go")));
+        show.Engine.Pads.Clear(3);
         Assert.Equal((404, "not_found"), Error(Call(remote, "POST", "/api/v1/pads/3/trigger")));
         remote.Enabled = false;
         Assert.Equal((503, "disabled"), Error(remote.Handle(Request("GET", "/api/v1/status"), "127.0.0.1")));
