@@ -41,10 +41,11 @@ public sealed class MixerMeterWindow : ToolWindow
         select.VerticalAlignment = VerticalAlignment.Top;
         select.Margin = new Thickness(0, 12, 16, 0);
         Content = new Grid { Children = { Surface, select } };
-        // The fixed layer follows the link (names, mutes, the desk's layout); an unchanged state skips it.
-        ticker.Tick += (_, _) => { link.Tick(); Surface.Rebuild(force: false); };
-        Loaded += (_, _) => { link.Retain(MixerLink.Client.Window); ticker.Start(); };
-        Closed += (_, _) => { ticker.Stop(); link.Release(MixerLink.Client.Window); Current = null; };
+        // The fixed layer follows the link as it changes (names, mutes, the desk's layout).
+        Action changed = () => Surface.Rebuild(force: false);
+        ticker.Tick += (_, _) => link.Tick();
+        Loaded += (_, _) => { link.Changed += changed; link.Retain(MixerLink.Client.Window); ticker.Start(); };
+        Closed += (_, _) => { ticker.Stop(); link.Changed -= changed; link.Release(MixerLink.Client.Window); Current = null; };
         PreviewKeyDown += (_, e) => { if (e.Key == Key.X && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) { e.Handled = true; Close(); } };
     }
 
