@@ -240,7 +240,9 @@ public static class PressFx
         To(press, ScaleTransform.ScaleXProperty, 1, 100, ease);
         To(press, ScaleTransform.ScaleYProperty, 1, 100, ease);
         To(drop, TranslateTransform.YProperty, 0, 100, ease);
-        To(e, UIElement.OpacityProperty, 1, 100, ease);
+        e.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(
+           (double)e.GetAnimationBaseValue(UIElement.OpacityProperty), TimeSpan.FromMilliseconds(100))
+           { EasingFunction = ease, FillBehavior = FillBehavior.Stop });
     }
 
     /// <summary>A short spring up from 2px below into place.</summary>
