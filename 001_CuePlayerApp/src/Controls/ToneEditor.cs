@@ -90,8 +90,9 @@ public sealed class ToneEditor : StackPanel
 		high.Children.Add(slopes);
 		high.Children.Add(Ui.Text("dB/oct", 10, "SecondaryBrush"));
 		bands.Children.Add(Card(high, 126, 8, true));
-		for (var band = 0; band < 4; band++)
+		for (var i = 0; i < 4; i++)
 		{
+			var band = i;
 			var section = new StackPanel();
 			var title2 = Ui.Text("●  " + ToneGraph.Names[band], 10, "TextBrush", bold: true);
 			title2.Foreground = new SolidColorBrush(ToneGraph.BandColors[band]); title2.Height = 20;
