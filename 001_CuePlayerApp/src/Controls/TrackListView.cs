@@ -41,6 +41,8 @@ public sealed partial class TrackListView : Wpf.FrameworkElement, System.Windows
     private enum Drag { None, Pending, Marquee, Reorder, Header }
     private Drag drag;
     private Wpf.Point dragStart;
+    /// <summary>누른 때의 스크롤 위치 — 마키 시작점을 목록 좌표로 붙잡아 둔다.</summary>
+    private double dragStartOffset;
     /// <summary>목록 밖으로 끈 화면 좌표에 있는 탭 — 이 위젯은 창과 탭의 모양을 모른다.</summary>
     public System.Func<Wpf.Point, string?>? TabAt;
     public System.Action<string?>? TabHover;
@@ -442,6 +444,7 @@ public sealed partial class TrackListView : Wpf.FrameworkElement, System.Windows
     {
         Focus();
         dragStart = e.GetPosition(this);
+        dragStartOffset = offset;
         clickCount = e.ClickCount;
         drag = Drag.Pending;
         CaptureMouse();
@@ -488,7 +491,7 @@ public sealed partial class TrackListView : Wpf.FrameworkElement, System.Windows
 
         if (drag == Drag.Marquee)
         {
-            var rect = new Wpf.Rect(dragStart, p);
+            var rect = new Wpf.Rect(new Wpf.Point(dragStart.X, dragStart.Y + dragStartOffset - offset), p);
             marquee = rect;
             var sel = new HashSet<string>(marqueeBase, System.StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < tracks.Count; i++)
