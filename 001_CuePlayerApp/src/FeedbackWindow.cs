@@ -190,10 +190,10 @@ public sealed class FeedbackWindow : Window
     internal static string Diagnostics()
     {
         var e = App.Engine;
-        // The first line always carries version, OS and device code, even when Engine is null.
+        // The first line always carries version and OS, and the device code once Engine exists.
         var lines = new List<string>
         {
-            $"CuePlayer {App.Updates?.CurrentVersion ?? "dev"} · {System.Runtime.InteropServices.RuntimeInformation.OSDescription.Trim()} · 기기 {DevicePing.Code}",
+            $"CuePlayer {App.Updates?.CurrentVersion ?? "dev"} · {System.Runtime.InteropServices.RuntimeInformation.OSDescription.Trim()} · 기기 {(e != null ? DevicePing.Code : "없음")}",
         };
         // Output and account lines are skipped when the engine has not been created.
         if (e != null)
