@@ -562,7 +562,7 @@ public sealed class Announcer : Observable
 
     public void AddFavorite(string? text = null, string? voice = null)
     {
-        if (!audio.MainAvailable)
+        if (ToHall && !audio.MainAvailable)
         {
             Failure = "출력 장치를 연결한 뒤 다시 방송해 주세요";
             Status = AnnounceStatus.Failed;
