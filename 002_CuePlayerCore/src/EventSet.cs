@@ -114,6 +114,7 @@ public sealed class EventSets
             ?? throw new InvalidDataException("행사 파일이 아니에요");
         // Both lists must be present because Load and Summary read them without null checks.
         if (set.Playlists == null || set.PadsOrder == null) throw new InvalidDataException("행사 파일이 아니에요");
+        set.PadsCustom ??= new();
 
         var name = set.Name.Trim();
         // An imported set cannot take the backup name, because the next Load would overwrite it.

@@ -91,6 +91,12 @@ public class PadTests
         var imported = new EventSets();
         Assert.Equal("결혼식", imported.Import(file));
         Assert.Equal("결혼식 (가져옴)", imported.Import(file));
+        // A set file whose own-sound map is null imports and still lists.
+        var bare = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!;
+        bare["PadsCustom"] = null; bare["PadsPages"] = null;
+        File.WriteAllText(file, bare.ToJsonString());
+        var name = imported.Import(file);
+        Assert.StartsWith("플레이리스트 1개", imported.Items.Single(s => s.Name == name).Summary);
         imported.Load(imported.Items.Single(s => s.Name == "결혼식"), other.Engine.Library, other.Engine.Pads);
         Assert.Equal(["1부"], other.Engine.Library.Playlists.Select(p => p.Name));
     }
