@@ -222,7 +222,7 @@ public sealed class MixerLink {
 	}
 
 	/// <summary>How long since the newest frame of any subscribed meter bank.</summary>
-	double StreamAge() => Profile.Streams.Max(s =>
+	double StreamAge() => Profile.Streams.Min(s =>
 		latest.TryGetValue(s, out var l) ? Ago(l.At) : double.PositiveInfinity);
 
 
