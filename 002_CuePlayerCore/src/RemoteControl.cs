@@ -39,10 +39,11 @@ public sealed class RemoteControl : Observable, IDisposable
             ? Scope.Lan : Scope.Local;
         // Ports outside 1024–65535, or a missing setting, fall back to 53100.
         port = settings.Get<int?>("remotePort") is { } p and >= 1024 and <= 65535 ? p : DefaultPort;
-        // A stored token of 8 characters or fewer is replaced with a fresh one on every start. The
-        // new token is not saved, so it changes again at the next start.
+        // A stored token of 8 characters or fewer is replaced with a fresh one. The
+        // new token is saved, so it stays the same at the next start.
         token = settings.Get<string>("remoteToken") is { } t && t.Length > 8
             ? t : NewToken();
+        if (settings.Get<string>("remoteToken") != token) settings.Set("remoteToken", token);
 
         engine.Player.PropertyChanged += OnEngineChanged;
         engine.Pads.PropertyChanged += OnEngineChanged;

@@ -148,6 +148,9 @@ public class RemoteTests
         remote.ReceiveFrom = RemoteControl.Scope.Lan;
         Assert.True(remote.Listening);
         var token = remote.Token;
+        // The first start's token is kept, so a configured phone still gets in after a restart.
+        using (var restarted = new RemoteControl(show.Engine, new RemoteHost(), null, show.Settings))
+            Assert.Equal(token, restarted.Token);
 
         Assert.Equal((401, "unauthorized"), Error(Call(remote, "GET", "/api/v1/status")));
         Assert.Equal(200, Call(remote, "GET", "/api/v1/status",
