@@ -573,7 +573,7 @@ public partial class App : System.Windows.Application
             Palette.Apply(theme);
             // 원격 그림: 정상 상태와 포트를 못 잡은 상태를 나란히 찍는다.
             var td = theme == AppTheme.Dark ? "dark" : "light";
-            Remote.Port = 53100; Remote.ReceiveFrom = Core.RemoteControl.Scope.Local;
+            Remote.Port = Core.RemoteControl.DefaultPort; Remote.ReceiveFrom = Core.RemoteControl.Scope.Local;
             Remote.Enabled = true; Remote.PhoneAllowed = true;
             // Relay state is set directly with a pairing code that expires in 252 seconds, so no
             // relay connection is needed.
@@ -592,7 +592,7 @@ public partial class App : System.Windows.Application
             if (sub != null) { sub.Margin = new Thickness(22, 10, 22, 18); saved.Add(Save(sub, 550, null, Path.Combine(outDir, $"settings-remote-full-{td}.png"))); }
             // Port 80 is the failing case. The file names ending in "-error" show the badge for a
             // port that could not be bound.
-            foreach (var port in new[] { 53100, 80 })
+            foreach (var port in new[] { Core.RemoteControl.DefaultPort, 80 })
             {
                 remote.Port = port;
                 var am = new MainWindow();
@@ -609,10 +609,10 @@ public partial class App : System.Windows.Application
                 aw.Content = null;
                 saved.Add(Save(n, 480, 640, Path.Combine(outDir, $"main-badge{(port == 80 ? "-error" : "")}-narrow-{td}.png")));
             }
-            Remote.Port = 53100;
+            Remote.Port = Core.RemoteControl.DefaultPort;
         }
         Palette.Apply(AppTheme.Dark);
-        Remote.Port = 53100; Remote.ReceiveFrom = Core.RemoteControl.Scope.Local;
+        Remote.Port = Core.RemoteControl.DefaultPort; Remote.ReceiveFrom = Core.RemoteControl.Scope.Local;
         Remote.Enabled = true; Remote.PhoneAllowed = true;
         foreach (var seg in new[] { "playback", "output", "pads", "announce", "sets", "account", "display", "remote" })
         {
@@ -669,7 +669,7 @@ public partial class App : System.Windows.Application
         header("remote", () => {
             Core.SettingsStore.Shared.Set("remoteEnabled", true);
             Core.SettingsStore.Shared.Set("remoteReceiveFrom", 1);
-            remote.Port = 53100;
+            remote.Port = Core.RemoteControl.DefaultPort;
         });
         header("remote-problem", () => {
             Remote.Port = 80;

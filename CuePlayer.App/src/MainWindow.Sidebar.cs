@@ -209,7 +209,7 @@ public partial class MainWindow
         // A live drag width wins over the saved one, and the list keeps at least ListMinWidth. The
         // panel never goes below 170, even when that squeezes the list. For example, avail 600
         // with a saved 240 gives a panel of min(240, 600 − ListMinWidth), floored at 170.
-        SideCard.Width = Math.Max(170, Math.Min(dragWidth ?? ui.SideListWidth, avail - ListMinWidth));
+        SideCard.Width = Math.Max(UiState.SideWidthMin, Math.Min(dragWidth ?? ui.SideListWidth, avail - ListMinWidth));
     }
 
     void SetupSideGrip()
@@ -220,7 +220,7 @@ public partial class MainWindow
             if (e.ClickCount == 2)
             {
                 // Double-clicking resets to 240 and drops any drag in progress.
-                dragWidth = null;  ui.SideListWidth = 240;
+                dragWidth = null;  ui.SideListWidth = UiState.DefaultSideWidth;
                 FitSide();  e.Handled = true;  return;
             }
             startX = e.GetPosition(ListArea).X;
@@ -233,7 +233,7 @@ public partial class MainWindow
             double dx = e.GetPosition(ListArea).X - startX;
             // On the right side, dragging the grip leftward widens the panel, so the delta is
             // negated. A drag is held between 170 and 420.
-            dragWidth = Math.Clamp(startW + (ui.PlaylistPlacement == "right" ? -dx : dx), 170, 420);
+            dragWidth = Math.Clamp(startW + (ui.PlaylistPlacement == "right" ? -dx : dx), UiState.SideWidthMin, UiState.SideWidthMax);
             FitSide();
         };
         SideGrip.MouseLeftButtonUp += (_, _) => SideGrip.ReleaseMouseCapture();

@@ -16,7 +16,7 @@ public sealed class MonitorDsp
 
     /// <summary>1/3-octave centers (ISO R10: the 10th root of ten) from 20 Hz to 20 kHz.</summary>
     public static readonly double[] Centers =
-        Enumerable.Range(-17, 31).Select(n => 1000.0 * Math.Pow(10, n / 10.0)).ToArray();
+        Enumerable.Range(-17, BandCount).Select(n => 1000.0 * Math.Pow(10, n / 10.0)).ToArray();
 
     /// <summary>1/6-octave centers (the 20th root of ten), 20 Hz to 20 kHz inclusive.</summary>
     public static readonly double[] SixthCenters =
@@ -50,10 +50,10 @@ public sealed class MonitorDsp
     readonly float[] history = new float[Size];
     (int Bin, float Weight)[][] weights = [];
     double rate;
-    readonly float[] shown = Enumerable.Repeat(-90f, 31).ToArray();
-    readonly float[] peaks = Enumerable.Repeat(-90f, 31).ToArray();
+    readonly float[] shown = Enumerable.Repeat(-90f, BandCount).ToArray();
+    readonly float[] peaks = Enumerable.Repeat(-90f, BandCount).ToArray();
     float[] instant = [];
-    readonly double[] peakAge = new double[31];
+    readonly double[] peakAge = new double[BandCount];
     readonly double[] re = new double[Size], im = new double[Size];
     readonly int[] bitrev = new int[Size];
     readonly double[] cos = new double[Size / 2], sin = new double[Size / 2];
