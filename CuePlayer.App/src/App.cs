@@ -98,8 +98,8 @@ public partial class App : System.Windows.Application
                 Palette.Apply(theme);
                 var sh = new SettingsWindow("display");
                 Pump();
-                var p = (FrameworkElement)((ContentControl)sh).Content!;
-                ((ContentControl)sh).Content = null;
+                var p = (FrameworkElement)sh.Content!;
+                sh.Content = null;
                 saved.Add(Save(p, 760, 900, Path.Combine(outDir, $"settings-display-{(theme == AppTheme.Dark ? "dark" : "light")}.png")));
             }
             // The null-forgiving read assumes the environment variable is set in this mode. When
@@ -583,7 +583,7 @@ public partial class App : System.Windows.Application
             Remote.HandleRelay("POST", "/api/v1/pads/3/trigger", null, "preview-2", "휴대폰 · 김 대리 아이폰");
             Engine.Pads.StopAll();
             var sw = new SettingsWindow("remote"); sw.PreviewShowToken(); Pump();
-            var swPanel = (FrameworkElement)((ContentControl)sw).Content!; ((ContentControl)sw).Content = null;
+            var swPanel = (FrameworkElement)sw.Content!; sw.Content = null;
             saved.Add(Save(swPanel, 760, 560, Path.Combine(outDir, $"settings-remote-window-{td}.png")));
             var s = new SettingsWindow("remote");
             s.PreviewShowToken();
@@ -631,7 +631,7 @@ public partial class App : System.Windows.Application
         if (infoIcon?.ToolTip is System.Windows.Controls.ToolTip tt)
         {
             var probe = new Border { Padding = new Thickness(16), Child = new Grid() };
-            var probeChildren = ((Grid)((Decorator)probe).Child).Children;
+            var probeChildren = ((Grid)probe.Child).Children;
             probeChildren.Add(new ContentControl
             {
                 Content = tt.Content is TextBlock tmpl

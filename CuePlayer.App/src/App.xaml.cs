@@ -42,8 +42,8 @@ public partial class App : System.Windows.Application
             Pump();
             // The content is taken off the window and the window's Content is cleared, because a
             // WPF element can have only one logical parent and Save lays it out on its own.
-            var e = (FrameworkElement)((System.Windows.Controls.ContentControl)w).Content;
-            ((System.Windows.Controls.ContentControl)w).Content = null;
+            var e = (FrameworkElement)w.Content;
+            w.Content = null;
             // The text size is set again on the detached tree, since it no longer inherits from
             // the window.
             TextSize.Fs(e, 12);
@@ -179,20 +179,20 @@ public partial class App : System.Windows.Application
             if (!Engine.Player.IsPlaying) Engine.Player.TogglePlayPause();
             for (int i = 0; i < 5; i++) { Engine.Tick(); Pump(); }
             var m = new MainWindow(); Pump();
-            var mView = (FrameworkElement)((System.Windows.Controls.ContentControl)m).Content;
-            ((System.Windows.Controls.ContentControl)m).Content = null;
+            var mView = (FrameworkElement)m.Content;
+            m.Content = null;
             saved.Add(Save(mView, 760, 700, Path.Combine(outDir, "console-" + suf + ".png")));
             // 일시정지 상태도 남긴다.
             Engine.Player.TogglePlayPause();
             for (int i = 0; i < 3; i++) { Engine.Tick(); Pump(); }
             var mPaused = new MainWindow(); Pump();
-            var mpView = (FrameworkElement)((System.Windows.Controls.ContentControl)mPaused).Content;
-            ((System.Windows.Controls.ContentControl)mPaused).Content = null;
+            var mpView = (FrameworkElement)mPaused.Content;
+            mPaused.Content = null;
             saved.Add(Save(mpView, 760, 260, Path.Combine(outDir, "console-paused-" + suf + ".png")));
             // 별도 패드 창.
             var pw = new PadWindow(i => m.MakePad(i, true), m.BuildPageMenu); Pump();
-            var pView = (FrameworkElement)((System.Windows.Controls.ContentControl)pw).Content;
-            ((System.Windows.Controls.ContentControl)pw).Content = null;
+            var pView = (FrameworkElement)pw.Content;
+            pw.Content = null;
             var host = new System.Windows.Controls.Border { Background = pw.Background, Child = pView };
             saved.Add(Save(host, 364, 496, Path.Combine(outDir, "pads-" + suf + ".png")));
         }
@@ -260,8 +260,8 @@ public partial class App : System.Windows.Application
             Ui.PadWindow = true;
             var m = new MainWindow(); Pump();
             var pw = new PadWindow(i => m.MakePad(i, true), m.BuildPageMenu); Pump();
-            var pView = (FrameworkElement)((System.Windows.Controls.ContentControl)pw).Content;
-            ((System.Windows.Controls.ContentControl)pw).Content = null;
+            var pView = (FrameworkElement)pw.Content;
+            pw.Content = null;
             var page = new System.Windows.Controls.Border { Background = pw.Background, Child = pView };
             saved.Add(Save(page, 376, 486, Path.Combine(outDir, $"pads-page-{suf}.png")));
             foreach (var mag in new[] { 1.0, 1.25, 1.5, 2.0 })
@@ -269,8 +269,8 @@ public partial class App : System.Windows.Application
             Ui.PadWindow = false;
             Ui.WindowStyle = "한 판"; // 한 판 화면의 패드 줄.
             var m2 = new MainWindow(); Pump();
-            var mView = (FrameworkElement)((System.Windows.Controls.ContentControl)m2).Content;
-            ((System.Windows.Controls.ContentControl)m2).Content = null;
+            var mView = (FrameworkElement)m2.Content;
+            m2.Content = null;
             saved.Add(Save(mView, 760, 680, Path.Combine(outDir, $"pads-strip-{suf}.png")));
             Ui.WindowStyle = "계기판";
             // 클립별 구간·페이드·게인 조정. 웨이브폼을 지도로 보고 구간·페이드를 드래그 하나로 고친다(콘솔식).
@@ -280,13 +280,13 @@ public partial class App : System.Windows.Application
             ((CuePlayer.App.Controls.PadEditView)PadEditPopup.RenderedContent).Detach();
             // 효과 음원 서랍: 기본, 대상 슬롯 지정, 범주 미리보기.
             foreach (var (target, preview) in suf == "dark"
-                ? new (int? Target, string? Category)[] { (null, null), (6, (string?)null), (null, "게임·퀴즈") }
+                ? new (int? Target, string? Category)[] { (null, null), (6, null), (null, "게임·퀴즈") }
                 : new (int? Target, string? Category)[] { (null, null) })
             {
                 bank.DrawerTarget = target;
                 var drawer = PadDrawerWindow.ForPreview(preview); Pump();
-                var dView = (FrameworkElement)((System.Windows.Controls.ContentControl)drawer).Content;
-                ((System.Windows.Controls.ContentControl)drawer).Content = null;
+                var dView = (FrameworkElement)drawer.Content;
+                drawer.Content = null;
                 var host = new System.Windows.Controls.Border { Background = drawer.Background, Child = dView };
                 saved.Add(Save(host, 470, 536, Path.Combine(outDir, $"pad-drawer{(target != null ? "-target" : "")}{(preview != null ? "-category" : "")}-{suf}.png")));
                 foreach (var mag in new[] { 1.0, 1.25, 1.5, 2.0 })

@@ -59,7 +59,7 @@ public static class SingleInstance
                 w.WaitOne();
                 // App.Woken is marshalled onto the UI thread; if no Application exists yet the
                 // wake is dropped.
-                Application.Current?.Dispatcher.BeginInvoke((Action)App.Woken);
+                Application.Current?.Dispatcher.BeginInvoke(App.Woken);
             }
         }) { IsBackground = true, Name = "SingleInstanceWake" }.Start();
         return true;

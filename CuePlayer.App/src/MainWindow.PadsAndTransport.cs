@@ -317,7 +317,7 @@ public partial class MainWindow
         var picked = shown.Where(t => ui.Selection.Contains(t.Path)).ToList();
         // Two or more picked tracks are totalled as a set; a single pick or none totals the whole
         // shown list.
-        var set = picked.Count >= 2 ? picked : (IReadOnlyList<Track>)shown;
+        var set = picked.Count >= 2 ? picked : shown;
         var lengths = set.Where(t => !t.Missing)
             .Select(t => Player.PlayLength(t, engine.Library.Duration(t.Path)))
             .ToList();

@@ -386,7 +386,7 @@ public partial class MainWindow
     {
         var playlistHits = PlaylistTargets().Where(b => b.IsVisible && b.Tag is string)
             .Select(b => ((string)b.Tag!, BoundsInWindow(b))).ToList();
-        var viewport = BoundsInWindow(SideShown ? (FrameworkElement)SideScroll : TabScroll);
+        var viewport = BoundsInWindow(SideShown ? SideScroll : TabScroll);
         var plus = SideShown
             ? PlaylistDrop.PlusArea(BoundsInWindow(SidePlus))
             : tabPlus != null ? PlaylistDrop.PlusArea(BoundsInWindow(tabPlus), viewport) : WpfRect.Empty;

@@ -703,7 +703,7 @@ public sealed class MixerMeterSurface : FrameworkElement
         for (int bi = 0; bi < ch.Bands.Length; bi++)
         {
             var b = ch.Bands[bi];
-            if (ch.EqKnown) Row(EqTypes[(int)b.Type], Hz(b.Freq),
+            if (ch.EqKnown) Row(EqTypes[b.Type], Hz(b.Freq),
                 b.Type is 0 or 5 ? "" : Db(b.Gain, plus: true),         // LP/HP have no gain
                 b.Type is 2 or 3 ? b.Q.ToString("0.0", CultureInfo.InvariantCulture) : "",
                 dim: !ch.EqOn, dot: bi + 1);

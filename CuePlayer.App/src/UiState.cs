@@ -26,7 +26,7 @@ public sealed class UiState : Observable
         goHold = Settings.Get("goHold", "없음");
         showLevels = Settings.Get("showLevels", true);
         // A stored value outside Placements, or none at all, falls back to "top".
-        playlistPlacement = Placements.Contains((string?)Settings.Get<string?>("playlistPlacement")) ? Settings.Get<string>("playlistPlacement")! : "top";
+        playlistPlacement = Placements.Contains(Settings.Get<string?>("playlistPlacement")) ? Settings.Get<string>("playlistPlacement")! : "top";
         // Stored widths are clamped on load, so an out-of-range saved value never reaches the
         // layout.
         sideListWidth = Math.Clamp(Settings.Get("playlistSideWidth", DefaultSideWidth), SideWidthMin, SideWidthMax);

@@ -1377,7 +1377,7 @@ public sealed class Announcer : Observable
         // The buffer holds one second of the output rate in the source's channel layout.
         var buffer = new float[to.SampleRate * from.Channels];
         int read;
-        while ((read = resampler.Read(buffer, 0, buffer.Length)) > 0) result.AddRange((ReadOnlySpan<float>)buffer.AsSpan(0, read));
+        while ((read = resampler.Read(buffer, 0, buffer.Length)) > 0) result.AddRange(buffer.AsSpan(0, read));
         if (from.Channels == to.Channels) return result.ToArray();
         // Channels are mapped frame by frame. Extra output channels repeat the last source
         // channel, so mono becomes duplicated stereo, and surplus source channels are dropped.

@@ -299,7 +299,7 @@ public static class AudioCd
         private long position;
 
         public override WaveFormat WaveFormat { get; } = new(44100, 16, 2);
-        public override long Length => track.Sectors * (long)SectorBytes;
+        public override long Length => track.Sectors * SectorBytes;
 
         public override long Position
         {

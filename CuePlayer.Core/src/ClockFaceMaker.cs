@@ -51,7 +51,7 @@ public static class ClockFaceMaker
             var section = lib.SectionBefore(cur.Path, key);
             // Length falls back from the library duration to the player duration, but only if that
             // is positive. With neither, the clock reads "--:--".
-            var length = player.PlayLength(cur, lib.Duration(cur.Path) ?? (player.Duration > 0 ? player.Duration : (double?)null));
+            var length = player.PlayLength(cur, lib.Duration(cur.Path) ?? (player.Duration > 0 ? player.Duration : null));
             return (new ClockFace("", "대기 · 다음: " + (section?.Name ?? cur.Title),
                 length is { } len ? Remain(len) : "--:--", ClockTone.Dim,
                 Scheduled(3600) ?? (section != null ? "첫 곡: " + cur.Title : "")), cur, null);

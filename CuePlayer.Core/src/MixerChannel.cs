@@ -29,7 +29,7 @@ public sealed record MixerChannel
 
         var i = arg switch
         {
-            int n => (int?)n,
+            int n => n,
             float f when float.IsFinite(f) && MathF.Round(f) == f && MathF.Abs(f) < 1000 => (int?)f,
             _ => null,
         };
