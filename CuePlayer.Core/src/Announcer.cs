@@ -442,36 +442,36 @@ public sealed class Announcer : Observable
             Status = AnnounceStatus.Failed;
             return;
         }
-        NAudio.Wave.WaveStream? music = null, mic = null, mic2hold = null;
+        NAudio.Wave.WaveStream? startChime = null, speech = null, endChime = null;
         try
         {
-            mic = Decoders.Open(voice);
-            if (start != null) music = Decoders.Open(start);
-            if (end != null) mic2hold = Decoders.Open(end);
+            speech = Decoders.Open(voice);
+            if (start != null) startChime = Decoders.Open(start);
+            if (end != null) endChime = Decoders.Open(end);
         }
         catch
         {
             // Whatever opened before the failure is disposed here.
-            music?.Dispose();
-            mic?.Dispose();
+            startChime?.Dispose();
+            speech?.Dispose();
             Failure = "음성 파일을 열지 못했어요";
             Status = AnnounceStatus.Failed;
             return;
         }
         // The device is opened at the voice's sample rate only when the hall is a target and the
         // device is not ready yet.
-        if (toHall && !audio.ReadyForSound && !audio.Open(mic.WaveFormat.SampleRate, false))
+        if (toHall && !audio.ReadyForSound && !audio.Open(speech.WaveFormat.SampleRate, false))
         {
-            music?.Dispose(); mic.Dispose(); mic2hold?.Dispose();
+            startChime?.Dispose(); speech.Dispose(); endChime?.Dispose();
             Failure = "출력 장치를 열지 못했어요";
             Status = AnnounceStatus.Failed;
             return;
         }
 
         // The voice starts 0.35 s before the start chime ends, but never earlier than 0.3 s.
-        double intro = music == null ? 0 : System.Math.Max(music.TotalTime.TotalSeconds - 0.35, 0.3);
+        double intro = startChime == null ? 0 : System.Math.Max(startChime.TotalTime.TotalSeconds - 0.35, 0.3);
         // The end chime comes 0.25 s after the voice finishes.
-        double outroAt = intro + mic.TotalTime.TotalSeconds + 0.25;
+        double outroAt = intro + speech.TotalTime.TotalSeconds + 0.25;
         Status = AnnounceStatus.OnAir;
 
         // 음악 에이전트에게 우리가 말하고 있음을 알려요.
@@ -489,21 +489,21 @@ public sealed class Announcer : Observable
         {
         // 행사장 출력은 ‘정확한 시각’으로 걸어요.
         var cuts = new System.Collections.Generic.List<(NAudio.Wave.ISampleProvider, double)>();
-        if (music != null) cuts.Add((Decoders.ToMixer(music, audio.Mixer.Rate), head));
-        cuts.Add((Decoders.ToMixer(mic, audio.Mixer.Rate), head + intro));
-        if (mic2hold != null) cuts.Add((Decoders.ToMixer(mic2hold, audio.Mixer.Rate), head + outroAt));
+        if (startChime != null) cuts.Add((Decoders.ToMixer(startChime, audio.Mixer.Rate), head));
+        cuts.Add((Decoders.ToMixer(speech, audio.Mixer.Rate), head + intro));
+        if (endChime != null) cuts.Add((Decoders.ToMixer(endChime, audio.Mixer.Rate), head + outroAt));
 
         airing = audio.Mixer.AddScheduled(cuts, Bus.Fx, 1f);
         foreach (var input in airing) input.Tag = new AnnounceTag(token);
         // The decoded streams are kept until Finish disposes them, because the mixer reads them
         // for as long as the announcement is airing.
-        streams = new[] { music, mic, mic2hold }.OfType<NAudio.Wave.WaveStream>().ToList();
+        streams = new[] { startChime, speech, endChime }.OfType<NAudio.Wave.WaveStream>().ToList();
         }
         else
         {
             // When the hall is not a target, the streams are closed at once. The lobby opens the
             // files by path on its own.
-            music?.Dispose(); mic.Dispose(); mic2hold?.Dispose();
+            startChime?.Dispose(); speech.Dispose(); endChime?.Dispose();
             airing = new();
         }
 
