@@ -842,17 +842,17 @@ void StepReduction()
             // The compressor dot uses the gate's output as its input, which follows the signal
             // order gate then compressor.
             double sp = chr.GateOut(s1);
-            var sp1 = new System.Windows.Media.Pen(Frozen(DynOrange), 2);
-            dc.DrawEllipse(Brushes.White, sp1, AxisPoint(s1, sp, gateGraph, -80), 4.5, 4.5);
-            dc.DrawEllipse(Brushes.White, sp1, AxisPoint(sp, chr.CompOut(sp), compGraph, -60), 4.5, 4.5);
+            var dotPen = new System.Windows.Media.Pen(Frozen(DynOrange), 2);
+            dc.DrawEllipse(Brushes.White, dotPen, AxisPoint(s1, sp, gateGraph, -80), 4.5, 4.5);
+            dc.DrawEllipse(Brushes.White, dotPen, AxisPoint(sp, chr.CompOut(sp), compGraph, -60), 4.5, 4.5);
         }
-        var red2 = Frozen(DynOrange);
+        var reductionBrush = Frozen(DynOrange);
         foreach (var (tr, gr) in new[] { (gateTrack, red?.Mono ?? 0), (compTrack, red?.Stereo ?? 0) })
         {
             if (tr.IsEmpty) continue;
             // GR fills downward; 24 dB fills the track.
             double h = tr.Height * Math.Clamp(-gr, 0, 24) / 24;
-            if (h > 0.5) dc.DrawRectangle(red2, null, new Rect(tr.Left, tr.Top, tr.Width, h));
+            if (h > 0.5) dc.DrawRectangle(reductionBrush, null, new Rect(tr.Left, tr.Top, tr.Width, h));
         }
     }
 }
