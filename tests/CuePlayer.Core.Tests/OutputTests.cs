@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Reflection;
 using CuePlayer.Core.Audio;
 using NAudio.CoreAudioApi;
@@ -8,42 +7,27 @@ namespace CuePlayer.Core.Tests;
 
 public class OutputTests
 {
-    /// <summary>The program's UI thread: what is posted to it runs when it pumps.</summary>
-    sealed class UiThread : SynchronizationContext
-    {
-        readonly ConcurrentQueue<(SendOrPostCallback Call, object? State)> queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => queue.Enqueue((d, state));
-        public void Pump() { while (queue.TryDequeue(out var w)) w.Call(w.State); }
-    }
-
     [Fact]
     public void A_device_unplugged_on_a_system_thread_stops_the_show_on_the_thread_that_made_the_engine()
     {
-        var ui = new UiThread();
-        var before = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(ui);
-        try
-        {
-            using var show = new Show();
-            show.Player.Play([Track.FromPath(show.Wav("a.wav", 20), "list")], 0);
-            Assert.True(show.Until(() => { ui.Pump(); return show.Player.Clock.Position > 0.2; }));
-            var thread = Environment.CurrentManagedThreadId;
-            int? alertOn = null;
-            show.Engine.Output.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(OutputRouting.Alert)) alertOn = Environment.CurrentManagedThreadId; };
+        using var show = new Show();
+        show.Player.Play([Track.FromPath(show.Wav("a.wav", 20), "list")], 0);
+        Assert.True(show.Until(() => show.Player.Clock.Position > 0.2));
+        var thread = Environment.CurrentManagedThreadId;
+        int? alertOn = null;
+        show.Engine.Output.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(OutputRouting.Alert)) alertOn = Environment.CurrentManagedThreadId; };
 
-            // The system calls the device notification back on a thread of its own.
-            var system = (IMMNotificationClient)typeof(AudioDevices)
-                .GetField("notifier", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(show.Engine.Devices)!;
-            Task.Run(() => system.OnDeviceRemoved("usb")).Wait();
-            Assert.Null(alertOn);
+        // The system calls the device notification back on a thread of its own.
+        var system = (IMMNotificationClient)typeof(AudioDevices)
+            .GetField("notifier", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(show.Engine.Devices)!;
+        Task.Run(() => system.OnDeviceRemoved("usb")).Wait();
+        Assert.Null(alertOn);
 
-            ui.Pump();
-            Assert.Equal(thread, alertOn);
-            Assert.True(show.Engine.Output.Alert!.IsProblem);
-            Assert.False(show.Player.IsPlaying);
-            Assert.False(show.Engine.Audio.IsOpen);
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(before); }
+        show.Ui.Pump();
+        Assert.Equal(thread, alertOn);
+        Assert.True(show.Engine.Output.Alert!.IsProblem);
+        Assert.False(show.Player.IsPlaying);
+        Assert.False(show.Engine.Audio.IsOpen);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using CuePlayer.Core;
 using NAudio.Wave;
@@ -8,10 +9,20 @@ namespace CuePlayer.Core.Tests;
 
 /// <summary>
 /// The engine as the program's start builds it: its own data folder, its own settings store, no
-/// output device, the play log on, and Tick called as the program's timer calls it.
+/// output device, the play log on, made on a UI thread whose posts run as Tick is called, as the
+/// program's timer calls it.
 /// </summary>
 sealed class Show : IDisposable
 {
+    /// <summary>The program's UI thread: what is posted to it runs when it pumps.</summary>
+    public sealed class UiThread : SynchronizationContext
+    {
+        readonly ConcurrentQueue<(SendOrPostCallback Call, object? State)> queue = new();
+        public override void Post(SendOrPostCallback d, object? state) => queue.Enqueue((d, state));
+        public void Pump() { while (queue.TryDequeue(out var w)) w.Call(w.State); }
+    }
+
+    public UiThread Ui { get; } = new();
     public string Root { get; }
     public SettingsStore Settings { get; }
     public CueEngine Engine { get; }
@@ -22,7 +33,12 @@ sealed class Show : IDisposable
         Root = Directory.CreateTempSubdirectory("cueplayer-").FullName;
         AppPaths.UseRoot(Root);
         Settings = new SettingsStore(AppPaths.Settings);
+        // The engine's parts post back to the thread they are made on, as in the program; the test's
+        // own awaits run free of it.
+        var before = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(Ui);
         Engine = new CueEngine(Settings, nullOutput: true);
+        SynchronizationContext.SetSynchronizationContext(before);
         Engine.PlayLog.Enabled = true;
     }
 
@@ -48,6 +64,7 @@ sealed class Show : IDisposable
         var watch = Stopwatch.StartNew();
         while (watch.Elapsed.TotalSeconds < seconds)
         {
+            Ui.Pump();
             Engine.Tick();
             if (done()) return true;
             Thread.Sleep(20);
