@@ -72,9 +72,9 @@ public sealed partial class SettingsWindow : Window
         if (openPack is { } pack) { PackDetail(p, pack); return; }
 
         var head = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 4) };
-        // A linked account with no or an empty display name still gets an avatar built from "큐";
-        // an unlinked one passes null.
-        var avatar = Avatar(account.IsLinked ? (string.IsNullOrEmpty(account.DisplayName) ? "큐" : account.DisplayName) : null, 64);
+        // A linked account with no display name still gets an avatar built from "큐"; an unlinked
+        // one passes null.
+        var avatar = Avatar(account.IsLinked ? account.DisplayName ?? "큐" : null, 64);
         avatar.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         head.Children.Add(avatar);
         var name = Ui.Text(account.IsLinked ? account.DisplayName ?? "큐톤 계정" : "큐톤 계정", 18, "TextBrush", bold: true);

@@ -147,7 +147,7 @@ public sealed partial class SettingsWindow : Window
     void BuildAccountRow()
     {
         var a = engine.Account;
-        var name = a.IsLinked ? (string.IsNullOrEmpty(a.DisplayName) ? "큐톤 계정" : a.DisplayName) : "로그인";
+        var name = a.IsLinked ? (a.DisplayName ?? "큐톤 계정") : "로그인";
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(Avatar(a.IsLinked ? name : null, 32));
         var text = new StackPanel { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };

@@ -60,7 +60,7 @@ public sealed class DrariRiaAccount : Observable
     public string? GoogleName { get => googleName; private set { if (Set(ref googleName, value)) Raise(nameof(DisplayName)); } }
     public string? Organization { get => organization; private set => Set(ref organization, value); }
     /// <summary>닉네임, 없으면 구글 이름.</summary>
-    public string? DisplayName => Nickname is { Length: > 0 } n ? n : GoogleName;
+    public string? DisplayName => Nickname is { Length: > 0 } n ? n : GoogleName is { Length: > 0 } g ? g : null;
     public string? Error { get => error; private set => Set(ref error, value); }
 
     bool savingProfile;
