@@ -39,11 +39,10 @@ public sealed class RemoteControl : Observable, IDisposable
             ? Scope.Lan : Scope.Local;
         // Ports outside 1024–65535, or a missing setting, fall back to 53100.
         port = settings.Get<int?>("remotePort") is { } p and >= 1024 and <= 65535 ? p : DefaultPort;
-        // A stored token of 8 characters or fewer is replaced with a fresh one. The
-        // new token is saved, so it stays the same at the next start.
-        token = settings.Get<string>("remoteToken") is { } t && t.Length > 8
-            ? t : NewToken();
-        if (settings.Get<string>("remoteToken") != token) settings.Set("remoteToken", token);
+        // A missing stored token, or one of 8 characters or fewer, is replaced with a fresh one,
+        // which is saved so it stays the same at the next start.
+        token = settings.Get<string>("remoteToken") ?? "";
+        if (token.Length <= 8) RegenerateToken();
 
         engine.Player.PropertyChanged += OnEngineChanged;
         engine.Pads.PropertyChanged += OnEngineChanged;
