@@ -57,6 +57,7 @@ public sealed partial class Player : Observable
         stream.CurrentTime = TimeSpan.FromSeconds(position);
         deck.SeekBase = position;
         decks.Add(deck);
+        ApplyLoudness(deck, 0);
         Current = tracks[i];
         Duration = stream.TotalTime.TotalSeconds;
         Format = FormatOf(deck);
@@ -1234,7 +1235,7 @@ public sealed partial class Player : Observable
                     // Only for a deck still playing or still prepared.
                     if (!Normalize || d.Retiring
                         || (!decks.Contains(d) && !(prepared is { } p && p.Deck == d))) return;
-                    SetLoudness(d, Math.Min(0, LoudnessGainDb(r)));
+                    SetLoudness(d, LoudnessGainDb(r));
                     // No ramp is applied during a manual fade or the end fade, which own the gain
                     // then.
                     if (d.Input is { } i && d.Mixer is { } mx && !IsFadingOut && !endingAtOut
@@ -1832,8 +1833,6 @@ public sealed partial class Player : Observable
         // A chained deck arrives here without having been added by Start.
         if (!decks.Contains(deck)) decks.Add(deck);
         Analyzer?.Analyze(track.Path, null);
-        // The next track is analysed ahead, so its level is known by the time it starts.
-        if (NextIndex() is { } next) Analyzer?.Analyze(queue[next].Path, null);
         Current = track;
         IsPlaying = true;
         ResumeOffered = false;
@@ -1847,6 +1846,8 @@ public sealed partial class Player : Observable
         Format = FormatOf(deck);
         Clock.Position = startAt;
         shuffleNext = PickShuffle();
+        // The next track is analysed ahead, so its level is known by the time it starts.
+        if (NextIndex() is { } next) Analyzer?.Analyze(queue[next].Path, null);
         Raise(nameof(Upcoming));
         Raise(nameof(OutputRate));
         NowPlayingChanged?.Invoke();
@@ -1902,7 +1903,8 @@ public sealed partial class Player : Observable
     void Retire(Deck d, double seconds)
     {
         d.Retiring = true;
-        if (d.Input is { } input && d.Mixer is { } mixer)
+        // A paused deck has nothing to fade and is let go at once.
+        if (d.Input is { } input && d.Mixer is { } mixer && !IsPaused(d))
         {
             mixer.RampTo(input, 0, seconds);
             return;

@@ -58,6 +58,29 @@ public class PlayerTests
         Assert.True(show.Until(() => !show.Player.IsPlaying, 3));
         Assert.Equal("a", show.Player.Cued?.Title);
         Assert.Equal(0, show.Player.Clock.Position, 2);
+
+        // A paused song that another replaces goes at once.
+        show.Player.Play(tracks, 0);
+        show.Run(0.3);
+        show.Player.TogglePlayPause();
+        show.Player.Play(tracks, 1);
+        Assert.True(show.Until(() => show.Player.EndingTrack == null, 1));
+
+        // The background duck holds while exclusive output rests in shared mode and reopens at the file's rate.
+        show.Engine.Output.Exclusive = true;
+        show.Engine.Output.ReleaseAfter = 0.1;
+        show.Player.Play(tracks, 0);
+        show.Player.ToggleBackground();
+        show.Player.TogglePlayPause();
+        Assert.True(show.Until(() => show.Engine.Audio.Mixer.Rate == 48000, 2));
+        show.Player.TogglePlayPause();
+        Assert.Equal(44100, show.Engine.Audio.Mixer.Rate);
+        Assert.Equal(-15, show.Player.VoiceoverDb!.Value, 1);
+
+        // Under shuffle the song that comes next is the one analysed ahead.
+        show.Player.Shuffle = true;
+        show.Player.Play(tracks, 0);
+        Assert.True(show.Until(() => show.Engine.Analyzer.Fresh(show.Player.Upcoming.Path) != null, 3));
     }
 
     [Fact]

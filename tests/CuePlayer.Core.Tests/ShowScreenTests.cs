@@ -35,6 +35,18 @@ public class ShowScreenTests
         Assert.True(show.Until(() => show.Player.Clock.Position > 2));
         // Raised by about 4 dB toward the target: 0.1 becomes about 0.16.
         Assert.InRange(show.OutputPeak(), 0.14f, 0.18f);
+        // A song whose measurement lands while it plays is raised too.
+        var late = show.Wav("late.wav", 4, level: 0.1, hz: 1000);
+        show.Player.EjectCurrent();
+        show.Player.Play([Track.FromPath(late, "list")], 0);
+        Assert.True(show.Until(() => a.Fresh(late) != null && show.Player.Clock.Position > 2));
+        Assert.InRange(show.OutputPeak(), 0.14f, 0.18f);
+        // A song offered for resuming after a restart comes back levelled.
+        show.Player.EjectCurrent();
+        show.Player.PrepareResume([Track.FromPath(song, "list")], 0, 1, null);
+        show.Player.TogglePlayPause();
+        Assert.True(show.Until(() => show.Player.Clock.Position > 2));
+        Assert.InRange(show.OutputPeak(), 0.14f, 0.18f);
         Assert.Equal(6, Player.LoudnessGainDb(-30, -16, true));
         Assert.Equal(0, Player.LoudnessGainDb(-30, -16, false));
         Assert.Equal(-12, Player.LoudnessGainDb(0, -16, true));

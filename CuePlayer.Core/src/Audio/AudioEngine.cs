@@ -126,6 +126,7 @@ public sealed class AudioEngine : IDisposable
     {
         var old = Mixer;
         var fresh = new Mixer(rate) { Tap = Tap, MasterGain = old.MasterGain };
+        foreach (var duck in Enum.GetValues<Duck>()) fresh.RampDuck(duck, old.DuckTarget(duck), 0);
         Mixer = fresh;
         MixerReplaced?.Invoke();
     }
