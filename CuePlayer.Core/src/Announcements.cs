@@ -55,7 +55,8 @@ public sealed class ScheduledAnnouncement {
     public ScheduleState State { get; set; }
     public string Error { get; set; }
     /// <summary>
-    /// Still to go on the air: being prepared, or ready. Any other state counts as not pending.
+    /// Still to go on the air: being prepared, ready, or failed to prepare (its voice is made again
+    /// when its time comes). Done and missed count as not pending.
     /// </summary>
-    public bool IsPending => State is ScheduleState.Preparing or ScheduleState.Ready;
+    public bool IsPending => State is ScheduleState.Preparing or ScheduleState.Ready or ScheduleState.Failed;
 }

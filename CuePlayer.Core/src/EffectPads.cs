@@ -509,8 +509,10 @@ public sealed class EffectPads : Observable
         EditChanged?.Invoke();
     }
     // 평탄화한 열 배치를 판 하나로 되돌린다(옛 호환)
+    // 빈 문자열·옛 빈 칸 경로는 ImportLegacy 처럼 빈 칸 표시로 읽는다
     public void ApplyLayout(Dictionary<string, string> custom, Dictionary<string, string> names, List<int> order)
-        => ApplyPages([new PadPage { Name = "기본", Defaults = true, Custom = custom, Names = names, Order = order }], 0);
+        => ApplyPages([new PadPage { Name = "기본", Defaults = true, Names = names, Order = order,
+            Custom = custom.ToDictionary(e => e.Key, e => e.Value == "" || PathKey.Same(e.Value, LegacyEmptyPath) ? EmptyMark : e.Value) }], 0);
 
     // 현재 판의 칸을 켠다. 재생 중이면 설정에 따라 다시 시작하거나 멈춘다
     public void Trigger(int id)

@@ -192,7 +192,8 @@ public static class HangWatch
                 }
                 if (answeredNow)
                 {
-                    wasAlive = true;
+                    // Ping 0 was never sent: the UI counts as alive once a real ping was answered.
+                    wasAlive = sent > 0;
                     if (wasStall)
                     {
                         wasStall = false;

@@ -285,6 +285,8 @@ public sealed class OutputRouting : Observable
     /// </summary>
     private void Refresh(Reason reason)
     {
+        // The device in use is named before the list is re-read, while it is still listed.
+        string goneName = lastMainId != null ? Name(lastMainId) : MainName;
         RefreshDevices();
         KeepPreviewApart();
         string? current = MainDeviceId;
@@ -303,10 +305,9 @@ public sealed class OutputRouting : Observable
                 if (!lost)
                 {
                     lost = true;
-                    string goneName = previous != null ? devicesSource.Name(previous) ?? MainName : MainName;
                     Alert = new OutputAlert(mainId == null
                         ? $"윈도우 기본 출력이 바뀌었어요 ({goneName} → {MainName}) · 재생을 멈췄어요"
-                        : $"‘{Name(mainId)}’ 연결이 끊겼어요 · 재생을 멈췄어요", true, true);
+                        : $"‘{goneName}’ 연결이 끊겼어요 · 재생을 멈췄어요", true, true);
                     LoseOutput();
                 }
             }

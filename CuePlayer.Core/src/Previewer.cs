@@ -297,7 +297,8 @@ public sealed class Previewer : Observable
     /// <summary>미리듣기 장치가 바뀌었거나 메인 출력과 같아지면 미리듣기를 끊는다. 에디터 주기(Tick) 또는 RoutingChanged 가 호출한다.</summary>
     public void ValidateRoute()
     {
-        if (output is null) return;
+        // While idle there is nothing to stop: Tick releases the device quietly.
+        if (output is null || !IsPlaying) return;
         // Stops both when the preview device changed and when it became the main output, so
         // preview audio never reaches the venue.
         if (openDevice != routing.PreviewDevice?.Id || openDevice == routing.MainDeviceId)

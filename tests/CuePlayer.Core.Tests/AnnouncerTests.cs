@@ -73,10 +73,12 @@ public class AnnouncerTests : IDisposable
     [Fact]
     public void A_schedule_goes_on_the_air_at_its_time_and_one_long_past_is_missed()
     {
-        using var show = Linked(1000);
+        // The balance covers the two short ones (8 and 9 characters) but not the long one.
+        using var show = Linked(17);
         var soon = new ScheduledAnnouncement { Date = DateTime.Now.AddSeconds(6), Text = "곧 시작합니다.", VoiceID = Announcer.Voices[0].Id, Tempo = 1 };
         var past = new ScheduledAnnouncement { Date = DateTime.Now.AddMinutes(-5), Text = "지난 안내입니다.", VoiceID = Announcer.Voices[0].Id, Tempo = 1 };
-        File.WriteAllText(Path.Combine(AppPaths.Roaming, "schedules.json"), JsonSerializer.Serialize(new[] { soon, past }, SettingsStore.Json));
+        var failing = new ScheduledAnnouncement { Date = soon.Date, Text = "본식이 곧 시작되니 자리에 앉아 주세요.", VoiceID = Announcer.Voices[0].Id, Tempo = 1 };
+        File.WriteAllText(Path.Combine(AppPaths.Roaming, "schedules.json"), JsonSerializer.Serialize(new[] { soon, past, failing }, SettingsStore.Json));
         // The program reads its schedules when it starts, and prepares those still to come.
         using var engine = new CueEngine(show.Settings, nullOutput: true);
         var announcer = engine.Announcer;
@@ -88,12 +90,16 @@ public class AnnouncerTests : IDisposable
             return false;
         }
 
-        Assert.True(Tick(() => StateOf(soon) == ScheduleState.Ready, 5));
+        Assert.True(Tick(() => StateOf(soon) == ScheduleState.Ready && StateOf(failing) == ScheduleState.Failed, 5));
         Assert.Equal(ScheduleState.Missed, StateOf(past));
         Assert.Equal(AnnounceStatus.Idle, announcer.Status);
+        cloud.Post("/stand-in/grant", new { token = Announcer.CloudToken, balance = 1000 });
         Assert.True(Tick(() => announcer.Status == AnnounceStatus.OnAir, 8));
         Assert.True(DateTime.Now >= soon.Date);
         Assert.Equal(ScheduleState.Done, StateOf(soon));
+        // The one whose voice failed still goes on the air, its voice made when its time comes.
+        Assert.Equal(failing.Id, announcer.NextSchedule?.Id);
+        Assert.True(Tick(() => StateOf(failing) == ScheduleState.Done && announcer.Status == AnnounceStatus.OnAir, 20));
         Assert.Null(announcer.NextSchedule);
     }
 

@@ -72,6 +72,7 @@ public class PadTests
         var pads = show.Engine.Pads;
         var first = lib.CreatePlaylist("1부", [show.Wav("a.wav", 1), show.Wav("b.wav", 1)]);
         pads.Assign(pads.Slots[2].Id, show.Wav("pad.wav", 1));
+        pads.Clear(pads.Slots[3].Id);
         var sets = new EventSets();
         sets.Save("결혼식", lib, pads);
 
@@ -84,6 +85,12 @@ public class PadTests
         Assert.EndsWith("pad.wav", pads.Slots[2].Path);
         var backup = sets.Items.Single(s => s.Name == EventSets.BackupName);
         Assert.Equal(["다른 행사"], backup.Playlists.Select(p => p.Name));
+        // An older set, with no banks, loads its cleared pad as empty.
+        var older = sets.Items.Single(s => s.Name == "결혼식");
+        older.PadsPages = null;
+        sets.Load(older, lib, pads);
+        Assert.True(pads.Slots[3].IsEmpty);
+        Assert.EndsWith("pad.wav", pads.Slots[2].Path);
 
         var file = Path.Combine(show.Root, "결혼식.cueset.json");
         EventSets.Export(sets.Items.Single(s => s.Name == "결혼식"), file);
