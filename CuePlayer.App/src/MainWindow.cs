@@ -72,7 +72,8 @@ public partial class MainWindow
 		SourceInitialized += (_, _) => { Palette.DarkTitleBar(this, Palette.Current == AppTheme.Dark); UpdatePreview(); };
 		Topmost = ui.FloatOnTop;
 		for (int i = 1; i <= 10; i++) PadPanel.Children.Add(MakePad(i, false));
-		padTimer.Tick += (_, _) => PadPanel.InvalidateVisual();
+		// Each pad draws its own progress, so each is redrawn; the timer stops once no pad plays.
+		padTimer.Tick += (_, _) => { foreach (Controls.PadButton pad in PadPanel.Children) pad.InvalidateVisual(); if (Pads.Playing.Count == 0) padTimer.Stop(); };
 		Player.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(Player.Current) or "") { LoadArtwork(); LoadVideo(); FollowSelection(); } video?.SetClock(Player.Clock.Position, Player.IsPlaying); UpdateHeader(); UpdateTransport(); UpdateFooter(); if (e.PropertyName is nameof(Player.Current) or nameof(Player.IsPlaying) or "") RebuildTabs(); };
 		// Times follow the playback clock, and so does the video's picture.
 		Player.Clock.PropertyChanged += (_, _) => { UpdateTimes(); video?.SetClock(Player.Clock.Position, Player.IsPlaying); };
@@ -85,9 +86,9 @@ public partial class MainWindow
 		UpdateHolding();
 		Lib.Changed += RebuildTabs;
 		ui.PropertyChanged += (_, e) => { switch (e.PropertyName) { case nameof(UiState.SelectedList) or nameof(UiState.RenamingKey) or nameof(UiState.Locked): if (ui.Locked) Pads.Arranging = false; RebuildTabs(); UpdateMissing(); break; case nameof(UiState.ShowArtwork): UpdateHeader(); break; case nameof(UiState.FloatOnTop): Topmost = ui.FloatOnTop; break; case nameof(UiState.Selection): UpdateFooter(); break; case nameof(UiState.Unified) or nameof(UiState.Console): ApplyDesign(); break; case nameof(UiState.PlaylistPlacement): sideFolded = false; ApplyPlacement(); break; case nameof(UiState.SideListWidth): FitSide(); break; case nameof(UiState.PadWindow): UpdatePadPlacement(); break; case nameof(UiState.PlainBar): Wave.InvalidateVisual(); break; case nameof(UiState.Theme): StyleSide(); RebuildTabs(); UpdateHeader(); UpdateTimes(); UpdateMegaphone(); UpdatePreview(); List.InvalidateVisual(); Wave.InvalidateVisual(); foreach (Controls.PadButton pad in PadPanel.Children) pad.InvalidateVisual(); BuildPadPageBar(); if (ui.Console) ApplyDesign(); break; } };
-		List.TracksChanged += () => { RebuildTabs(); UpdateEmpty(); };
+		List.TracksChanged += () => { RebuildTabs(); UpdateEmpty(); UpdateMissing(); UpdateFooter(); };
 		engine.Library.DurationsChanged += UpdateFooter;
-		engine.Library.DurationsChanged += () => { UpdateTimes(); UpdateMissing(); };
+		engine.Library.DurationsChanged += () => { UpdateTimes(); UpdateMissing(); if (SideShown) RebuildSideSoon(); };
 		UpdatePadPlacement();
 		consoleClock.Tick += (_, _) => ConsoleClock.Text = DateTime.Now.ToString("HH:mm:ss");
 		engine.Previewer.PropertyChanged += (_, _) => UpdatePreview();

@@ -410,8 +410,8 @@ public sealed class UiState : Observable
         // rows that are gone.
         Selection = new(StringComparer.OrdinalIgnoreCase);
         Lib.RemoveFromLists(paths, ShownPlaylistID());
-        // The current track keeps playing even when it is among the removed paths.
-        Player.RemoveFromQueue(paths);
+        // The current track stops when it is among the removed paths, as the question above says.
+        Player.RemoveFromQueue(paths, stopCurrent: true);
     }
 
     /// <summary>Drags tracks between the list's rows and its pills.</summary>

@@ -7,14 +7,15 @@ namespace CuePlayer.App.Controls;
 
 /// <summary>
 /// The small level bars beside the title: still while nothing plays, moving while music plays.
-/// <see cref="Live"/> lets them move (only where the card is big enough to show it).
+/// <see cref="Live"/>, on unless a caller turns it off, lets them move (the header turns it off
+/// where the card is too small to show it).
 /// </summary>
 public sealed class EqBars : FrameworkElement
 {
     const int Bars = 4;
     readonly DispatcherTimer timer = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(90) };
     readonly double[] heights = { 0.3, 0.6, 0.45, 0.25 };
-    bool playing, live;
+    bool playing, live = true;
 
     public EqBars()
     {
