@@ -59,7 +59,8 @@ public sealed partial class SettingsWindow : Window
         if (r.Enabled)
         {
             var port = Ui.Field(r.Port.ToString(), "", 90);
-            void setPort() { if (int.TryParse(port.Text, out var n) && n is > 0 and < 65536) r.Port = n; port.Text = r.Port.ToString(); }
+            // A new port redraws the page, so the address and 복사 follow it.
+            void setPort() { int was = r.Port; if (int.TryParse(port.Text, out var n) && n is > 0 and < 65536) r.Port = n; port.Text = r.Port.ToString(); if (r.Port != was) Show(current); }
             port.KeyDown += (_, e) => { if (e.Key == Key.Enter) setPort(); };
             port.LostKeyboardFocus += (_, _) => setPort();
             var hosts = r.ReceiveFrom == RemoteControl.Scope.Lan ? RemoteControl.LocalAddresses() : ["127.0.0.1"];

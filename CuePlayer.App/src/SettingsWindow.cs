@@ -119,9 +119,9 @@ public sealed partial class SettingsWindow : Window
     void OnAccountChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
     {
         BuildAccountRow();
-        // The page is not redrawn while a profile save is running or while a text box other than
-        // search has focus, so a rebuild never throws away text being typed.
-        if (current == "account" && e.PropertyName != nameof(DrariRiaAccount.SavingProfile) && !IsTyping()) Show(current);
+        // The page is not redrawn while a profile save is running (nor as it ends) or while a text
+        // box other than search has focus, so a rebuild never throws away text being typed.
+        if (current == "account" && e.PropertyName != nameof(DrariRiaAccount.SavingProfile) && !engine.Account.SavingProfile && !IsTyping()) Show(current);
         if (current is "announce" or "remote" && e.PropertyName == nameof(DrariRiaAccount.IsLinked)) Show(current);
     }
 

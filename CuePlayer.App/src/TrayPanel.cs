@@ -58,7 +58,7 @@ public sealed class TrayPanel : Window
           Ui.Text(f.Text, 12.5, "TextBrush"));
         // Text and VoiceID are read from the favourite in this iteration's own loop variable when
         // clicked.
-        row.Click += (_, _) => announcer.Broadcast(f.Text, f.VoiceID);
+        row.Click += (_, _) => announcer.Broadcast(f.Text, f.VoiceID, BroadcastKind.Favorite);
         stack.Children.Add(row);
       }
     }
