@@ -81,7 +81,9 @@ public sealed partial class SettingsWindow : Window
         // at once and is redrawn when account properties change.
         Show(current);
         engine.Account.Refresh();
-        engine.Account.LoadCatalog(false);
+        // The catalog is loaded through the window's own search, still empty, so a search left by
+        // an earlier window doesn't filter this one's list.
+        engine.Account.LoadCatalog(packQuery, onlyOwned);
     }
 
     // Pages read their values once when shown, so changes made elsewhere (mode, shuffle, always on top…) redraw the open page.

@@ -66,9 +66,6 @@ public class AccountTests : IDisposable
         Assert.Equal(["웨딩", "시상"], PackSorting.Scenes(account.Catalog));
         account.LoadCatalog("시상", false).GetAwaiter().GetResult();
         Assert.Equal("awards", Assert.Single(account.Catalog).Slug);
-        // A settings window opened afterwards loads the whole list again.
-        account.LoadCatalog(false).GetAwaiter().GetResult();
-        Assert.Equal(3, account.Catalog.Count);
         Assert.True(show.Until(() => account.Owned.Count > 0, 5));
         Assert.True(account.IsOwned("wedding"));
         Assert.False(account.IsOwned("awards"));

@@ -67,7 +67,7 @@ public sealed class DrariRiaAccount : Observable
     public bool SavingProfile { get => savingProfile; private set => Set(ref savingProfile, value); }
 
     List<Pack> catalog = [];
-    /// <summary>보여 줄 팩 — 마지막 <see cref="LoadCatalog(string, bool)"/>의 검색을 거친 것, <see cref="LoadCatalog(bool)"/> 뒤에는 전부.</summary>
+    /// <summary>보여 줄 팩 — 마지막 <see cref="LoadCatalog(string, bool)"/>의 검색을 거친 것.</summary>
     public List<Pack> Catalog { get => catalog; private set => Set(ref catalog, value); }
 
     List<OwnedPack> owned = [];
@@ -181,8 +181,7 @@ public sealed class DrariRiaAccount : Observable
     public async Task LoadCatalog(bool force)
     {
         if (IsLinked) LoadOwned();
-        // A recent list is not fetched again, but an earlier search's filter is lifted.
-        if (!force && checkedAt is { } at && DateTime.Now - at < TimeSpan.FromMinutes(10) && allPacks.Count > 0) { Catalog = allPacks; return; }
+        if (!force && checkedAt is { } at && DateTime.Now - at < TimeSpan.FromMinutes(10) && allPacks.Count > 0) return;
         try
         {
             var json = await DrariRiaHttp.SendJson(HttpMethod.Get, "/api/app/packs", null, Announcer.CloudToken);
