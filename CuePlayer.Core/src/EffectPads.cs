@@ -19,6 +19,8 @@ public sealed class EffectPads : Observable
         group.StartsWith(PreviewGroupPrefix, StringComparison.Ordinal) || group == DrawerPreviewGroup;
 
     public static string LegacyEmptyPath => Path.Combine(AppPaths.Roaming, "빈 칸");
+    // 옛 평탄 배치에서 빈 칸: 빈 문자열이나 옛 빈 칸 경로
+    static bool IsLegacyEmpty(string value) => value == "" || PathKey.Same(value, LegacyEmptyPath);
 
     private readonly AudioEngine audio;
     private readonly SettingsStore settings;
@@ -325,7 +327,7 @@ public sealed class EffectPads : Observable
             }
             // An empty string or the legacy empty path means empty. Default pages mark it with
             // "-", other pages just drop the entry.
-            if (now.Length == 0 || PathKey.Same(now, LegacyEmptyPath)) { if (page.Defaults) page.Custom[key] = EmptyMark; else page.Custom.Remove(key); continue; }
+            if (IsLegacyEmpty(now)) { if (page.Defaults) page.Custom[key] = EmptyMark; else page.Custom.Remove(key); continue; }
             if (defaultSounds.FirstOrDefault(x => PathKey.Same(x.Path, now)) is { } s) page.Custom[key] = s.Id;
             else if (Sfx.IdForPath(now) is { } sfx) page.Custom[key] = SfxPrefix + sfx;
             else page.Custom[key] = now;
@@ -509,10 +511,10 @@ public sealed class EffectPads : Observable
         EditChanged?.Invoke();
     }
     // 평탄화한 열 배치를 판 하나로 되돌린다(옛 호환)
-    // 빈 문자열·옛 빈 칸 경로는 ImportLegacy 처럼 빈 칸 표시로 읽는다
+    // 옛 빈 칸은 ImportLegacy 처럼 빈 칸 표시로 읽는다
     public void ApplyLayout(Dictionary<string, string> custom, Dictionary<string, string> names, List<int> order)
         => ApplyPages([new PadPage { Name = "기본", Defaults = true, Names = names, Order = order,
-            Custom = custom.ToDictionary(e => e.Key, e => e.Value == "" || PathKey.Same(e.Value, LegacyEmptyPath) ? EmptyMark : e.Value) }], 0);
+            Custom = custom.ToDictionary(e => e.Key, e => IsLegacyEmpty(e.Value) ? EmptyMark : e.Value) }], 0);
 
     // 현재 판의 칸을 켠다. 재생 중이면 설정에 따라 다시 시작하거나 멈춘다
     public void Trigger(int id)
