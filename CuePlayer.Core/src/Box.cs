@@ -156,9 +156,9 @@ public record struct EditValues(double Start, double End, double FadeIn, double 
         var end = Math.Min(Math.Max(End, 1.0), d);
         var start = Math.Min(Math.Max(Start, 0), Math.Max(end - 1, 0));
         (double In, double Out)? loop = null;
-        // A loop widens the range so it fits. The loop is then kept only when it is longer than
-        // 0.5 seconds, otherwise it is dropped.
-        if (Loop is { } l) { start = Math.Min(start, l.In); end = Math.Max(end, l.Out); var a = Math.Max(l.In, start); var b = Math.Min(l.Out, end); loop = b > a + 0.5 ? (a, b) : null; }
+        // A loop widens the range so it fits, but never below 0 or past the duration. The loop is
+        // then kept only when it is longer than 0.5 seconds, otherwise it is dropped.
+        if (Loop is { } l) { start = Math.Min(start, Math.Max(l.In, 0)); end = Math.Max(end, Math.Min(l.Out, d)); var a = Math.Max(l.In, start); var b = Math.Min(l.Out, end); loop = b > a + 0.5 ? (a, b) : null; }
         else loop = Loop;
         // Each fade is first limited to 0–20 seconds and then made to fit the range length.
         var (fi, fo) = FitFades(Math.Clamp(FadeIn, 0, 20), Math.Clamp(FadeOut, 0, 20), end - start);

@@ -94,6 +94,8 @@ public class PlayerTests
         var again = new Player(show.Engine.Audio, show.Settings);
         Assert.Equal(2.0, again.OutPoint(song));
         Assert.Equal(-6, again.GainDb(song.Path));
+        // A loop stored before the file became shorter is kept inside the song.
+        Assert.Equal(new EditValues(0, 6, 0, 0, (0, 6)), new EditValues(1, 4, 0, 0, (-1, 9)).Clamped(6));
 
         show.Player.Play([song], 0);
         show.Run(0.5);
